@@ -27,7 +27,7 @@ namespace DAMConnector
             _client = httpClient;
         }
 
-        public DAMConnectorService() : this(new HttpClient())
+        public DAMConnectorService() : this(new HttpClient() { Timeout = TimeSpan.FromMinutes(120) })
         {
         }
 
@@ -60,13 +60,13 @@ namespace DAMConnector
         /// <summary>
         /// Runs on every Username or Password assignment, so the header is rebuilt from whatever
         /// both values are at that moment. Setting only Username yields a header encoding "name:"
-        /// with an empty password. Each run also adds another application/json entry to Accept, so
-        /// setting both properties leaves two identical entries.
+        /// with an empty password. Accept keeps a single application/json entry.
         /// </summary>
         private void SetupClient()
         {
             var base64Credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(Username + ":" + Password));
             _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", base64Credentials);
+            _client.DefaultRequestHeaders.Accept.Remove(new MediaTypeWithQualityHeaderValue("application/json"));
             _client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         }
 
@@ -90,10 +90,8 @@ namespace DAMConnector
                 // The URL is the target folder path; the ".createasset.html" selector is appended
                 // as is, so a trailing slash on url is kept.
                 var reqUrl = url + ".createasset.html";
-                // Applies to the shared HttpClient, not just this request. HttpClient only allows
-                // Timeout to change before its first request, so a second Upload, or an Upload
-                // after any other call, throws InvalidOperationException.
-                _client.Timeout = TimeSpan.FromMinutes(120);
+                // The 120-minute timeout is set where the service creates its own HttpClient, as
+                // HttpClient only allows Timeout to change before its first request.
 
                 using (var request = new HttpRequestMessage(new HttpMethod("POST"), reqUrl))
                 {

@@ -180,10 +180,9 @@ namespace KmToolsWrapper
             }
             // One read takes at most 4096 bytes, which is 2048 UTF-16 chars.
             var buf = new byte[4096];
-            pipeClient.Read(buf, 0, buf.Length);
-            // The buffer starts zeroed, so the unused tail decodes to '\0' chars that are trimmed
-            // off.
-            return Encoding.Unicode.GetString(buf).TrimEnd('\0');
+            var count = pipeClient.Read(buf, 0, buf.Length);
+            // Only the bytes read are decoded; trailing '\0' chars are trimmed off.
+            return Encoding.Unicode.GetString(buf, 0, count).TrimEnd('\0');
         }
     }
 }

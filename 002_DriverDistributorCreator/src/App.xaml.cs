@@ -54,7 +54,7 @@ namespace DriverDistributor.Creator
             if (alreadyExists)
             {
                 Log.Information("There's already a running Driver Distributor");
-                Current.Shutdown();
+                Environment.Exit(0);
             }
             else
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using DriverDistributor.Common.EventHandlers;
 using DriverDistributor.Common.Messages;
 using DriverDistributor.Common.Models;
 using GalaSoft.MvvmLight.Messaging;

@@ -191,7 +191,7 @@ namespace DriverDistributor.Creator.Services
         public async void GetImages()
         {
             await LoadClient();
-            var list = await _client.ListRecursive(DAM_HOST_URL_IMAGE + ".infinity.json");
+            var list = await _client.ListRecursive(DAM_HOST_URL_IMAGE);
             foreach (var item in list)
             {
                 foreach (var child in item.Children)

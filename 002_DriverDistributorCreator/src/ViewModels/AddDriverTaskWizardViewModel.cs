@@ -1,9 +1,5 @@
-using DriverDistributor.Common.Enums;
-using DriverDistributor.Common.Helpers;
 using DriverDistributor.Common.Messages;
 using DriverDistributor.Common.Models;
-using DriverDistributor.Common.Models.EventManager;
-using DriverDistributor.Creator.ViewModels.Wizard;
 using DriverDistributor.Creator.ViewModels.DriverSelection;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;

@@ -5,7 +5,7 @@ using DriverDistributor.Common.Services;
 using DriverDistributor.Creator.Services;
 using DriverDistributor.Localization;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
@@ -215,16 +215,16 @@ namespace DriverDistributor.Creator.ViewModels
             {
                 if (Password.Length > 0)
                 {
-                    _isPasswordFieldEmpty = false;
+                    IsPasswordFieldEmpty = false;
                 }
                 else
                 {
-                    _isPasswordFieldEmpty = true;
+                    IsPasswordFieldEmpty = true;
                 }
             }
             else
             {
-                _isPasswordFieldEmpty = true;
+                IsPasswordFieldEmpty = true;
             }
         }
 

@@ -74,7 +74,7 @@ namespace DriverDistributor.Creator.ViewModels
             args.Cancel = true;
 
             // The dialog result is compared with the localized YES string, not an enum.
-            if (await DialogUtility.Show(Resource.EXIT, Resource.EXIT_MESSAGE, MessageDialogIconEnum.QUESTION, MessageDialogButtonEnum.OKCANCEL) == Resource.YES)
+            if (await DialogUtility.Show(Resource.EXIT, Resource.EXIT_MESSAGE, MessageDialogIconEnum.QUESTION, MessageDialogButtonEnum.YESNO) == Resource.YES)
             {
                 // Sent before Shutdown so an active package generation is cancelled first.
                 Messenger.Default.Send(GenericActionMessage.CancelPackageGeneration);

@@ -3,7 +3,7 @@ using DriverDistributor.Common.Rules;
 using DriverDistributor.Common.Services;
 using DriverDistributor.Creator.Services;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
 using System.Collections.Generic;

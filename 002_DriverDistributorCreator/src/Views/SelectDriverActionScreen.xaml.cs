@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using DriverDistributor.Common.EventHandlers;
 using DriverDistributor.Common.Models;
 
 namespace DriverDistributor.Creator.Views

@@ -77,7 +77,7 @@ public class NavigationService : INavigationService
             // _previousPage is left unchanged, so a second back call reports the same page again.
             _currentPage = _previousPage; // move back current page for next nav, so you do not pingpong forward/backward on back calls in a loop
         }
-        catch (COMException)
+        catch (InvalidOperationException)
         {
             Log.Information("NavigationService :: Nothing to go back");
         }

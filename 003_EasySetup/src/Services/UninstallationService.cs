@@ -7,6 +7,7 @@ using KmToolsWrapper;
 using Microsoft.Win32;
 using Serilog;
 using System.ComponentModel;
+using Component = EasySetup.Models.Component;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;

@@ -1,5 +1,4 @@
 using Dasync.Collections;
-using EasySetup.Common.Discovery;
 using EasySetup.Models;
 using ManagedNativeWifi;
 using Serilog;

@@ -1,11 +1,9 @@
 using CommunityToolkit.Mvvm.Messaging;
-using DAMConnector.Models;
-using DAMConnector.Services;
 using EasySetup.Localization;
 using EasySetup.Models.Wifisetup;
 using EasySetup.Models.Wifisetup.Wlan;
 using EasySetup.Models.Wsdl;
-using EasySetup.Models.Wsdl.AuthenticationAuthorizationService;
+using AuthenticationAuthorizationService = EasySetup.Models.Wsdl.AuthenticationAuthorizationService;
 using EasySetup.Services.Contracts;
 using EasySetup.Utils;
 using ManagedNativeWifi;

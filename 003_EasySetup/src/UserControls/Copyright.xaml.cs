@@ -3,6 +3,7 @@ using System.Windows.Input;
 
 using EasySetup.Views;
 using EasySetup.Localization;
+using System.Windows.Controls;
 
 namespace EasySetup.UserControls;
 

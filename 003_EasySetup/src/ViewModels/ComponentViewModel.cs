@@ -7,7 +7,6 @@ using EasySetup.Services;
 using MaterialDesignThemes.Wpf;
 using Serilog;
 using System.IO;
-using EasySetup.Strings;
 using System.Windows.Media.Animation;
 using Component = EasySetup.Models.Component;
 using MemoryStream = System.IO.MemoryStream;

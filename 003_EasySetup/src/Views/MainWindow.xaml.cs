@@ -48,11 +48,11 @@ namespace EasySetup.Views
 
         public void RegisterReceivers()
         {
-            WeakReferenceMessenger.Default.Register<ChangeStepMessage>(this, (r, m) => r.HandleChangeStepMessage(m));
-            WeakReferenceMessenger.Default.Register<DisableStepMessage>(this, (r, m) => r.HandleDisableStepMessage(m));
-            WeakReferenceMessenger.Default.Register<EnableStepMessage>(this, (r, m) => r.HandleEnableStepMessage(m));
-            WeakReferenceMessenger.Default.Register<CloseWindowMessage>(this, (r, m) => r.HandleCloseWindowMessage());
-            WeakReferenceMessenger.Default.Register<SetupCompleteMessage>(this, (r, m) => r.HandleSetupCompleteMessage());
+            WeakReferenceMessenger.Default.Register<MainWindow, ChangeStepMessage>(this, (r, m) => r.HandleChangeStepMessage(m));
+            WeakReferenceMessenger.Default.Register<MainWindow, DisableStepMessage>(this, (r, m) => r.HandleDisableStepMessage(m));
+            WeakReferenceMessenger.Default.Register<MainWindow, EnableStepMessage>(this, (r, m) => r.HandleEnableStepMessage(m));
+            WeakReferenceMessenger.Default.Register<MainWindow, CloseWindowMessage>(this, (r, m) => r.HandleCloseWindowMessage());
+            WeakReferenceMessenger.Default.Register<MainWindow, SetupCompleteMessage>(this, (r, m) => r.HandleSetupCompleteMessage());
         }
 
         private async void Window_Closing(object sender, CancelEventArgs e)

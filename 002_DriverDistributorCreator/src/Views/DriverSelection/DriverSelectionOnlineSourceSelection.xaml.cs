@@ -1,7 +1,6 @@
 using Serilog;
 using System.Windows.Controls;
 using DriverDistributor.Common.Models;
-using DriverDistributor.Common.Models.DownloadService;
 
 namespace DriverDistributor.Creator.Views.DriverSelection
 {

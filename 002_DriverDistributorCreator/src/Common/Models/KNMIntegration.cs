@@ -1,0 +1,7 @@
+namespace DriverDistributor.Common.Models
+{
+    public class KNMIntegration
+    {
+        public string Password { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace DriverDistributor.Common.Models
+{
+    public class UserLoginData
+    {
+        public string SpecificNamePassword { get; set; }
+    }
+}

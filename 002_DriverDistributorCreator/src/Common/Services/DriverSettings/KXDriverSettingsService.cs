@@ -1,0 +1,10 @@
+namespace DriverDistributor.Common.Services.DriverSettings
+{
+    /// <summary>
+    /// Registered by the program's locator for the KX driver settings screens; no member is used
+    /// yet.
+    /// </summary>
+    public class KXDriverSettingsService
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace DriverDistributor.Common.Services
+{
+    public interface IAesGcmEncryptionService
+    {
+        string EncryptionCheck(string value);
+    }
+}

@@ -1,0 +1,7 @@
+namespace DriverDistributor.Common.Services
+{
+    public interface ILocalizationService
+    {
+        void SetLanguageCurrentCulture();
+    }
+}

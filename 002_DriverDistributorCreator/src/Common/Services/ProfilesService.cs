@@ -1,0 +1,6 @@
+namespace DriverDistributor.Common.Services
+{
+    public class ProfilesService : IProfilesService
+    {
+    }
+}

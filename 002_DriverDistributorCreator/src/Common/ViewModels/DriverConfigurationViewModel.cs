@@ -1,0 +1,12 @@
+using GalaSoft.MvvmLight;
+
+namespace DriverDistributor.Common.ViewModels
+{
+    /// <summary>
+    /// Registered and exposed by the program's locator for its configuration screens; it has no
+    /// member of its own yet.
+    /// </summary>
+    public class DriverConfigurationViewModel : ViewModelBase
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace EasySetup.Messages;
+
+/// <summary>
+/// Asks the main window to close.
+/// </summary>
+public class CloseWindowMessage
+{
+}

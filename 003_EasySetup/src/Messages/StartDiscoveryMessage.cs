@@ -1,0 +1,8 @@
+namespace EasySetup.Messages;
+
+/// <summary>
+/// Starts device discovery.
+/// </summary>
+public class StartDiscoveryMessage
+{
+}

@@ -1,0 +1,9 @@
+namespace EasySetup.Models;
+
+public enum DeviceType
+{
+    UNKNOWN,
+    PRINTER,
+    THREEINONE,
+    FOURINONE
+}

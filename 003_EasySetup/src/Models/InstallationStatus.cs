@@ -1,0 +1,7 @@
+namespace EasySetup.Models;
+
+public enum InstallationStatus
+{
+    [LocalizedDescription(nameof(Localization.Resource.INSTALLED))]
+    INSTALLED
+}

@@ -1,0 +1,11 @@
+namespace EasySetup.Models;
+
+public enum OperationStatus
+{
+    PENDING,
+    INSTALLING,
+    INSTALLED,
+    FAILED,
+    UNINSTALLING,
+    UNINSTALLED
+}

@@ -1,0 +1,7 @@
+namespace EasySetup.Models;
+
+public enum OperationType
+{
+    INSTALL,
+    UNINSTALL
+}

@@ -1,0 +1,9 @@
+namespace EasySetup.Models.Wsdl.AuthenticationAuthorizationService {
+    
+    /// <remarks/>
+    public enum ON_OFF_TYPE {
+        
+        ON,
+        OFF,
+    }
+}

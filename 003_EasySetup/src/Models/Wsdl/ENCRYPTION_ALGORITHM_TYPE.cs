@@ -1,0 +1,9 @@
+namespace EasySetup.Models.Wsdl {
+    
+    /// <remarks/>
+    public enum ENCRYPTION_ALGORITHM_TYPE {
+        
+        AUTO,
+        AES,
+    }
+}

@@ -1,0 +1,5 @@
+namespace EasySetup.Services;
+
+public interface IUninstallationService
+{
+}

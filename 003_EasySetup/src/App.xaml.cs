@@ -140,6 +140,7 @@ namespace EasySetup
             // Exact, case-sensitive match against any argument, including the executable path at
             // index 0.
             var localMode = arguments.Contains("-local");
+            var damIndex = Array.IndexOf(arguments, "-dam");
             var serviceCollection = new ServiceCollection();
 
             if (localMode)
@@ -168,6 +169,7 @@ namespace EasySetup
             serviceCollection.AddSingleton<Services.IWifiSettingService, Services.WifiSettingService>();
             serviceCollection.AddSingleton<Services.IWiredLANService, Services.WiredLANService>();
             serviceCollection.AddSingleton<Services.IPrinterService, Services.PrinterService>();
+            serviceCollection.AddSingleton<Services.IUninstallationService, Services.UninstallationService>();
 
             // Transient: each resolve builds a new view model, so page state does not carry over.
             serviceCollection.AddTransient<ViewModels.MainViewModel>();
@@ -193,7 +195,8 @@ namespace EasySetup
                 damService.Server = new Models.DAMServer()
                 {
                     Name = "Market Server",
-                    Address = "https://dam.vendor.example/content/dam/gdam_api/web_installer/",
+                    // "-dam <address>" on the command line points the tool at another DAM server.
+                    Address = damIndex > 0 && damIndex + 1 < arguments.Length ? arguments[damIndex + 1] : "https://dam.vendor.example/content/dam/gdam_api/web_installer/",
                     ImagesFolder = "images"
                 };
             }

@@ -711,7 +711,7 @@ internal static class CrabDesigns
         d.Part("stick", "claw_R", Vector3.zero, I, g);
         Geo lg = new();
         float halfH = .0026f;
-        lg.Sweep(new[] { Vector3.zero, new Vector3(0, -halfH, 0) }, new[] { .00028f, .00028f }, Slot.Dark, 4);
+        lg.Sweep(new[] { Vector3.zero, new Vector3(0, -halfH, 0) }, new[] { .00028f, .00028f }, Slot.Dark, 4, Geo.Cap.Round, Geo.Cap.Round);
         // The lantern is built downward from its hanging point at y=0. tnY is the bottom of the
         // cord, botY the cap, and lensCtr the middle of the glow body.
         float tnY = -halfH, botY = -halfH - .0016f, r = .0062f, lensH = .018f;
@@ -741,7 +741,7 @@ internal static class CrabDesigns
         }
         float bm = lensCtr - lensH * .5f;
         lg.Lathe(new[] { new Vector2(.0034f, bm + .0002f), new Vector2(.0041f, bm), new Vector2(.004f, bm - .001f), new Vector2(.0028f, bm - .0014f), new Vector2(0, bm - .0014f) }, Vector3.zero, I, Slot.ExB, 12);
-        lg.Sweep(new[] { new Vector3(0, bm - .0014f, 0), new Vector3(0, bm - .003f, 0) }, new[] { .00035f, .00035f }, Slot.ExC, 4);
+        lg.Sweep(new[] { new Vector3(0, bm - .0014f, 0), new Vector3(0, bm - .003f, 0) }, new[] { .00035f, .00035f }, Slot.ExC, 4, Geo.Cap.Round, Geo.Cap.Round);
         lg.Sweep(new[] { new Vector3(0, bm - .003f, 0), new Vector3(0, bm - .0036f, 0), new Vector3(0, bm - .006f, 0) }, new[] { .0005f, .0011f, .0013f }, Slot.ExC, 8, Geo.Cap.Round, Geo.Cap.Flat);
         // Scaling the lantern part by s matches the scaled handle, because its own geometry is
         // unscaled.
@@ -986,7 +986,7 @@ internal static class CrabDesigns
                 float yaw = (th - Mathf.PI / 2) * Mathf.Rad2Deg;
                 d.Part("leg_" + lname, "crab", root, Q(0, yaw, 0), up);
                 d.Part("knee_" + lname, "leg_" + lname, kn0, I, lo);
-                d.Part("foot_" + lname, "knee_" + lname, ft);
+                d.Part("foot_" + lname, "knee_" + lname, ft, I);
             }
         }
     }

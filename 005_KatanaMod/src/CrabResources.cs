@@ -400,7 +400,7 @@ namespace KatanaMod
                 // Unused slots stay null in the palette.
                 if (!sd.used)
                     continue;                      // absent slot -> needs no material
-                var m = KatanaVisual.MakeMaterial(sd.color, emissive: false, 0f, sd.smooth, source);
+                var m = KatanaVisual.MakeMaterial(sd.color, glow: false, 0f, sd.smooth, source);
                 if (m == null)
                     continue;
                 m.name = "[KatanaCrab] " + kind + " " + (Slot)i;

@@ -275,6 +275,151 @@ namespace KatanaMod
 
         // -------------------- slash --------------------
 
+        /// <summary>
+        /// One swing: strikes every enemy whose nearest point lies within the swing's range and arc
+        /// of the view (or within CloseRange at any angle) and is not behind a wall. With no target
+        /// hit, the blade meets the wall in front instead; sweptAir reports a swing that met nothing.
+        /// Returns the number of targets struck.
+        /// </summary>
+        public static int Slash(Gun gun, SlashParams p, out bool sweptAir)
+        {
+            sweptAir = false;
+            int hits = 0;
+            BeginCall();
+            try
+            {
+                Player player = gun != null ? gun.Player : null;
+                if (player == null || player.PlayerLook == null) return 0;
+                Transform camT = player.PlayerLook.transform;
+                Vector3 origin = camT.position;
+                Vector3 fwd = camT.forward;
+
+                float range = Mathf.Max(0.5f, KatanaPlugin.SlashRange != null ? Sanitize(KatanaPlugin.SlashRange.Value, 3.2f) : 3.2f)
+                    * Mathf.Max(0.05f, Sanitize(p.rangeMultiplier, 1f));
+                float arc = (KatanaPlugin.SlashArc != null ? Sanitize(KatanaPlugin.SlashArc.Value, 120f) : 120f) * Sanitize(p.arcMultiplier, 1f);
+                float halfArc = Mathf.Clamp(arc * 0.5f, 0.5f, 180f);
+                float slash = KatanaPlugin.SlashDamage != null ? Sanitize(KatanaPlugin.SlashDamage.Value, 62f) : 62f;
+
+                ref GunData gd = ref gun.GunData;
+                DamageData dd = new DamageData(slash * Mathf.Max(0f, Sanitize(p.damageMultiplier, 1f)),
+                    gd.damageEffect, gd.damageEffectAmount, gd.damageFlags | DamageFlags.NoGore);
+                StrikeMods m = GetMods(gun, false, p.elementMultiplier);
+                m.move = p.move;
+                // The punch's own damage rides along as a flat bonus, scaled by the move.
+                MeleeGear punch = GetPunch(player);
+                if (punch != null) m.flatBonus = Mathf.Max(0f, punch.GunData.damage) * FlatMeleeScale(p, p.damageMultiplier);
+                m.ApplyTo(ref dd);
+                // Iaido and counter swings count every hit as a precision hit.
+                if (p.precision || m.runtimePrecision) dd.damageFlags |= DamageFlags.Critical;
+
+                float hitSize = gd.CalculateHitSize();
+                int surfaceMask;
+                try { surfaceMask = (int)gd.surfaceCollisionMask; }
+                catch { surfaceMask = 10241; }
+                int mask = Global.GetDamageLayerMask(TargetType.Enemy);
+
+                // Gather first, damage second: no-one is hurt until we know what got hit.
+                ClearCandidates();
+                punchables.Clear();
+                int n = Mathf.Min(BufferSize, Physics.OverlapSphereNonAlloc(origin, range, colliderBuffer, mask | surfaceMask));
+                for (int i = 0; i < n; i++)
+                {
+                    Collider col = colliderBuffer[i];
+                    colliderBuffer[i] = null;
+                    if (col == null || IsOwnPlayer(col, player)) continue;
+                    try
+                    {
+                        Bounds b = col.bounds;
+                        Vector3 point = b.ClosestPoint(origin);
+                        Vector3 to = point - origin;
+                        float dist = to.magnitude;
+                        // Inside the bounds, the centre gives the direction and the effect point.
+                        if (dist < 0.0001f) { point = b.center; to = point - origin; }
+                        if (dist > range) continue;
+                        if (dist > CloseRange && Vector3.Angle(fwd, to) > halfArc) continue;
+
+                        ITarget t = IDamageSource.GetTarget(col);
+                        if (t == null)
+                        {
+                            IPunchable pu = col.GetComponentInParent<IPunchable>();
+                            if (pu != null && !punchables.Contains(pu)) punchables.Add(pu);
+                            continue;
+                        }
+                        if (!IsValidTarget(t) || !t.SharesType(TargetType.Enemy)) continue;
+
+                        // A wall more than LosTolerance short of the target hides it; targets and
+                        // our own colliders do not block.
+                        if (dist > 0.0001f && Physics.Raycast(origin, to / dist, out RaycastHit wall, dist, surfaceMask, QueryTriggerInteraction.Ignore)
+                            && wall.distance < dist - LosTolerance && IDamageSource.GetTarget(wall.collider) == null
+                            && !IsOwnPlayer(wall.collider, player)) continue;
+
+                        Vector3 normal = -to;
+                        if (normal.sqrMagnitude < 1e-6f) normal = -fwd;
+                        Offer(t, col, point, normal.normalized, dist);
+                    }
+                    catch (Exception ex) { LogOnce(ref loggedSlashTarget, "Slash candidate", ex); }
+                }
+
+                AK.Wwise.Event impactSound = GetImpactSound(player);
+                Transform root = candTargets.Count > 0 ? GetKatanaRoot(gun) : null;
+                bool heavy = p.move == MoveJudgment;
+                float knockback = Mathf.Max(0f, Sanitize(p.knockback, 0f));
+                for (int c = 0; c < candTargets.Count; c++)
+                {
+                    try
+                    {
+                        ITarget t = candTargets[c];
+                        if (!IsValidTarget(t)) continue;
+                        Vector3 point = candPoints[c];
+                        Vector3 flat = point - origin; flat.y = 0f;
+                        flat = flat.sqrMagnitude > 1e-4f ? flat.normalized : Vector3.ProjectOnPlane(fwd, Vector3.up).normalized;
+                        // Example: knockback 8 gives 8 units horizontally and 2 upward.
+                        Vector3 force = flat * knockback + Vector3.up * (knockback * 0.25f);
+
+                        StrikeTarget(ref m, t, candColliders[c], point, dd, knockback > 0f, force, camT, root);
+                        if (hits == 0) LastHitPoint = point;
+                        hits++;
+                        PlayImpact(candColliders[c], point, candNormals[c], fwd, hitSize, impactSound);
+                        Flash(camT, root, point, candNormals[c], fwd, heavy);
+                    }
+                    catch (Exception ex) { LogOnce(ref loggedSlashTarget, "Slash damage", ex); }
+                }
+
+                for (int i = 0; i < punchables.Count; i++)
+                {
+                    try
+                    {
+                        Vector3 dir = punchables[i] is Component pc && pc != null ? pc.transform.position - origin : fwd;
+                        punchables[i].AddMeleeForce((dir.sqrMagnitude > 1e-6f ? dir.normalized : fwd) * PunchableNudge, ForceMode.Impulse);
+                    }
+                    catch (Exception ex) { LogOnce(ref loggedSlashTarget, "Slash punchable", ex); }
+                }
+
+                if (hits > 0)
+                {
+                    KatanaCosmetics.RaiseHit(gun, LastHitPoint, heavy);
+                }
+                else if (Physics.Raycast(origin, fwd, out RaycastHit surface, range, surfaceMask, QueryTriggerInteraction.Ignore)
+                    && !IsOwnPlayer(surface.collider, player) && IDamageSource.GetTarget(surface.collider) == null)
+                {
+                    // Nothing to cut: the blade meets the wall in front.
+                    HitSurface(surface, fwd, hitSize, impactSound);
+                    LastHitSurface = true;
+                    LastHitPoint = surface.point;
+                    KatanaCosmetics.RaiseHit(gun, surface.point, false);
+                }
+                sweptAir = hits == 0 && !LastHitSurface;
+            }
+            catch (Exception ex) { LogOnce(ref loggedSlash, "Slash", ex); }
+            finally
+            {
+                ClearCandidates();
+                punchables.Clear();
+                FlushSecondary(gun);
+            }
+            return hits;
+        }
+
         private static float FlatMeleeScale(SlashParams p, float dmgMult)
         {
             if (p.move == MoveLunge || p.extraStrike)

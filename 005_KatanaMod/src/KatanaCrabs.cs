@@ -108,10 +108,10 @@ namespace KatanaMod
         {
             new Spec { id = FirstId,     name = "Крабик-страж",       nameEn = "Guard Crab",        rarity = Rarity.Common,    kind = CrabKind.Basic },
             new Spec { id = FirstId + 1, name = "Речной крабик",      nameEn = "River Crab",        rarity = Rarity.Common,    kind = CrabKind.River },
-            new Spec { id = FirstId + 2, name = "Отшельник",          nameEn = "Hermit Crab",       rarity = Rarity.Uncommon,  kind = CrabKind.Hermit },
-            new Spec { id = FirstId + 3, name = "Бумажный краб",      nameEn = "Paper Crab",        rarity = Rarity.Uncommon,  kind = CrabKind.Paper },
-            new Spec { id = FirstId + 4, name = "Краб-фонарщик",      nameEn = "Lantern Crab",      rarity = Rarity.Rare,      kind = CrabKind.Lantern },
-            new Spec { id = FirstId + 5, name = "Краб-ронин",         nameEn = "Ronin Crab",        rarity = Rarity.Rare,      kind = CrabKind.Ronin },
+            new Spec { id = FirstId + 2, name = "Отшельник",          nameEn = "Hermit Crab",       rarity = Rarity.Rare,      kind = CrabKind.Hermit },
+            new Spec { id = FirstId + 3, name = "Бумажный краб",      nameEn = "Paper Crab",        rarity = Rarity.Rare,      kind = CrabKind.Paper },
+            new Spec { id = FirstId + 4, name = "Краб-фонарщик",      nameEn = "Lantern Crab",      rarity = Rarity.Epic,      kind = CrabKind.Lantern },
+            new Spec { id = FirstId + 5, name = "Краб-ронин",         nameEn = "Ronin Crab",        rarity = Rarity.Epic,      kind = CrabKind.Ronin },
             new Spec { id = FirstId + 6, name = "Золотой краб удачи", nameEn = "Golden Lucky Crab",  rarity = Rarity.Legendary, kind = CrabKind.Golden },
             new Spec { id = FirstId + 7, name = "Призрачный краб",    nameEn = "Ghost Crab",        rarity = Rarity.Legendary, kind = CrabKind.Ghost },
         };

@@ -113,7 +113,7 @@ namespace KatanaMod
             var count = r.Take();
             // Only the first MaxWaveFan triples are read; any extra triples the sender claimed
             // stay unread in the source.
-            var n = System.Math.Min(count, MaxWaveFan);
+            var n = System.Math.Min((int)count, MaxWaveFan);
             dirs.Clear();
             for (var i = 0; i < n; i++)
             {

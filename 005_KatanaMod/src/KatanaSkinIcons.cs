@@ -337,8 +337,8 @@ namespace KatanaMod
                 // 0.7071 is 1/sqrt 2, so rel moves the point perpendicular to the diagonal.
                 float px = 128f * (0.08f + 0.84f * u) + rel * 0.7071f;
                 float py = 128f * (0.08f + 0.84f * u) - rel * 0.7071f;
-                float r = 4.5f + 4.5f * KatanaVisual.Hash(look.id + 13, i);
-                Sparkle(col, px, py, r, Color.Lerp(cA, cB, KatanaVisual.Hash(look.id + 21, i)));
+                float sr = 4.5f + 4.5f * KatanaVisual.Hash(look.id + 13, i);
+                Sparkle(col, px, py, sr, Color.Lerp(cA, cB, KatanaVisual.Hash(look.id + 21, i)));
             }
         }
 

@@ -705,6 +705,7 @@ internal sealed class KatanaTuner : MonoBehaviour
             }
 
             KatanaArmsIK.DumpRig(anim);
+            if (KatanaRigExport.Enabled) KatanaRigExport.Export(anim);
             SetStatus("Rig dumped to LogOutput.log");
         }
         catch (Exception e)

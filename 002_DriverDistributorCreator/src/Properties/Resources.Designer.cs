@@ -71,5 +71,17 @@ namespace DriverDistributor.Creator.Properties {
                 return defaultInstance;
             }
         }
+
+        /// <summary>
+        ///   Base address of the online driver library (DAM): drivers under "/components", model
+        ///   pictures under "/images". Overridden in the application's .config file.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://dam.vendor.example/content/dam/gdam_api/web_installer")]
+        public string DamHostUrl {
+            get {
+                return ((string)(this["DamHostUrl"]));
+            }
+        }
     }
 }

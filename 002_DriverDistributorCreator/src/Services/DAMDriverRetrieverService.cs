@@ -18,8 +18,8 @@ namespace DriverDistributor.Creator.Services
     public class DAMDriverRetrieverService : IDriverRetrieverService
     {
         public Dictionary<string, string> ImageUrlDict = new Dictionary<string, string>();
-        private const string DAM_HOST_URL = "https://dam.vendor.example/content/dam/gdam_api/web_installer/components";
-        private const string DAM_HOST_URL_IMAGE = "https://dam.vendor.example/content/dam/gdam_api/web_installer/images";
+        private readonly string DAM_HOST_URL = Properties.Settings.Default.DamHostUrl + "/components";
+        private readonly string DAM_HOST_URL_IMAGE = Properties.Settings.Default.DamHostUrl + "/images";
         private DAMConnectorService _client;
 
         public DAMDriverRetrieverService()
@@ -101,7 +101,7 @@ namespace DriverDistributor.Creator.Services
                     // The driver name is built before the type filter because the FAX check reads
                     // it.
                     item.Value.TryGetValue("type", out string fileType);
-                    if (fileType.Equals("PRINTER", System.StringComparison.InvariantCultureIgnoreCase) && !driver.Name.Contains("FAX"))
+                    if ("PRINTER".Equals(fileType, System.StringComparison.InvariantCultureIgnoreCase) && !driver.Name.Contains("FAX"))
                     {
                         // Drivers are matched by series, name and language, so a Japanese and a
                         // non-Japanese driver of the same name are both kept.

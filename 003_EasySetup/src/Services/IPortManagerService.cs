@@ -2,4 +2,5 @@ namespace EasySetup.Services;
 
 public interface IPortManagerService
 {
+    bool AddNetworkPort(string ipAddress, bool isSNMPDisabled = false);
 }

@@ -7,6 +7,7 @@ using System.Windows.Media;
 using EasySetup.Messages;
 using EasySetup.Views;
 
+using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Messaging;
 using Serilog;
 
@@ -40,7 +41,10 @@ public class NavigationService : INavigationService
         var mainWindow = Application.Current.MainWindow as MainWindow;
         // A new view instance is created on every navigation, so view state is not kept between
         // visits.
-        mainWindow.NavigationFrame.Navigate(Activator.CreateInstance(viewType));
+        // The page gets its view model from the container: the view model type it was asked for.
+        var view = (FrameworkElement)Activator.CreateInstance(viewType);
+        view.DataContext = Ioc.Default.GetService(viewModelType);
+        mainWindow.NavigationFrame.Navigate(view);
 
         // Messages go out after the frame navigates, so listeners see the new page already in
         // place.

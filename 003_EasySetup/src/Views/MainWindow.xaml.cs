@@ -41,6 +41,7 @@ namespace EasySetup.Views
             // Receivers are registered before the first navigation, so a step message sent during
             // it is received.
             RegisterReceivers();
+            DataContext = Ioc.Default.GetService<MainViewModel>();
 
             var navigationService = Ioc.Default.GetService<INavigationService>()!;
             navigationService.NavigateTo(typeof(LicenseAgreementViewModel), "LicenseAgreementStep");

@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using EasySetup.Models;
+using EasySetup.Services;
+using Xunit;
+
+namespace EasySetup.Tests
+{
+    /// <summary>
+    /// Installation through InstallationService: packages served by the DAM stand-in
+    /// (stubs/DamServer), the install tool stand-in (stubs/KmToolsStub, copied as kminst64.exe)
+    /// logging the commands it gets. The spooler port is the one part that needs Windows, so it
+    /// comes through IPortManagerService from a recording double.
+    /// </summary>
+    public class InstallationTests : IDisposable
+    {
+        private readonly string _folder = Directory.CreateTempSubdirectory("install-").FullName;
+        private readonly HttpListener _server;
+        private readonly string _components;
+        private readonly string _log;
+        private readonly RecordingPortManager _ports = new();
+        private readonly InstallationService _service;
+
+        public InstallationTests()
+        {
+            var series = Directory.CreateDirectory(Path.Combine(_folder, "dam", "components", "S1")).FullName;
+            using (var zip = ZipFile.Open(Path.Combine(series, "KX.zip"), ZipArchiveMode.Create))
+            {
+                using var writer = new StreamWriter(zip.CreateEntry("Kx/Kx.pnf").Open());
+                writer.Write("[Information]\nName=KX DRIVER\nCategory=DRIVER\n");
+            }
+            File.WriteAllBytes(Path.Combine(series, "big.bin"), Enumerable.Range(0, 300_000).Select(i => (byte)i).ToArray());
+            var port = DamServer.Server.FreePort();
+            _server = DamServer.Server.Start(Path.Combine(_folder, "dam"), port);
+            _components = $"http://127.0.0.1:{port}/components/S1";
+
+            var tools = Directory.CreateDirectory(Path.Combine(_folder, "Tools")).FullName;
+            var apphost = OperatingSystem.IsWindows() ? "KmToolsStub.exe" : "KmToolsStub";
+            File.Copy(Path.Combine(AppContext.BaseDirectory, apphost), Path.Combine(tools, "kminst64.exe"));
+            foreach (var file in new[] { "KmToolsStub.dll", "KmToolsStub.runtimeconfig.json", "KmToolsStub.deps.json" })
+            {
+                File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(tools, file));
+            }
+            _log = Path.Combine(_folder, "tool.log");
+            Environment.SetEnvironmentVariable("KMTOOLSSTUB_LOG", _log);
+            _service = new InstallationService(_ports, new PluginService(new LocalizationService()))
+            {
+                InstallerLocation = Path.Combine(tools, "kminst64.exe")
+            };
+        }
+
+        public void Dispose()
+        {
+            _server.Close();
+            Directory.Delete(_folder, true);
+        }
+
+        private string[] Commands() => File.Exists(_log) ? File.ReadAllLines(_log).Where(l => !l.StartsWith("API") && l != "QUIT").ToArray() : Array.Empty<string>();
+
+        private static Operation NewOperation(Component component) => new()
+        {
+            Type = OperationType.INSTALL,
+            Device = new Device { Name = "M1", Address = "127.0.0.1", Series = "S" + Guid.NewGuid().ToString("N") },
+            Component = component
+        };
+
+        [Fact]
+        public async Task PrinterDriverFromDamIsDownloadedPortedAndInstalled()
+        {
+            var operation = NewOperation(new Component { Name = "KX DRIVER", Type = ComponentType.PRINTER, PackageUrl = $"{_components}/KX.zip", EntryPoint = "Kx/Kx.pnf" });
+            var reports = new List<OperationStatusChangedEventArgs>();
+            operation.OperationStatusChanged = (sender, e) => reports.Add(e);
+            Assert.Equal(OperationStatus.PENDING, operation.Status);
+
+            var status = await _service.Install(operation);
+
+            Assert.Equal(OperationStatus.INSTALLED, status);
+            Assert.Equal(OperationStatus.INSTALLED, operation.Status);
+            Assert.Equal(OperationStatus.INSTALLING, reports.First().Status);
+            Assert.Contains(reports, r => r.Status == OperationStatus.INSTALLING && r.DownloadPercentage == 100);
+            Assert.Equal(OperationStatus.INSTALLED, reports.Last().Status);
+            Assert.True(File.Exists(operation.Component.Location));
+            Assert.Equal(new[] { "127.0.0.1" }, _ports.Added);
+            Assert.Equal("M1 KX", operation.Device.FullName);
+            Assert.True(operation.Component.IsDuplexSupported);
+            var commands = Commands();
+            Assert.Equal($"ADDDRV -d \"M1 KX\" -env \"Windows x64\" -v3 -i \"{operation.Component.Location}\"", commands[0]);
+            Assert.Equal("ADDPRN -p \"M1#\\KX\" -d \"M1 KX\" -port \"127.0.0.1\"", commands[1]);
+        }
+
+        [Theory]
+        [InlineData(ComponentType.SCANNER, "WIA Driver", "ADDWIA -i")]
+        [InlineData(ComponentType.UTIL, "Status Monitor", "INSTALL -i")]
+        public async Task LocalPackageGoesThroughTheToolByKind(ComponentType type, string name, string command)
+        {
+            var pnf = Path.Combine(_folder, "local.pnf");
+            File.WriteAllText(pnf, "[Information]");
+            var operation = NewOperation(new Component { Name = name, Type = type, Location = pnf });
+
+            Assert.Equal(OperationStatus.INSTALLED, await _service.Install(operation));
+            Assert.StartsWith($"{command} \"{pnf}\"", Assert.Single(Commands()));
+            Assert.Equal(name, operation.Component.FullName);
+        }
+
+        [Theory]
+        [InlineData("download")]
+        [InlineData("tool")]
+        [InlineData("port")]
+        public async Task FailureOfAnyStepFailsTheOperation(string failing)
+        {
+            var operation = NewOperation(new Component { Name = "KX DRIVER", Type = ComponentType.PRINTER, PackageUrl = $"{_components}/{(failing == "download" ? "missing.zip" : "KX.zip")}", EntryPoint = "Kx/Kx.pnf" });
+            OperationStatus last = OperationStatus.PENDING;
+            operation.OperationStatusChanged = (sender, e) => last = e.Status;
+            if (failing == "tool")
+            {
+                _service.InstallerLocation = Path.Combine(_folder, "none.exe");
+            }
+            _ports.Result = failing != "port";
+
+            Assert.Equal(OperationStatus.FAILED, await _service.Install(operation));
+            Assert.Equal(OperationStatus.FAILED, last);
+            Assert.Equal(OperationStatus.FAILED, operation.Status);
+            Assert.DoesNotContain(Commands(), c => c.StartsWith("ADDPRN"));
+        }
+
+        [Fact]
+        public async Task DownloadServiceWritesTheFileAndReportsProgress()
+        {
+            var target = Path.Combine(_folder, "big.bin");
+            var reports = new List<double?>();
+            var download = new DownloadService($"{_components}/big.bin", target, new HttpClientHandler());
+            download.ProgressChanged += (total, read, percentage) => reports.Add(percentage);
+
+            await download.StartDownload(CancellationToken.None);
+
+            Assert.Equal(File.ReadAllBytes(Path.Combine(_folder, "dam", "components", "S1", "big.bin")), File.ReadAllBytes(target));
+            Assert.True(reports.Count > 1);
+            Assert.Equal(100, reports.Last());
+            await Assert.ThrowsAsync<HttpRequestException>(() => new DownloadService($"{_components}/missing.bin", target, new HttpClientHandler()).StartDownload(CancellationToken.None));
+        }
+
+        private class RecordingPortManager : IPortManagerService
+        {
+            public List<string> Added { get; } = new();
+            public bool Result { get; set; } = true;
+
+            public bool AddNetworkPort(string ipAddress, bool isSNMPDisabled = false)
+            {
+                Added.Add(ipAddress);
+                return Result;
+            }
+        }
+    }
+}

@@ -48,8 +48,6 @@ namespace KatanaMod
         private const float SweepEnd = 0.5f;
         // Offsets are authored at the resting first-person size.
         private const float AuthoredScale = 0.6f;
-        // The saya's mouth along its axis (KatanaSaya.MouthZ).
-        private const float SayaMouthZ = 0.083f;
 
         // Swing key rotations (camera space): horizontal, reverse diagonal, finisher, dash / whirl.
         private static readonly Vector3[] SwingStart =
@@ -517,7 +515,7 @@ namespace KatanaMod
             {
                 // Holding the saya at its mouth.
                 cues.leftW = w;
-                cues.leftPos = sp + sr * new Vector3(0f, 0f, SayaMouthZ * AuthoredScale);
+                cues.leftPos = sp + sr * new Vector3(0f, 0f, KatanaSaya.MouthZ * AuthoredScale);
                 cues.leftRot = sr;
             }
             return cues.leftW > 0.001f || cues.rightW > 0.001f;

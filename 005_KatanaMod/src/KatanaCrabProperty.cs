@@ -78,7 +78,7 @@ namespace KatanaMod
             {
                 // Sets the base crab field to the loaded template, so the base preview and
                 // rendering use this kind's model.
-                prefab = res.template;
+                crab = res.template;
                 return true;
             }
             return false;

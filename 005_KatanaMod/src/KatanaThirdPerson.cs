@@ -42,8 +42,7 @@ namespace KatanaMod
         public void TriggerSwing(int move)
         {
             float now = Time.time;
-            // 4 is the guard stance (KatanaBehaviour.NetMoveGuard).
-            if (move == 4)
+            if (move == KatanaBehaviour.NetMoveGuard)
             {
                 guardUntil = now + GuardHold;
             }

@@ -326,18 +326,18 @@ public class SkinUpgradeProperty_Preset : SkinUpgradeProperty
 [Serializable]
 public class SkinUpgradeProperty_GunCrab : SkinUpgradeProperty
 {
-    public GameObject prefab;
+    public GameObject crab;
 
     public override void Apply(IUpgradable gear, Upgrade upgrade, int seed, ref Random rand, Player owner, ref bool modifiedSkin, List<SkinOverrideMaterial> overrideMaterials)
     {
         if (overrideMaterials != null || !(gear is Gun gun)) return;
-        GameObject crab = SpawnInstance(gear, ref rand, owner);
-        if (crab != null) crab.transform.SetParent(gun.GunCrabParent, false);
+        GameObject instance = SpawnInstance(gear, ref rand, owner);
+        if (instance != null) instance.transform.SetParent(gun.GunCrabParent, false);
         modifiedSkin = true;
     }
 
     protected virtual GameObject SpawnInstance(IUpgradable gear, ref Random rand, Player owner)
-        => prefab != null ? UnityEngine.Object.Instantiate(prefab) : null;
+        => crab != null ? UnityEngine.Object.Instantiate(crab) : null;
 
     protected virtual void RenderPreviewMesh(in Matrix4x4 localToWorld, in RenderParams renderParams, Mesh mesh, int subMeshIndex, int seed)
     {

@@ -2,91 +2,171 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using AK.Wwise;
 using BepInEx;
 using BepInEx.Logging;
 using Pigeon.Movement;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace KatanaMod.Example
 {
     /// <summary>
     /// Plays the host's part for the plug-in, with the stand-ins of stubs/: loads it as BepInEx would, then does what the
-    /// game does (catalogue, save, texts, a player with the katana, a target) and runs frames with input.
+    /// game does (catalogue, save, texts, a player who holds the katana, a target) and runs frames with input.
     /// Usage: KatanaMod.Example [--root DIR] [Section.Key=value ...]   (settings go into the plug-in's .cfg before Awake)
     /// </summary>
     public static class Program
     {
-        private const string Guid = "katana.mycopunk.melee";
+        public const string Guid = "katana.mycopunk.melee";
+
+        public static readonly List<string> Log = new List<string>();
+        public static Player Player;
+        public static Gun Katana;
+        public static EnemyCore Target;
+        /// <summary>Where the scene is built.</summary>
+        public static Vector3 Origin;
 
         public static void Main(string[] args)
         {
             int r = Array.IndexOf(args, "--root");
             string root = Path.GetFullPath(r >= 0 ? args[r + 1] : Path.Combine(Path.GetTempPath(), "katana-example", "BepInEx"));
-            Paths.BepInExRootPath = root;
-            WriteSettings(Path.Combine(Paths.ConfigPath, Guid + ".cfg"), args.Where(a => a.Contains('=')));
-            var log = new List<string>();
-            ManualLogSource.Listeners += (s, e) => log.Add(e.Level + " " + e.Data);
-            var before = Files(root);
+            var start = DateTime.Now;
+            Boot(root, args.Where(a => a.Contains('=')));
 
-            // BepInEx: the plug-in lives on the host's manager object.
+            var own = Katana.Info.Upgrades.Where(u => u.ModGUID == Guid).ToList();
+            var skins = own.OfType<SkinUpgrade>().GroupBy(s => (int)s.SkinType).Select(g => g.Count()).ToList();
+            int ports = own.Count(u => u.NumberID == 940331 || u.NumberID == 940349);
+            Console.WriteLine($"Gear: {Katana.Info.Name} (id {Katana.Info.ID}, AllGear[{KatanaIndex}] of {Global.Instance.AllGear.Length})");
+            Console.WriteLine($"Upgrades: {own.Count - skins.Sum() - ports} katana upgrades + {ports} ported grid growers; "
+                + $"cosmetics: {skins.Sum()} ({string.Join(" + ", skins)} in {skins.Count} skin types)");
+            Console.WriteLine($"Equipped: {Katana.Info.APIName} in slot 0, selected {Player.SelectedGear == (IGear)Katana}");
+            EngineLoop.RunFor(0.5f);
+
+            // Three presses of Fire: the combo and its finisher; then Aim: the dash slash.
+            for (int i = 1; i <= 3; i++) Console.WriteLine($"Swing {i}: {Press(PlayerInput.Controls.Player.Fire, 0.45f):0.#} damage");
+            EngineLoop.RunFor(0.3f);
+            Console.WriteLine($"Dash slash: {Press(PlayerInput.Controls.Player.Aim, 0.6f):0.#} damage");
+            GUI.Drawn.Clear();
+            EngineLoop.RunFrame();
+            Console.WriteLine($"Target: {Target.Health:0}/{Target.MaxHealth:0}; HUD: «{HudText()}», {string.Join(", ", GUI.Drawn.Where(d => d.StartsWith("label")).Distinct())}");
+
+            // The tuner key, then F9 in the tuner: the rig dump (and with [Debug] DumpMeshes its files).
+            Tap(Key.F7);
+            Tap(Key.F9);
+            Tap(Key.F7);
+
+            // The debug switches' jobs (self test, dumps) run over the next seconds.
+            EngineLoop.RunFor(6f);
+            foreach (var f in Directory.GetFiles(root, "*", SearchOption.AllDirectories).Where(f => File.GetLastWriteTime(f) >= start).OrderBy(f => f))
+                Console.WriteLine("Wrote " + Path.GetRelativePath(root, f));
+            foreach (var l in Log.Where(l => l.Contains("registered") || l.Contains("UnlockEverything:") || l.Contains("self-test") || l.Contains("Dumped") || l.Contains("rig dump") || l.StartsWith("Error")))
+                Console.WriteLine(l.Split('\n')[0]);
+        }
+
+        /// <summary>Index of the katana in the game's gear catalogue.</summary>
+        public static int KatanaIndex => Array.FindIndex(Global.Instance.AllGear, g => g.Info?.APIName == "katana_melee");
+
+        /// <summary>
+        /// BepInEx's part (config file, log, the plug-in's Awake), then the game's: network host, catalogue, save, texts,
+        /// a local player with camera and arms, a target 2 m ahead, the katana spawned into slot 0.
+        /// </summary>
+        public static void Boot(string root, IEnumerable<string> settings)
+        {
+            Paths.BepInExRootPath = root;
+            WriteSettings(Path.Combine(Paths.ConfigPath, Guid + ".cfg"), settings);
+            ManualLogSource.Listeners += (s, e) => Log.Add(e.Level + " " + e.Data);
             new GameObject("BepInEx_Manager").AddComponent<KatanaPlugin>();
 
-            // The game: network session, catalogue, save, texts.
             new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
             Global.LoadInstance();
             new GameObject("PlayerData").AddComponent<PlayerData>();
             TextBlocks.Initialize();
-            int index = Array.FindIndex(Global.Instance.AllGear, g => g.Info?.APIName == "katana_melee");
-            var katana = index >= 0 ? Global.Instance.AllGear[index] : null;
-            var own = katana?.Info.Upgrades.Where(u => u.ModGUID == Guid).ToList() ?? new List<Upgrade>();
-            Console.WriteLine($"Gear: {katana?.Info.Name} (id {katana?.Info.ID}, AllGear[{index}] of {Global.Instance.AllGear.Length})");
-            Console.WriteLine($"Upgrades: {own.Count(u => !(u is SkinUpgrade))} katana upgrades, {own.OfType<SkinUpgrade>().Count()} cosmetics "
-                + "(" + string.Join(", ", own.OfType<SkinUpgrade>().GroupBy(s => s.SkinType).Select(g => g.Count() + " " + g.Key)) + ")");
 
-            // A player who holds the katana, looking at a target 2 m ahead.
-            var body = new GameObject("Player");
-            body.AddComponent<NetworkObject>().SpawnAsPlayerObject(NetworkManager.ServerClientId);
-            var player = body.AddComponent<Player>();
-            Player.LocalPlayer = player;
-            player.PlayerLook = new GameObject("Look").AddComponent<PlayerLook>();
-            player.PlayerLook.transform.SetParent(body.transform, false);
-            player.PlayerLook.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            var ground = new GameObject("Ground");
+            ground.AddComponent<BoxCollider>().size = new Vector3(100f, 1f, 100f);
+            ground.transform.position = Origin + new Vector3(0f, -0.5f, 0f);
+            Player = MakePlayer("Player", NetworkManager.ServerClientId);
+            Player.transform.position = Origin;
+            Player.LocalPlayer = Player;
             var target = new GameObject("Target") { layer = Global.EnemyLayer };
-            target.transform.position = new Vector3(0f, 1.6f, 2f);
+            target.transform.position = Origin + new Vector3(0f, 1.6f, 2f);
             target.AddComponent<SphereCollider>().radius = 0.5f;
-            var enemy = target.AddComponent<EnemyCore>();
-            enemy.SetHealth(5000f);
+            Target = target.AddComponent<EnemyCore>();
+            Target.SetHealth(5000f);
 
-            player.SpawnGear_Server(0, index, true, false, 0, 0);
-            var gun = player.Gear[0] as Gun;
-            string hud = null;
-            if (gun != null) gun.OnUpdateSecondaryHUDText += t => hud = t;
-            Console.WriteLine($"Equipped: {gun?.Info?.APIName} in slot 0, selected {player.SelectedGear == (IGear)gun}");
-            EngineLoop.RunFor(0.5f);
-
-            // Three presses of Fire: the combo; then Aim: the dash slash.
-            var fire = PlayerInput.Controls.Player.Fire;
-            for (int i = 0; i < 3; i++) Press(fire, 0.45f, enemy, "swing " + (i + 1));
-            EngineLoop.RunFor(0.3f);
-            Press(PlayerInput.Controls.Player.Aim, 0.6f, enemy, "dash slash");
-            Console.WriteLine($"Target health {enemy.Health:0}/{enemy.MaxHealth:0}; HUD text «{hud}»");
-
-            // The debug switches' jobs run over the next seconds (self test, dumps).
-            EngineLoop.RunFor(6f);
-            foreach (var f in Files(root).Except(before)) Console.WriteLine("Wrote " + Path.GetRelativePath(root, f));
-            foreach (var l in log.Where(l => l.Contains("self-test") || l.StartsWith("Error")).Take(20)) Console.WriteLine(l);
+            Player.SpawnGear_Server(0, KatanaIndex, true, false, 0, 0);
+            Katana = Player.Gear[0] as Gun;
         }
 
-        // Presses a button for one frame and runs frames for the given time, printing the damage the target took.
-        private static void Press(UnityEngine.InputSystem.InputAction action, float seconds, EnemyCore enemy, string what)
+        /// <summary>A player on the network with a camera at eye height and a first-person arm rig.</summary>
+        public static Player MakePlayer(string name, ulong owner)
         {
-            float health = enemy.Health;
+            var body = new GameObject(name);
+            body.AddComponent<NetworkObject>().SpawnAsPlayerObject(owner);
+            var player = body.AddComponent<Player>();
+            player.Name = name;
+            player.GroundLayerMask = 1;
+            player.PlayerLook = new GameObject(name + " camera").AddComponent<PlayerLook>();
+            player.PlayerLook.transform.SetParent(body.transform, false);
+            player.PlayerLook.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            if (owner == NetworkManager.ServerClientId)
+            {
+                PlayerLook.Instance = player.PlayerLook;
+                PlayerLook.LocalCamera = player.PlayerLook.gameObject.AddComponent<Camera>();
+                player.PlayerLook.gameObject.AddComponent<AkAudioListener>();
+            }
+            var anim = new GameObject(name + " arms").AddComponent<PlayerAnimation>();
+            anim.transform.SetParent(player.PlayerLook.transform, false);
+            anim.FirstPersonRoot = anim.transform;
+            anim.WeaponRoot = Arm(anim.transform, "R", 0.2f).Find("WeaponRoot");
+            anim.LeftHand = Arm(anim.transform, "L", -0.2f);
+            player.Animator = anim;
+            GameManager.players.Add(player);
+            return player;
+        }
+
+        // Upper arm, forearm and hand ahead of the camera; the right hand carries the weapon root.
+        private static Transform Arm(Transform root, string side, float x)
+        {
+            Transform t = root;
+            foreach (var (bone, at) in new[] { ("UpperArm", new Vector3(x, -0.3f, 0f)), ("Forearm", new Vector3(0f, 0f, 0.25f)), ("Hand", new Vector3(0f, 0.05f, 0.25f)) })
+            {
+                var b = new GameObject(bone + "_" + side).transform;
+                b.SetParent(t, false);
+                b.localPosition = at;
+                t = b;
+            }
+            if (side == "R") new GameObject("WeaponRoot").transform.SetParent(t, false);
+            return t;
+        }
+
+        /// <summary>Presses a button for one frame, runs frames for the given time; returns the damage the target took.</summary>
+        public static float Press(InputAction action, float seconds)
+        {
+            float health = Target.Health;
             action.Set(true);
             EngineLoop.RunFrame();
             action.Set(false);
             EngineLoop.RunFor(seconds);
-            Console.WriteLine($"{what}: {health - enemy.Health:0.#} damage");
+            return health - Target.Health;
+        }
+
+        /// <summary>Taps a key for one frame.</summary>
+        public static void Tap(Key key)
+        {
+            Keyboard.current.SetKey(key, true);
+            EngineLoop.RunFrame();
+            Keyboard.current.SetKey(key, false);
+            EngineLoop.RunFrame();
+        }
+
+        /// <summary>The katana's line on the game's HUD (Gun.GetSecondaryHUDText).</summary>
+        public static string HudText()
+        {
+            var buffer = new char[32];
+            return new string(buffer, 0, Katana.GetSecondaryHUDText(buffer));
         }
 
         private static void WriteSettings(string cfg, IEnumerable<string> settings)
@@ -100,7 +180,5 @@ namespace KatanaMod.Example
             }
             File.WriteAllLines(cfg, lines);
         }
-
-        private static string[] Files(string root) => Directory.Exists(root) ? Directory.GetFiles(root, "*", SearchOption.AllDirectories) : new string[0];
     }
 }

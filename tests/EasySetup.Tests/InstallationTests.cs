@@ -59,7 +59,14 @@ namespace EasySetup.Tests
         public void Dispose()
         {
             _server.Close();
-            Directory.Delete(_folder, true);
+            try
+            {
+                Directory.Delete(_folder, true);
+            }
+            catch (IOException)
+            {
+                // The tool stand-in may still be logging its QUIT while it exits.
+            }
         }
 
         private string[] Commands() => File.Exists(_log) ? File.ReadAllLines(_log).Where(l => !l.StartsWith("API") && l != "QUIT").ToArray() : Array.Empty<string>();

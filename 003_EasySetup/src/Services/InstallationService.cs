@@ -71,12 +71,14 @@ public class InstallationService : IInstallationService
         {
             string entryPoint = await GetPackage(operation);
 
+            // A package that is itself an installer (.exe) is run, whatever it installs.
+            bool isInstaller = entryPoint.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
             OperationStatus status;
-            if (component.Type == ComponentType.PRINTER)
+            if (component.Type == ComponentType.PRINTER && !isInstaller)
             {
                 status = InstallPrinterDriver(operation, entryPoint);
             }
-            else if (component.Type == ComponentType.SCANNER && component.Name.Contains("WIA"))
+            else if (component.Type == ComponentType.SCANNER && component.Name.Contains("WIA") && !isInstaller)
             {
                 status = InstallWIADriver(operation, entryPoint);
             }

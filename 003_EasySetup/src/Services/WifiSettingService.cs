@@ -676,7 +676,7 @@ namespace EasySetup.Services
         }
         public async Task<bool> GetAccessPointsFromPCAsync() //Get List of all accesspoints
         {
-            await Task.Run(async () =>
+            return await Task.Run(async () =>
             {
                 _wifiAPDetailsList.Clear();
                 try
@@ -773,8 +773,6 @@ namespace EasySetup.Services
                 }
                 return true;
             });
-
-            return true;
         }
 
         public async Task<string> GetCurrentWifiPSK(string wifiSSID)

@@ -76,8 +76,9 @@ public partial class MainViewModel : ObservableRecipient
     [RelayCommand]
     public void ShowThirdPartyLicense()
     {
-        Process.Start("explorer.exe", Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location),
-                                                   @"Resources\OSSNotice\Third-Party License.pdf"));
+        // Quoted, because the file name has a space.
+        Process.Start("explorer.exe", "\"" + Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location),
+                                                   @"Resources\OSSNotice\Third-Party License.pdf") + "\"");
     }
 
     /// <summary>

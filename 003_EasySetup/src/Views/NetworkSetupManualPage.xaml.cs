@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.Input;
 using EasySetup.Services;
+using EasySetup.ViewModels;
 using Serilog;
 using System.Windows;
 using System.Windows.Controls;
@@ -12,11 +13,20 @@ namespace EasySetup.Views
     public partial class NetworkSetupManualPage : Page
     {
         /// <summary>
-        /// Manual Wi-Fi step. The code-behind only loads the XAML, nothing else.
+        /// Manual Wi-Fi step. The code-behind loads the XAML and passes the password, which cannot
+        /// be bound, to the view model.
         /// </summary>
         public NetworkSetupManualPage()
         {
             InitializeComponent();
+        }
+
+        private void PasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is NetworkSetupManualViewModel viewModel)
+            {
+                viewModel.Password = passwordBox.Password;
+            }
         }
     }
 }

@@ -1,3 +1,4 @@
+using MaterialDesignThemes.Wpf;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -9,11 +10,17 @@ namespace EasySetup.Views
     public partial class UserLoginDialog : UserControl
     {
         /// <summary>
-        /// Login dialog. The code-behind only loads the XAML.
+        /// Device login dialog. The dialog's result is the password entered (null when cancelled),
+        /// since a PasswordBox's password cannot be bound.
         /// </summary>
         public UserLoginDialog()
         {
             InitializeComponent();
+        }
+
+        private void Login_Click(object sender, RoutedEventArgs e)
+        {
+            DialogHost.Close("MainDialog", PB_LoginPassword.Password);
         }
     }
 }

@@ -10,7 +10,8 @@ public class SNMPSettings
 
     public string ReadCommunity { get; set; } = "public";
 
-    public string Username { get; set; } = string.Empty;
+    // No user name until one is set: the settings dialog checks a user name only once it changes.
+    public string Username { get; set; }
 
     public bool IsAuthenticationEnabled { get; set; }
 

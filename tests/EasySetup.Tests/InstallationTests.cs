@@ -48,6 +48,15 @@ namespace EasySetup.Tests
             {
                 File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(tools, file));
             }
+            // PluginService starts the post-install tool beside the program (here the test output).
+            var programTools = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "Tools")).FullName;
+            if (!File.Exists(Path.Combine(programTools, "PostInstCore64.exe")))
+            {
+                foreach (var file in Directory.GetFiles(tools))
+                {
+                    File.Copy(file, Path.Combine(programTools, Path.GetFileName(file) == "kminst64.exe" ? "PostInstCore64.exe" : Path.GetFileName(file)), true);
+                }
+            }
             _log = Path.Combine(_folder, "tool.log");
             Environment.SetEnvironmentVariable("KMTOOLSSTUB_LOG", _log);
             _service = new InstallationService(_ports, new PluginService(new LocalizationService()))
@@ -114,6 +123,38 @@ namespace EasySetup.Tests
             Assert.Equal(OperationStatus.INSTALLED, await _service.Install(operation));
             Assert.StartsWith($"{command} \"{pnf}\"", Assert.Single(Commands()));
             Assert.Equal(name, operation.Component.FullName);
+        }
+
+        [Fact]
+        public async Task PrinterDriverPluginsForTheModelAreEnabled()
+        {
+            var postInst = Directory.CreateDirectory(Path.Combine(_folder, "pkg", "Utility", "PostInst", "Plugins")).Parent!.FullName;
+            File.WriteAllText(Path.Combine(postInst, "Plugins", "Plug.dll"), "plugin");
+            File.WriteAllText(Path.Combine(postInst, "KcInst32.dat"),
+                "[Plugin]\nPluginCount=2\nSourcePath=Plugins\nPlugName1=%PN1%\nPlugDesc1=%PD1%\nPlugParam1=-a\nPlugFile1=Plug.dll\nPlugModel1=M1, M2\n" +
+                "PlugName2=%PN1%\nPlugDesc2=%PD1%\nPlugParam2=-b\nPlugFile2=Plug.dll\nPlugModel2=M9\n");
+            File.WriteAllText(Path.Combine(postInst, "Kcinst.str"), "[Strings.u.0009]\nPN1=\"Finisher\"\nPD1=\"Finisher plugin\"\n");
+            var pnf = Path.Combine(_folder, "pkg", "Kx.pnf");
+            File.WriteAllText(pnf, "[Information]");
+            var operation = NewOperation(new Component { Name = "KX DRIVER", Type = ComponentType.PRINTER, Location = pnf });
+
+            Assert.Equal(OperationStatus.INSTALLED, await _service.Install(operation));
+            Assert.Equal($"PLUGINS -ENABLE -p \"M1 KX\" -dll \"{Path.Combine(postInst, "Plugins", "Plug.dll")}\"", Commands().Single(c => c.StartsWith("PLUGINS")));
+        }
+
+        [Theory]
+        [InlineData(0, OperationStatus.INSTALLED)]
+        [InlineData(3, OperationStatus.FAILED)]
+        public async Task InstallerPackageIsRunAndItsExitCodeDecides(int exitCode, OperationStatus expected)
+        {
+            var installer = Path.Combine(_folder, "setup.exe");
+            File.WriteAllText(installer, $"#!/bin/sh\nexit {exitCode}\n");
+            File.SetUnixFileMode(installer, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var operation = NewOperation(new Component { Name = "KX DRIVER", Type = ComponentType.PRINTER, Location = installer });
+
+            Assert.Equal(expected, await _service.Install(operation));
+            Assert.Empty(Commands());
+            Assert.Empty(_ports.Added);
         }
 
         [Theory]

@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -6,6 +7,7 @@ using EasySetup.Messages;
 using EasySetup.Services;
 using EasySetup.Views;
 using MaterialDesignThemes.Wpf;
+using Serilog;
 using AuthenticationAuthorizationService = EasySetup.Models.Wsdl.AuthenticationAuthorizationService;
 
 namespace EasySetup.ViewModels;
@@ -68,10 +70,19 @@ public partial class NetworkSetupAutoViewModel : ObservableRecipient
         _cancellationSource = new CancellationTokenSource();
         CurrentWIFIConnection = _wifiSettingService.CurrentSSIDFromPC;
 
-        WifiSetupStatus = await ConnectToDevice(_wifiSettingService) && await _wifiSettingService.AutomaticWifiSetupViaPCWifiAP(_cancellationSource.Token);
-        if (WifiSetupStatus)
+        try
         {
-            MessageFromDevice = await _wifiSettingService.GetProposalSettingFromDevice();
+            WifiSetupStatus = await ConnectToDevice(_wifiSettingService) && await _wifiSettingService.AutomaticWifiSetupViaPCWifiAP(_cancellationSource.Token);
+            if (WifiSetupStatus)
+            {
+                MessageFromDevice = await _wifiSettingService.GetProposalSettingFromDevice();
+            }
+        }
+        catch (Exception ex)
+        {
+            // A device that does not answer in the expected form leaves the setup failed.
+            Log.Error("Error in automatic Wi-Fi setup: " + ex.Message);
+            WifiSetupStatus = false;
         }
 
         IsLoading = false;

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -6,6 +7,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using EasySetup.Localization;
 using EasySetup.Messages;
 using EasySetup.Services;
+using Serilog;
 
 namespace EasySetup.ViewModels;
 
@@ -106,10 +108,19 @@ public partial class NetworkSetupManualViewModel : ObservableRecipient
         await _wifiSettingService.DoManualSetup(NetworkName, SelectedNetworkAuthentication, SelectedEncryption);
         _wifiSettingService.CurrentAccessPoint.PreSharedKey = Password;
 
-        WifiSetupStatus = await NetworkSetupAutoViewModel.ConnectToDevice(_wifiSettingService) && await _wifiSettingService.ConnectUserSelectedWifiAccessPoint();
-        if (WifiSetupStatus)
+        try
         {
-            MessageFromDevice = await _wifiSettingService.GetProposalSettingFromDevice();
+            WifiSetupStatus = await NetworkSetupAutoViewModel.ConnectToDevice(_wifiSettingService) && await _wifiSettingService.ConnectUserSelectedWifiAccessPoint();
+            if (WifiSetupStatus)
+            {
+                MessageFromDevice = await _wifiSettingService.GetProposalSettingFromDevice();
+            }
+        }
+        catch (Exception ex)
+        {
+            // A device that does not answer in the expected form leaves the setup failed.
+            Log.Error("Error in manual Wi-Fi setup: " + ex.Message);
+            WifiSetupStatus = false;
         }
 
         IsLoading = false;

@@ -27,8 +27,9 @@ namespace DriverDistributor.Creator.Tests
             listener.Start();
             var serving = Task.Run(async () =>
             {
-                // NetworkService first checks that the address answers, then the download asks.
-                for (int i = 0; i < 2; i++)
+                // NetworkService may first check that the address answers (unless an earlier test
+                // left it a handler), then the download asks.
+                while (listener.IsListening)
                 {
                     var context = await listener.GetContextAsync();
                     context.Response.ContentLength64 = payload.Length;
@@ -48,7 +49,6 @@ namespace DriverDistributor.Creator.Tests
                 {
                     await service.StartDownload(timeout.Token);
                 }
-                await serving;
 
                 Assert.Equal(payload, File.ReadAllBytes(target));
                 Assert.Equal(100, reports.Last());

@@ -259,6 +259,8 @@ namespace DriverDistributor.Creator.ViewModels
             Messenger.Default.Send(new SelectedDriverMessage(selected.Driver));
             Messenger.Default.Send(new SelectedDeviceMessage(selectedDriverDeviceViewModel));
             Messenger.Default.Send(new SelectedSettingsMessage(selected.Settings));
+            // The filter is copied back from the result below, so the screen has to start from it.
+            Messenger.Default.Send(new SelectedDeleteDriverMessage(selected.FilterType, selected.FilterValue));
 
             DriverTask selectedTask = (DriverTask)await DialogHost.Show(driverConfigurationScreen, MainDialogIdentifier);
             if (selectedTask != null)

@@ -49,7 +49,8 @@ namespace DriverDistributor.Creator.ViewModels
             SimpleIoc.Default.Register<DriverSelectionINFSourceSelectionViewModel>();
             SimpleIoc.Default.Register<DeviceSelectionViewModel>();
             SimpleIoc.Default.Register<DriverSettingsViewModel>();
-            SimpleIoc.Default.Register<DriverConfigurationViewModel>();
+            // Made at once: the task list sends it the wizard's title before any view asks for it.
+            SimpleIoc.Default.Register<DriverConfigurationViewModel>(true);
             SimpleIoc.Default.Register<MessageDialogViewModel>();
             SimpleIoc.Default.Register<DeleteDriverViewModel>();
             // Late in the list but still resolvable by the view models above, since resolution

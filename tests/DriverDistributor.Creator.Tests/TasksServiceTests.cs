@@ -15,7 +15,7 @@ namespace DriverDistributor.Creator.Tests
             Type = DriverAction.Install,
             Driver = new Driver { Name = "KX DRIVER", Version = "1.2", Location = "https://host/s/kx_web_jp.zip", Models = new List<string> { "M1" } },
             Printer = new Printer { Name = "M1", Image = "https://host/i/M1.png" },
-            Settings = new DriverTaskSettings { PrinterAddress = "10.0.0.1", LockSettingInfo = new LockSettingInfo { LockSettingPassword = "pw" } },
+            Settings = new DriverTaskSettings { PrinterAddress = "127.0.0.1", LockSettingInfo = new LockSettingInfo { LockSettingPassword = "pw" } },
         };
 
         [Fact]

@@ -110,7 +110,7 @@ public class NetworkSetupTests : IDisposable
 
     [Theory]
     [InlineData(true, "DIRECT-ab-M1")]
-    [InlineData(false, "192.0.2.7")]
+    [InlineData(false, "127.0.0.7")]
     public async Task FromTheDeviceListTheDeviceIsSetUpAndSkipIsOffered(bool isWifiDirect, string address)
     {
         var device = new Device { Address = address, MacAddress = "00:11:22:AA:BB:CC", ConnectionType = isWifiDirect ? Resource.WIFI_DIRECT : Resource.LAN };

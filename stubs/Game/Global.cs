@@ -60,14 +60,14 @@ public class Global : ScriptableObject
     private readonly Dictionary<EffectType, EffectData> effects = new Dictionary<EffectType, EffectData>();
     private readonly Dictionary<SurfaceMaterial, SurfaceData> surfaces = new Dictionary<SurfaceMaterial, SurfaceData>();
 
-    public Event AbilityErrorSound = new Event();
-    public Event ImmuneHitSound = new Event();
-    public Event PlayerAirDashSound = new Event();
-    public Event PlayerLandHardSound = new Event();
-    public Event ReloadNotificationSound = new Event();
-    public Event SurfactImpactSound = new Event();
-    public Event TargetImpactSound = new Event();
-    public Event ThrowSound = new Event();
+    public Event AbilityErrorSound = new Event { Name = "AbilityErrorSound" };
+    public Event ImmuneHitSound = new Event { Name = "ImmuneHitSound" };
+    public Event PlayerAirDashSound = new Event { Name = "PlayerAirDashSound" };
+    public Event PlayerLandHardSound = new Event { Name = "PlayerLandHardSound" };
+    public Event ReloadNotificationSound = new Event { Name = "ReloadNotificationSound" };
+    public Event SurfactImpactSound = new Event { Name = "SurfactImpactSound" };
+    public Event TargetImpactSound = new Event { Name = "TargetImpactSound" };
+    public Event ThrowSound = new Event { Name = "ThrowSound" };
 
     public IUpgradable[] AllGear { get; set; }
     public Character[] Characters { get; private set; } = Array.Empty<Character>();
@@ -123,6 +123,12 @@ public class Global : ScriptableObject
             MakeGun(2, "shotgun", "Shotgun", grid, new[] { stealer }, 40f, 0.8f, 6).gameObject,
         };
         HealCollectableSmallPrefab = new GameObject("HealCollectableSmall").AddComponent<HealingCollectable>();
+        Character gunner = CreateInstance<Character>();
+        gunner.name = "Gunner";
+        gunner.APIName = "gunner";
+        gunner.FirstPersonModel = new GameObject("gunner_fp");
+        gunner.ThirdPersonModel = new GameObject("gunner_tp");
+        Characters = new[] { gunner };
     }
 
     private static Upgrade MakeUpgrade(int id, string apiName, string title, Rarity rarity, Upgrade.UpgradeFlags flags, params UpgradeProperty[] properties)

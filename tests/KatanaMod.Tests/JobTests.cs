@@ -186,6 +186,7 @@ namespace KatanaMod.Tests
             var host = NetworkManager.Singleton;
             var client = new GameObject("client NetworkManager").AddComponent<NetworkManager>();
             var seen = new List<(Gun gun, int move)>();
+            Player other = null;
             Action<Gun, int> onSwing = (g, m) => seen.Add((g, m));
             KatanaCosmetics.Swing += onSwing;
             try
@@ -200,11 +201,29 @@ namespace KatanaMod.Tests
                 NetworkManager.Singleton = client;
                 client.DeliverMessages();
                 Assert.Contains(seen, s => s.gun == Katana && s.move >= 0);
+
+                // The client's player gets a katana from the server; its swing goes the other way.
+                NetworkManager.Singleton = host;
+                other = Program.MakePlayer("Player 2", client.LocalClientId);
+                other.SpawnGear_Server(0, Program.KatanaIndex, true, false, 0, 0);
+                var theirs = (Gun)other.Gear[0];
+                NetworkManager.Singleton = client;
+                KatanaNetDetect.SendSwingMessage(theirs, 1);
+                NetworkManager.Singleton = host;
+                seen.Clear();
+                host.DeliverMessages();
+                Assert.Equal(new[] { (theirs, 1) }, seen);
             }
             finally
             {
                 KatanaCosmetics.Swing -= onSwing;
                 NetworkManager.Singleton = host;
+                if (other != null)
+                {
+                    GameManager.players.Remove(other);
+                    other.DespawnGear_Server(0);
+                    UnityEngine.Object.DestroyImmediate(other.gameObject);
+                }
                 UnityEngine.Object.DestroyImmediate(client.gameObject);
                 EngineLoop.RunFrame();
             }
@@ -222,7 +241,7 @@ namespace KatanaMod.Tests
             Assert.True(File.Exists(Path.Combine(KatanaHost.Root, "config", "katana_rig", "fp_arms.obj")));
         }
 
-        [Fact(Skip = "the game stand-in has no vanilla dash sound yet")]
+        [Fact]
         public void SelfTestWritesItsReportWithoutFailures()
         {
             var report = File.ReadAllLines(Path.Combine(KatanaHost.Root, "config", "katana_selftest.txt"));
@@ -230,7 +249,7 @@ namespace KatanaMod.Tests
             Assert.DoesNotContain(report, l => l.StartsWith("FAIL"));
         }
 
-        [Fact(Skip = "the game stand-in has no characters yet")]
+        [Fact]
         public void CharacterDumpWritesEachCharacter()
         {
             var dir = Path.Combine(KatanaHost.Root, "config", "katana_characters");

@@ -407,13 +407,9 @@ public interface IBullet : IDamageSource
     static void PlayReflectEffects(Vector3 position, Quaternion rotation, bool local) { }
 }
 
-public class SpikeProjectile : MonoBehaviour, IBullet
+public class SpikeProjectile : MonoBehaviour
 {
     public bool Alive { get; private set; }
-    public IDamageSource ParentSource { get; set; }
-    public IDamageSource GetBase() => ParentSource != null ? ParentSource.GetBase() : this;
-    public DamageFlags Flags => DamageFlags.None;
-    public bool IsContinuous => false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Initialize() => Alive = true;

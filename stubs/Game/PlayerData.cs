@@ -209,7 +209,7 @@ public class UpgradeInstance
     public bool IsEquippedFast(IUpgradable gear)
         => equippedOn != null && gear != null && ((object)equippedOn == (object)gear || equippedOn.Info != null && equippedOn.Info == gear.Info);
 
-    /// <summary>Applies every property of the upgrade to the gear, each with its own seeded roll.</summary>
+    /// <summary>Applies every property of the upgrade to the gear, each with its own seeded roll (skin properties through their skin hook).</summary>
     public void Equip(IGear gear)
     {
         equippedOn = gear;
@@ -217,7 +217,9 @@ public class UpgradeInstance
         foreach (UpgradeProperty p in Upgrade.Properties)
         {
             var rand = new Random(Upgrade.ModifyPropertySeed(Seed, i++));
-            p.Apply(gear, this, ref rand);
+            bool modifiedSkin = false;
+            if (p is SkinUpgradeProperty skin) skin.Apply(gear, Upgrade, Seed, ref rand, (gear as Gun)?.Player, ref modifiedSkin, null);
+            else p.Apply(gear, this, ref rand);
         }
     }
 
@@ -228,7 +230,8 @@ public class UpgradeInstance
         foreach (UpgradeProperty p in Upgrade.Properties)
         {
             var rand = new Random(Upgrade.ModifyPropertySeed(Seed, i++));
-            p.Remove(gear, prefab, this, ref rand);
+            if (p is SkinUpgradeProperty skin) skin.Remove(gear, prefab, Upgrade, Seed, ref rand, (gear as Gun)?.Player);
+            else p.Remove(gear, prefab, this, ref rand);
         }
         equippedOn = null;
     }

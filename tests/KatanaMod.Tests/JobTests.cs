@@ -127,7 +127,7 @@ namespace KatanaMod.Tests
             Assert.True(health - Program.Target.Health > 62f);
         }
 
-        [Fact(Skip = "the game stand-in's spikes are not deflectable yet")]
+        [Fact]
         public void DeflectStanceDestroysAProjectileAndStrikesBack()
         {
             var deflect = Equip(940347);
@@ -165,7 +165,7 @@ namespace KatanaMod.Tests
             Assert.Equal(before, KatanaHost.StatValues());
         }
 
-        [Fact(Skip = "the game stand-in does not apply skin properties yet")]
+        [Fact]
         public void CosmeticRecoloursTheBladeAndRemovingItRestoresIt()
         {
             Func<string[]> materials = () => Katana.GetComponentsInChildren<Renderer>(true)

@@ -1,5 +1,5 @@
 // Plain stand-in for the game's shared enums, with the values the plug-in names. Where the plug-in's files name one
-// value in two spellings (Rarity.Legendary / Exotic, SkinType.Colour / Dragon, EffectType.Electric / Shock ...), both
+// value in two spellings (Rarity.Legendary / Exotic, EffectType.Electric / Shock ...), both
 // name the same value; the numbers follow the plug-in's casts ((Rarity)4 is Oddity, (Rarity)5 the contraband tier).
 using System;
 
@@ -85,14 +85,10 @@ public enum OverrideType
 
 public enum SkinType
 {
-    Dragon = 0,
-    Gasmask = 1,
-    Darkforce = 2,
-    Bifurcation = 3,
-    Colour = Dragon,
-    Skin = Gasmask,
-    Model = Darkforce,
-    Motion = Bifurcation,
+    Colour = 0,
+    Skin = 1,
+    Model = 2,
+    Motion = 3,
 }
 
 public enum SurfaceMaterial

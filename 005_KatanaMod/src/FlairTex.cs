@@ -121,7 +121,7 @@ namespace KatanaMod
         static Color W(float a) { return new Color(1f, 1f, 1f, Mathf.Clamp01(a)); }
         static Color L(float lum, float a) { return new Color(lum, lum, lum, Mathf.Clamp01(a)); }
 
-        static float S(float a, float b, float x)
+        internal static float S(float a, float b, float x)
         {
             // A smoothstep that also works reversed. With a > b it falls from 1 to 0, which is how
             // most falloffs here are written, such as S(1, 0.85, r).
@@ -138,7 +138,7 @@ namespace KatanaMod
         // Integer hashing and value noise are deterministic, which the painter
         // needs — it also means a seed fully describes the texture.
 
-        static float Hash(int x, int y, int seed)
+        internal static float Hash(int x, int y, int seed)
         {
             unchecked
             {
@@ -283,7 +283,7 @@ namespace KatanaMod
 
         // ------------------------------------------------------- petal field
 
-        static float PetalHalfWidth(float s)
+        internal static float PetalHalfWidth(float s)
         {
             // A softened sine along the lobe, widening toward larger s.
             return 0.62f * Mathf.Pow(Mathf.Clamp01(Mathf.Sin(Mathf.PI *

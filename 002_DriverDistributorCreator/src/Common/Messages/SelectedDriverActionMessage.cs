@@ -13,5 +13,10 @@ namespace DriverDistributor.Common.Messages
         {
             Action = action;
         }
+
+        /// <summary>
+        /// AddSource, Next and Init are wizard steps (they start the online catalogue fetch), not task actions.
+        /// </summary>
+        public bool IsWizardStep => Action == DriverAction.AddSource || Action == DriverAction.Next || Action == DriverAction.Init;
     }
 }

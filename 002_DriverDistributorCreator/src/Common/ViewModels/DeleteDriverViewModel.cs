@@ -79,8 +79,7 @@ namespace DriverDistributor.Common.ViewModels
 
         private void HandleSelectedDriverActionMessage(SelectedDriverActionMessage message)
         {
-            // AddSource, Next and Init are wizard steps, not task actions.
-            if (message.Action != DriverAction.AddSource && message.Action != DriverAction.Next && message.Action != DriverAction.Init)
+            if (!message.IsWizardStep)
             {
                 Action = message.Action;
             }

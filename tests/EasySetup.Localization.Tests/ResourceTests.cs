@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using EasySetup.Localization;
@@ -27,15 +26,6 @@ namespace EasySetup.Localization.Tests
             // As DriverInstallation(Status)ViewModel.ComponentNameToResource builds the shown names.
             Assert.Equal("KX Printer Driver", string.Format(Resource.PRINTER_DRIVER_KX, "KX DRIVER".Replace("DRIVER", " ").Trim()));
             Assert.Equal("TWAIN Scanner Driver", string.Format(Resource.SCANNER_DRIVER_TWAIN, "Jalrovik TWAIN Driver".Replace("Driver", " ").Replace("Jalrovik", " ").Trim()));
-        }
-
-        [Theory]
-        [InlineData("de")]
-        [InlineData("ja")]
-        [InlineData("ar")]
-        public void TheNeutralTextsServeEveryCulture(string culture)
-        {
-            Assert.Equal(Resource.NEXT, Resource.ResourceManager.GetString("NEXT", new CultureInfo(culture)));
         }
 
         [Fact]

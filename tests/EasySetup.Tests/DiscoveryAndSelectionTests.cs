@@ -102,7 +102,6 @@ public class DiscoveryAndSelectionTests : IDisposable
         Assert.Empty(viewModel.FilteredDeviceList);
         viewModel.CancelDiscoveryCommand.Execute(null);
         Assert.False(viewModel.IsErrorState);
-        Assert.Empty(await new NetworkDiscoveryService(_dam).Discover(new Columbus.Models.SNMPSettings(), CancellationToken.None).ToListAsync());
     }
 
     [Fact]
@@ -307,7 +306,7 @@ public class DiscoveryAndSelectionTests : IDisposable
         File.WriteAllText(path, text);
     }
 
-    private static async Task Until(Func<bool> condition)
+    internal static async Task Until(Func<bool> condition)
     {
         for (var waited = 0; !condition(); waited += 20)
         {

@@ -19,6 +19,7 @@ namespace EasySetup.Tests
     /// logging the commands it gets. The spooler port is the one part that needs Windows, so it
     /// comes through IPortManagerService from a recording double.
     /// </summary>
+    [Collection(nameof(WizardJobsCollection))]
     public class InstallationTests : IDisposable
     {
         private readonly string _folder = Directory.CreateTempSubdirectory("install-").FullName;
@@ -68,14 +69,19 @@ namespace EasySetup.Tests
         public void Dispose()
         {
             _server.Close();
-            try
+            // KmTools.Dispose sends QUIT without waiting: let the tool stand-ins started from this folder exit first.
+            foreach (var process in System.Diagnostics.Process.GetProcesses())
             {
-                Directory.Delete(_folder, true);
+                try
+                {
+                    if (process.MainModule?.FileName?.StartsWith(_folder) == true) process.WaitForExit(5000);
+                }
+                catch (Exception)
+                {
+                    // Processes of other users, or ones that exited meanwhile, are not ours.
+                }
             }
-            catch (IOException)
-            {
-                // The tool stand-in may still be logging its QUIT while it exits.
-            }
+            Directory.Delete(_folder, true);
         }
 
         private string[] Commands() => File.Exists(_log) ? File.ReadAllLines(_log).Where(l => !l.StartsWith("API") && l != "QUIT").ToArray() : Array.Empty<string>();

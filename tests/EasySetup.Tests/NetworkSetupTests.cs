@@ -100,7 +100,7 @@ public class NetworkSetupTests : IDisposable
         var viewModel = Track(new NetworkSetupAPListViewModel(_navigation, _service, new WiredLANService()));
 
         WeakReferenceMessenger.Default.Send(new StartAPScanningMessage());
-        await WaitUntil(() => viewModel.IsErrorState);
+        await DiscoveryAndSelectionTests.Until(() => viewModel.IsErrorState);
 
         Assert.False(viewModel.IsLoading);
         Assert.Empty(viewModel.AccessPoints);
@@ -119,7 +119,7 @@ public class NetworkSetupTests : IDisposable
         var viewModel = Track(new NetworkSetupAPListViewModel(_navigation, _service, wiredLAN));
 
         WeakReferenceMessenger.Default.Send(new HostPCNotConnectedToAPMessage());
-        await WaitUntil(() => viewModel.IsErrorState);
+        await DiscoveryAndSelectionTests.Until(() => viewModel.IsErrorState);
 
         Assert.True(viewModel.IsSkipVisible);
         Assert.Equal(isWifiDirect ? address : null, _service.DeviceWifiDirectSSID);
@@ -158,14 +158,6 @@ public class NetworkSetupTests : IDisposable
     }
 
     private static string Operation(string body) => $">{Regex.Match(body, @"<SOAP-ENV:Body><ns1:(\w+)").Groups[1].Value}<";
-
-    private static async Task WaitUntil(Func<bool> condition)
-    {
-        for (var i = 0; i < 100 && !condition(); i++)
-        {
-            await Task.Delay(50);
-        }
-    }
 
     private T Track<T>(T recipient) where T : class
     {

@@ -610,7 +610,6 @@ namespace UnityEngine
         public float y { get; set; }
         public float width { get; set; }
         public float height { get; set; }
-        public float xMax => x + width;
         public float yMax => y + height;
     }
 

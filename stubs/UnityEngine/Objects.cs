@@ -684,19 +684,6 @@ namespace UnityEngine
             EngineLoop.Step(co);
             return co;
         }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine == null) return;
-            routine.done = true;
-            coroutines.Remove(routine);
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (var c in coroutines) c.done = true;
-            coroutines.Clear();
-        }
     }
 
     public class ScriptableObject : Object

@@ -281,7 +281,6 @@ namespace UnityEngine
             public bool enabled { get => ps.Get("emission.enabled", true); set => ps.Set("emission.enabled", value); }
             public MinMaxCurve rateOverTime { get => ps.Get("emission.rateOverTime", new MinMaxCurve(10f)); set => ps.Set("emission.rateOverTime", value); }
             public void SetBursts(Burst[] bursts) => ps.Set("emission.bursts", (Burst[])bursts.Clone());
-            public int burstCount => ps.Get("emission.bursts", new Burst[0]).Length;
         }
 
         public struct ShapeModule
@@ -450,7 +449,6 @@ namespace UnityEngine
             internal SubEmittersModule(ParticleSystem ps) { this.ps = ps; }
 
             public bool enabled { get => ps.Get("sub.enabled", false); set => ps.Set("sub.enabled", value); }
-            public int subEmittersCount => ps.Get("sub.list", new List<ParticleSystem>()).Count;
 
             public void AddSubEmitter(ParticleSystem subEmitter, ParticleSystemSubEmitterType type, ParticleSystemSubEmitterProperties properties, float emitProbability)
             {

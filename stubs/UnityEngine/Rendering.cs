@@ -107,7 +107,6 @@ namespace UnityEngine
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public bool enableInstancing { get; set; }
 
         internal override void OnCloned()
         {
@@ -169,7 +168,6 @@ namespace UnityEngine
         public void SetColor(int id, Color c) => colors[id] = c;
         public void SetColor(string n, Color c) => colors[Shader.PropertyToID(n)] = c;
         public Color GetColor(int id) => colors.TryGetValue(id, out var c) ? c : new Color(0f, 0f, 0f, 0f);
-        public bool isEmpty => colors.Count == 0;
     }
 
     public class Texture : Object
@@ -643,7 +641,6 @@ namespace UnityEngine
         private Material[] m_Materials = new Material[0];
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; } }
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])(value ?? new Material[0]).Clone(); }
 
@@ -674,7 +671,6 @@ namespace UnityEngine
         internal override void OnCloned() => m_Materials = (Material[])m_Materials.Clone();
 
         public void SetPropertyBlock(MaterialPropertyBlock block) => propertyBlock = block;
-        public void GetPropertyBlock(MaterialPropertyBlock block) { }
 
         public Bounds bounds
         {
@@ -968,7 +964,6 @@ namespace Unity.Collections
         public NativeArray(int length, Allocator allocator) { items = new T[length]; }
 
         public int Length => items?.Length ?? 0;
-        public bool IsCreated => items != null;
         public T this[int index] { get => items[index]; set => items[index] = value; }
         public T[] ToArray() => (T[])items.Clone();
         public void Dispose() { }

@@ -278,14 +278,6 @@ namespace Unity.Netcode
             SpawnWithOwnership(clientId, destroyWithScene);
         }
 
-        public void Despawn(bool destroy = true)
-        {
-            if (!IsSpawned) return;
-            IsSpawned = false;
-            foreach (var m in NetworkManager.Session) m.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
-            if (destroy) Destroy(gameObject);
-        }
-
         private void OnDestroy()
         {
             if (IsSpawned)

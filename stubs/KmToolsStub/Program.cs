@@ -1,9 +1,9 @@
 // Stand-in for the install tools that KmTools (006) starts (the uninstaller and the post-install
 // tool of 003); the real tools are Windows installers that cannot be had here. Started as
 // "<exe> API 0 <pipe>", it serves that pipe and answers every command with one UTF-16 reply:
-//   PLUGINS ...        "PLUGINS <code>": 0 when the file after -dll exists, 2 when it does not.
 //   LIST               the commands received so far, one reply each, then "EOF".
-//   any other command  "<first word> 0".
+//   any other command  "<first word> <code>": 0 when every file it names after -i or -dll exists,
+//                      2 when one does not.
 // It exits on QUIT or when the pipe closes. With KMTOOLSSTUB_LOG set, it appends its arguments,
 // working directory and every command to that file.
 using System;
@@ -47,14 +47,11 @@ namespace KmToolsStub
                             Write(pipe, reply);
                         }
                     }
-                    else if (verb == "PLUGINS")
-                    {
-                        var dll = Regex.Match(command, "-dll \"([^\"]*)\"").Groups[1].Value;
-                        Write(pipe, $"{verb} {(File.Exists(dll) ? 0 : 2)}");
-                    }
                     else
                     {
-                        Write(pipe, $"{verb} 0");
+                        // Packages (-i) and plug-ins (-dll) are named by path: 0 when each exists, 2 when one does not.
+                        var files = Regex.Matches(command, "-(?:i|dll) \"([^\"]*)\"").Select(m => m.Groups[1].Value);
+                        Write(pipe, $"{verb} {(files.All(File.Exists) ? 0 : 2)}");
                     }
                     received.Add(command);
                 }

@@ -3,7 +3,6 @@
 //   GET  <path>.infinity.json   the node as JSON: folders walked to full depth, "jcr:primaryType" on each
 //                               node, a file's metadata under jcr:content/metadata, read from the JSON
 //                               object in "<file>.metadata.json" beside it (such sidecars are not listed).
-//                               "<path>.infinity.json.infinity.json" is answered alike (002 asks for it).
 //   GET  <path>                 the file's bytes.
 //   POST <folder>.createasset.html   stores the multipart part "file" in the folder.
 //   DELETE <path>               removes the file (with its sidecar) or folder.
@@ -117,7 +116,7 @@ namespace DamServer
                 return;
             }
             var selected = path.EndsWith(Selector);
-            while (path.EndsWith(Selector))
+            if (selected)
             {
                 path = path.Substring(0, path.Length - Selector.Length);
             }

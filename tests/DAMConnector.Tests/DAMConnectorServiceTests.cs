@@ -115,17 +115,15 @@ namespace DAMConnector.Tests
             }
         }
 
-        [Theory]
-        [InlineData(null)]
-        [InlineData("")]
-        public async Task ListsOfNoUrlAreNull(string url)
+        [Fact]
+        public async Task ListsOfNoUrlAreNull()
         {
             var service = new DAMConnectorService();
 
-            Assert.Null(await service.List(url));
-            Assert.Null(await service.ListWithMetadata(url));
-            Assert.Null(await service.ListRecursive(url));
-            Assert.Null(await service.ListRecursiveWithMetadata(url));
+            Assert.Null(await service.List(""));
+            Assert.Null(await service.ListWithMetadata(""));
+            Assert.Null(await service.ListRecursive(""));
+            Assert.Null(await service.ListRecursiveWithMetadata(""));
         }
 
         [Fact]

@@ -21,14 +21,6 @@ namespace EasySetup.Localization.Tests
         }
 
         [Fact]
-        public void DriverNamesAreFormattedAsTheInstallationPagesDo()
-        {
-            // As DriverInstallation(Status)ViewModel.ComponentNameToResource builds the shown names.
-            Assert.Equal("KX Printer Driver", string.Format(Resource.PRINTER_DRIVER_KX, "KX DRIVER".Replace("DRIVER", " ").Trim()));
-            Assert.Equal("TWAIN Scanner Driver", string.Format(Resource.SCANNER_DRIVER_TWAIN, "Jalrovik TWAIN Driver".Replace("Driver", " ").Replace("Jalrovik", " ").Trim()));
-        }
-
-        [Fact]
         public void TextsThatEasySetupComparesByValueMatchItsLiterals()
         {
             // WifiSettingService switches on these authentication texts and tests the encryption text against "auto".

@@ -8,6 +8,7 @@ using System.Globalization;
 using System.Net;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.Messaging;
+using Dasync.Collections;
 using EasySetup.Exceptions;
 using EasySetup.Localization;
 using EasySetup.Messages;
@@ -55,6 +56,8 @@ public class DiscoveryAndSelectionTests : IDisposable
     public void Dispose()
     {
         _recipients.ForEach(WeakReferenceMessenger.Default.UnregisterAll);
+        Environment.SetEnvironmentVariable("COLUMBUS_DEVICES", null);
+        Environment.SetEnvironmentVariable("MANAGEDNATIVEWIFI_NETWORKS", null);
         _server.Close();
         Directory.Delete(_folder, true);
     }
@@ -102,6 +105,25 @@ public class DiscoveryAndSelectionTests : IDisposable
         Assert.Empty(viewModel.FilteredDeviceList);
         viewModel.CancelDiscoveryCommand.Execute(null);
         Assert.False(viewModel.IsErrorState);
+    }
+
+    [Fact]
+    public async Task DiscoveryReportsTheListedDevicesWhoseModelTheServerServes()
+    {
+        Write(Path.Combine(_folder, "devices.txt"), "127.0.0.5,printer-a,ModelA,SN1,true\n127.0.0.6,printer-z,ModelZ,SN2,false\n");
+        Write(Path.Combine(_folder, "networks.txt"), "ModelA_5,00:11:22:AA:BB:CC\nModelZ_6,00:11:22:AA:BB:DD\n");
+        Environment.SetEnvironmentVariable("COLUMBUS_DEVICES", Path.Combine(_folder, "devices.txt"));
+        Environment.SetEnvironmentVariable("MANAGEDNATIVEWIFI_NETWORKS", Path.Combine(_folder, "networks.txt"));
+        var found = new List<Device>();
+
+        // The two discoveries DeviceDiscoveryViewModel runs, in its order; it adds what they yield to its
+        // lists on WPF's dispatcher, which is not on Linux.
+        await new WifiDirectDiscoveryService(_dam).Discover().ForEachAsync(found.Add);
+        await new NetworkDiscoveryService(_dam).Discover().ForEachAsync(found.Add);
+
+        Assert.Equal(new[] { ("ModelA_5", "ModelA", "00:11:22:AA:BB:CC", "", "", true), ("127.0.0.5", "ModelA", "", "printer-a", "SN1", true) },
+            found.Select(d => (d.Address, d.Name, d.MacAddress, d.HostName, d.SerialNumber, d.IsWifiSupported)));
+        Assert.All(found, d => Assert.Equal("S1", d.Series));
     }
 
     [Fact]
@@ -300,7 +322,7 @@ public class DiscoveryAndSelectionTests : IDisposable
         Write(Path.Combine(_folder, path + ".metadata.json"), JsonSerializer.Serialize(metadata));
     }
 
-    private static void Write(string path, string text)
+    internal static void Write(string path, string text)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, text);

@@ -132,6 +132,35 @@ namespace EasySetup.Tests
         }
 
         [Fact]
+        public async Task LocalPackageComponentsAreInstalledWhereTheyLie()
+        {
+            var root = Path.Combine(_folder, "package");
+            DiscoveryAndSelectionTests.Write(Path.Combine(root, "Drv", "KX", "KX.pnf"), "[Version]\nVersion=1\n[Information]\nName=KX DRIVER\nCategory=DRIVER\n");
+            DiscoveryAndSelectionTests.Write(Path.Combine(root, "Util", "SM", "SM.pnf"), "[Version]\nVersion=2\n[Information]\nName=Status Monitor\nCategory=UTILITY\n");
+            Directory.CreateDirectory(Path.Combine(root, "Setup", "bin"));
+            var previous = Environment.CurrentDirectory;
+            List<Component> components;
+            try
+            {
+                // -local reads the package two levels up from the working directory.
+                Environment.CurrentDirectory = Path.Combine(root, "Setup", "bin");
+                components = await new LocalDataService(new KmInstallIniReaderService()).RetrieveComponents("M1");
+            }
+            finally
+            {
+                Environment.CurrentDirectory = previous;
+            }
+
+            foreach (var component in components.OrderBy(c => c.Type))
+            {
+                Assert.Equal(OperationStatus.INSTALLED, await _service.Install(NewOperation(component)));
+            }
+            var commands = Commands();
+            Assert.StartsWith($"ADDDRV -d \"M1 KX\" -env \"Windows x64\" -v3 -i \"{Path.Combine(root, "Drv", "KX", "KX.pnf")}\"", commands[0]);
+            Assert.StartsWith($"INSTALL -i \"{Path.Combine(root, "Util", "SM", "SM.pnf")}\"", commands[^1]);
+        }
+
+        [Fact]
         public async Task PrinterDriverPluginsForTheModelAreEnabled()
         {
             var postInst = Directory.CreateDirectory(Path.Combine(_folder, "pkg", "Utility", "PostInst", "Plugins")).Parent!.FullName;

@@ -131,6 +131,21 @@ public class NetworkSetupTests : IDisposable
         Assert.Empty(_service.DeviceIPAddress);
     }
 
+    [Fact]
+    public async Task CancelOnTheAutomaticPageEndsOnTheDeviceList()
+    {
+        WeakReferenceMessenger.Default.Register<SelectedDeviceRequestMessage>(Track(new object()), (r, m) => m.Reply(new Device()));
+        var discoveries = 0;
+        WeakReferenceMessenger.Default.Register<StartDiscoveryMessage>(Track(new object()), (r, m) => discoveries++);
+        Track(new NetworkSetupViewModel(_navigation, _service, new WiredLANService()));
+
+        await Track(new NetworkSetupAutoViewModel(_navigation, _service)).Cancel();
+        await DiscoveryAndSelectionTests.Until(() => discoveries == 1);
+
+        // Back from the automatic page, then from the network set-up page to the device list.
+        Assert.Equal(new[] { null, "Back" }, _navigation.Back);
+    }
+
     [Theory]
     [InlineData("Office", "WPA2/WPA-PSK", "Auto", "WPA2/WPA-PSK", "Auto")]
     [InlineData("Cafe", "Open", "WEP", "Open", "Auto")]

@@ -42,6 +42,8 @@ public interface IWifiSettingService
 
     Task ConnectWifiProfileToPC(string wifiProfileSSID, string wifiProfilePSK);
 
+    Task<bool> CheckIfStillConnectedToWifiDirect();
+
     Task<bool> WakeUpDeviceAsync();
 
     Task<AuthenticationAuthorizationService.AUTHENTICATION_TYPE> GetAuthenticationMethodFromDevice();

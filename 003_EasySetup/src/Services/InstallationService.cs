@@ -17,7 +17,7 @@ namespace EasySetup.Services;
 /// <summary>
 /// Installs the components of the selected device. A DAM package (PackageUrl) is downloaded with
 /// DownloadService and unpacked under %TEMP%\Jalrovik\&lt;series&gt;; a local package is used where
-/// KmInstall4.ini points (Location). Printer drivers, WIA drivers and .pnf packages go through the
+/// its .pnf lies (Location). Printer drivers, WIA drivers and .pnf packages go through the
 /// install tool (KmTools); a printer also gets its TCP/IP port (PortManagerService) and its plugins
 /// (PluginService); any other entry point is an installer that is run.
 /// The tool's install commands are not in the repo; they take the form of the uninstall commands
@@ -179,13 +179,14 @@ public class InstallationService : IInstallationService
     }
 
     /// <summary>
-    /// Returns the file to install from: the local .pnf, or the downloaded package (its entry
-    /// point when it is a zip). The component's Location is set to it.
+    /// Returns the file to install from: the local .pnf (a -local package's PackageUrl is its
+    /// folder on disk), or the downloaded package (its entry point when it is a zip). The
+    /// component's Location is set to it.
     /// </summary>
     private async Task<string> GetPackage(Operation operation)
     {
         Component component = operation.Component;
-        if (string.IsNullOrEmpty(component.PackageUrl))
+        if (string.IsNullOrEmpty(component.PackageUrl) || new Uri(component.PackageUrl).IsFile)
         {
             return component.Location;
         }

@@ -103,15 +103,15 @@ public partial class NetworkSetupAutoViewModel : ObservableRecipient
     }
 
     /// <summary>
-    /// Stops the setup, takes the device out of Wi-Fi easy setup and goes back to the device list
-    /// (the network setup page handles CancelWifiEasySetupMessage).
+    /// Stops the setup, takes the device out of Wi-Fi easy setup and goes back to the device list:
+    /// back to the network setup page, whose CancelWifiEasySetupMessage handler goes back again.
     /// </summary>
     [RelayCommand]
     public async Task Cancel()
     {
         _cancellationSource.Cancel();
         await _wifiSettingService.CancelDirectWifiSetting(false);
-        WeakReferenceMessenger.Default.UnregisterAll(this);
+        GoBack();
         WeakReferenceMessenger.Default.Send(new CancelWifiEasySetupMessage());
     }
 
@@ -129,6 +129,11 @@ public partial class NetworkSetupAutoViewModel : ObservableRecipient
         if (!string.IsNullOrEmpty(wifiSettingService.DeviceWifiDirectSSID))
         {
             await wifiSettingService.ConnectWifiProfileToPC(wifiSettingService.DeviceWifiDirectSSID, wifiSettingService.DeviceWifiDirectPassword);
+            // Until the PC is on the device's network, the DHCP server is the access point's.
+            while (!await wifiSettingService.CheckIfStillConnectedToWifiDirect())
+            {
+                await Task.Delay(500);
+            }
             await wifiSettingService.RetrieveWifiDirectIPAddress(true);
             wifiSettingService.DeviceIPAddress = wifiSettingService.DeviceWifiDirectIPAddress;
         }

@@ -68,7 +68,10 @@ namespace KatanaMod
         {
             // For example "ff8000" gives (1, 0.502, 0). Only the low 24 bits are used, and alpha
             // is always 1.
-            int v = Convert.ToInt32(h, 16);
+            // A leading '#' is skipped, and a token shorter than six digits is a grey level: ".15"
+            // gives (0.15, 0.15, 0.15).
+            if (h.Length < 6) { float g = F(h); return new Color(g, g, g, 1f); }
+            int v = Convert.ToInt32(h.TrimStart('#'), 16);
             return new Color(((v >> 16) & 255) / 255f, ((v >> 8) & 255) / 255f, (v & 255) / 255f, 1f);
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using BepInEx.Configuration;
 using UnityEngine;
 
 namespace KatanaMod
@@ -133,6 +134,16 @@ namespace KatanaMod
         /// actual posts (0..1).
         /// </summary>
         internal static float GainAt(Vector3 at) => Gain(at, Listener());
+
+        /// <summary>Posts the Wwise event a [Sound] setting names on the
+        /// listener, as the player's own sound; an empty setting posts
+        /// nothing.</summary>
+        internal static void PostSetting(ConfigEntry<string> setting)
+        {
+            string name = setting != null ? setting.Value : null;
+            GameObject listener = string.IsNullOrWhiteSpace(name) ? null : Listener();
+            if (listener != null) AkUnitySoundEngine.PostEvent(name.Trim(), listener);
+        }
 
         /// <summary>
         /// The listener's transform; <c>null</c> when there's no listener object.

@@ -861,7 +861,7 @@ namespace KatanaMod
                 }
                 if (trail != null)
                 {
-                    bool oe = false;
+                    bool oe = swinging;
                     if (trail.emitting != oe)
                     {
                         trail.emitting = oe;
@@ -1768,16 +1768,17 @@ namespace KatanaMod
             }
         }
 
-        // One handler for every kill source: cosmetics, base refund, speed stacks and finisher queue.
+        // One handler for every kill source: cosmetics, kill sound, base refund, speed stacks and finisher queue.
         private void OnKatanaKills(int kills)
         {
-            // Every kill source goes through here, so the four effects below can never be applied
+            // Every kill source goes through here, so the five effects below can never be applied
             // for only some of the sources.
             if (kills <= 0)
             {
                 return;
             }
             KatanaCosmetics.RaiseKill(Gun, kills);
+            KatanaAudio.PostSetting(KatanaPlugin.SoundKill);
             BaseKillRefund(kills);
             AddKillSpeedStacks(kills);
             QueueFinisherOnKill(kills);
@@ -2086,6 +2087,7 @@ namespace KatanaMod
                 try
                 {
                     KatanaCombat.PlaySwingSound(gun);
+                    if (index == 2) KatanaAudio.PostSetting(KatanaPlugin.SoundHeavySwing);
                 }
                 catch (Exception e)
                 {

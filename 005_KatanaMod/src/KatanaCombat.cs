@@ -659,6 +659,7 @@ namespace KatanaMod
                     KatanaAudio.PlaySurface(impactSound, mat, point);
                     KatanaCustomSound.Hit(point);
                 }
+                KatanaAudio.PostSetting(KatanaPlugin.SoundHit);
             }
             catch (Exception ex) { LogOnce(ref loggedFx, "Impact FX", ex); }
         }

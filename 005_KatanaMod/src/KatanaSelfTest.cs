@@ -399,12 +399,12 @@ namespace KatanaMod
                 problems.Count == 0 ? byId.Count + " cosmetics" : string.Join("; ", problems.Take(12)));
 
             // For each family: 8 items, two per rarity.
-            foreach (var type in new[] { SkinType.Colour, SkinType.Skin, SkinType.Model, SkinType.Motion })
+            foreach (var type in new[] { SkinType.Dragon, SkinType.Gasmask, SkinType.Darkforce, SkinType.Bifurcation })
             {
                 var of = byId.Values.Where(s => s.SkinType == type).ToList();
                 // The detail shows the first two letters of each rarity, e.g.
                 // "Co,Co,Ra,Ra,Ep,Ep,Ex,Ex".
-                Expect(of.Count == 8 && new[] { Rarity.Common, Rarity.Rare, Rarity.Epic, Rarity.Legendary }
+                Expect(of.Count == 8 && new[] { Rarity.Common, Rarity.Rare, Rarity.Epic, Rarity.Exotic }
                     .All(r => of.Count(s => s.Rarity == r) == 2),
                     type + ": 8 items, 2 per rarity", string.Join(",", of.Select(s => s.Rarity.ToString()[..2])));
             }

@@ -1,5 +1,5 @@
 // Plain stand-in for the game's shared enums, with the values the plug-in names. Where the plug-in's files name one
-// value in two spellings (Rarity.Legendary / Exotic, EffectType.Electric / Shock ...), both
+// value in two spellings (Rarity.Legendary / Exotic, SkinType.Colour / Dragon, EffectType.Cryo / Shatter ...), both
 // name the same value; the numbers follow the plug-in's casts ((Rarity)4 is Oddity, (Rarity)5 the contraband tier).
 using System;
 
@@ -26,7 +26,6 @@ public enum EffectType
     Electric = 2,
     Acid = 3,
     Decay = 4,
-    Shatter = 5,
     Wet = 6,
     Gas = 7,
     Spark = 8,
@@ -39,6 +38,7 @@ public enum EffectType
     lightning = Electric,
     Poison = Acid,
     Freeze = Cryo,
+    Shatter = Cryo,
 }
 
 [Flags]
@@ -85,10 +85,14 @@ public enum OverrideType
 
 public enum SkinType
 {
-    Colour = 0,
-    Skin = 1,
-    Model = 2,
-    Motion = 3,
+    Dragon = 0,
+    Gasmask = 1,
+    Darkforce = 2,
+    Bifurcation = 3,
+    Colour = Dragon,
+    Skin = Gasmask,
+    Model = Darkforce,
+    Motion = Bifurcation,
 }
 
 public enum SurfaceMaterial

@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Pigeon.Movement;
 using UnityEngine;
 using Random = Pigeon.Math.Random;
@@ -195,7 +196,50 @@ public abstract class UpgradeProperty
         return invert ? 1f / r : r;
     }
 
-    public static int GetNumEmptyCellsTouchingThis(IUpgradable gear, UpgradeInstance upgrade) => 0;
+    /// <summary>
+    /// Free cells of the gear's grid (its first size) next to the upgrade's cells. The equipped upgrades, skins aside,
+    /// lie on the grid in the order of the gear's record, each at the first place its pattern fits; one that fits
+    /// nowhere touches nothing. Odd columns sit half a cell lower.
+    /// </summary>
+    public static int GetNumEmptyCellsTouchingThis(IUpgradable gear, UpgradeInstance upgrade)
+    {
+        GridProfile.GridSize[] sizes = gear?.Info?.GetUpgradeGridSizes();
+        PlayerData.GearData data = PlayerData.GetGearData(gear);
+        if (sizes == null || sizes.Length == 0 || data == null) return 0;
+        int w = sizes[0].width, h = sizes[0].height;
+        var taken = new bool[w, h];
+        List<(int x, int y)> own = null;
+        foreach (UpgradeInstance i in data.upgrades.Values.SelectMany(info => info.Instances))
+        {
+            if (!i.IsEquippedFast(gear) || i.Upgrade.IsSkin()) continue;
+            List<(int x, int y)> cells = Place(i.Upgrade.GetPattern(i, i.IsTurbocharged), taken);
+            if (i == upgrade) own = cells;
+        }
+        var empty = new HashSet<(int, int)>();
+        foreach ((int x, int y) in own ?? new List<(int x, int y)>())
+            foreach ((int nx, int ny) in new[] { (x, y - 1), (x, y + 1), (x - 1, y - 1 + (x & 1)), (x - 1, y + (x & 1)), (x + 1, y - 1 + (x & 1)), (x + 1, y + (x & 1)) })
+                if (nx >= 0 && ny >= 0 && nx < w && ny < h && !taken[nx, ny]) empty.Add((nx, ny));
+        return empty.Count;
+    }
+
+    // Takes the pattern's cells at the first place (row by row) where all are free, and returns them; null when none.
+    // A pattern moved by an odd number of columns moves its odd columns one row further down, so it keeps its shape.
+    private static List<(int x, int y)> Place(HexMap pattern, bool[,] taken)
+    {
+        int w = taken.GetLength(0), h = taken.GetLength(1);
+        for (int oy = 0; oy < h; oy++)
+            for (int ox = 0; ox < w; ox++)
+            {
+                var cells = new List<(int x, int y)>();
+                for (int px = 0; px < pattern.Width; px++)
+                    for (int py = 0; py < pattern.Height; py++)
+                        if (pattern[px, py].enabled) cells.Add((px + ox, py + oy + (px & ox & 1)));
+                if (!cells.All(c => c.x < w && c.y < h && !taken[c.x, c.y])) continue;
+                foreach ((int x, int y) in cells) taken[x, y] = true;
+                return cells;
+            }
+        return null;
+    }
 
     public static Range<float> ModifyAdditiveRangeFromPatternSize(Range<float> range, UpgradeInstance upgrade, out float ratio, bool lowerIsBetter)
     {

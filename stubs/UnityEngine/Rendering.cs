@@ -39,7 +39,8 @@ namespace UnityEngine
 
         public bool isSupported => true;
 
-        // Every shader name resolves; the shader learns its properties from the materials that set them.
+        // Every shader name resolves to a shader that declares the main texture and colour (Material.mainTexture,
+        // Material.color); it learns its other properties from the materials that set them.
         public static Shader Find(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
@@ -48,6 +49,8 @@ namespace UnityEngine
                 if (!byName.TryGetValue(name, out var s) || s == null)
                 {
                     s = new Shader { name = name, hideFlags = HideFlags.DontUnloadUnusedAsset };
+                    s.Declare("_MainTex", ShaderPropertyType.Texture);
+                    s.Declare("_Color", ShaderPropertyType.Color);
                     byName[name] = s;
                 }
                 return s;
@@ -800,7 +803,7 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
+        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Vulkan;
     }
 
     public struct GradientColorKey

@@ -54,6 +54,8 @@ public static class AkUnitySoundEngine
     public static AKRESULT SetGameObjectOutputBusVolume(GameObject emitter, GameObject listener, float controlValue) =>
         Record("SetGameObjectOutputBusVolume " + emitter?.name + " " + listener?.name + " " + controlValue.ToString(System.Globalization.CultureInfo.InvariantCulture), emitter);
 
+    public static uint PostEvent(string eventName, GameObject gameObject) => PostEvent(GetIDFromString(eventName), eventName, gameObject);
+
     internal static uint PostEvent(uint eventId, string name, GameObject gameObject)
     {
         Record("PostEvent " + name + " " + gameObject?.name, gameObject);

@@ -128,7 +128,7 @@ namespace KatanaMod.Tests
         }
 
         [Fact]
-        public void DeflectStanceDestroysAProjectileAndStrikesBack()
+        public void DeflectStanceDestroysAProjectile()
         {
             var deflect = Equip(940347);
             var spike = new GameObject("spike").AddComponent<SpikeProjectile>();
@@ -151,6 +151,52 @@ namespace KatanaMod.Tests
                 if (spike != null) UnityEngine.Object.DestroyImmediate(spike.gameObject);
                 EngineLoop.RunFor(0.3f);
             }
+        }
+
+        [Fact]
+        public void TrailEmitsDuringASwingAndNotAtRest()
+        {
+            var trail = Katana.GetComponentInChildren<TrailRenderer>(true);
+            EngineLoop.RunFor(1f);
+            Assert.False(trail.emitting);
+            Fire.Set(true);
+            EngineLoop.RunFrame();
+            Fire.Set(false);
+            Assert.True(trail.emitting);
+            EngineLoop.RunFor(1f);
+            Assert.False(trail.emitting);
+        }
+
+        [Fact]
+        public void FrostEdgeShattersASaturatedTarget()
+        {
+            var frost = Equip(940318);
+            try
+            {
+                // The target saturated with the element: the strike pays 3.2x the slash damage on top.
+                IDamageSource.DamageTarget(null, Program.Target, new DamageData(0f, EffectType.Shatter, 10f), Vector3.zero);
+                EngineLoop.RunFor(1f);
+                Assert.Equal(62f + 3.2f * 62f, Program.Press(Fire, 0.6f), 1);
+            }
+            finally
+            {
+                frost.Unequip(Katana, KatanaRegistry.Catalog);
+                ITarget.GetStatusEffects(Program.Target).Clear();
+            }
+        }
+
+        [Fact]
+        public void ConfiguredHitEventIsPostedOnAHit()
+        {
+            KatanaPlugin.SoundHit.Value = "katana_hit";
+            try
+            {
+                EngineLoop.RunFor(1f);
+                AkUnitySoundEngine.Calls.Clear();
+                Assert.True(Program.Press(Fire, 0.45f) > 0f);
+                Assert.Contains(AkUnitySoundEngine.Calls, c => c.StartsWith("PostEvent katana_hit "));
+            }
+            finally { KatanaPlugin.SoundHit.Value = ""; }
         }
 
         [Fact]
@@ -178,6 +224,24 @@ namespace KatanaMod.Tests
             EngineLoop.RunFor(0.5f);
             Assert.NotEqual(plain, skinned);
             Assert.Equal(plain, materials());
+        }
+
+        [Fact]
+        public void FlairAttachesItsEffects()
+        {
+            var flair = Equip(KatanaFlairs.FirstId);
+            try
+            {
+                EngineLoop.RunFrame();
+                var fx = Katana.GetComponentInChildren<KatanaFlairFx>(true);
+                Assert.NotNull(fx);
+                Assert.NotEmpty(fx.GetComponentsInChildren<ParticleSystem>(true));
+            }
+            finally
+            {
+                flair.Unequip(Katana, KatanaRegistry.Catalog);
+                EngineLoop.RunFrame();
+            }
         }
 
         [Fact]

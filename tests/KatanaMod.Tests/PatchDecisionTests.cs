@@ -25,6 +25,7 @@ namespace KatanaMod.Tests
             Assert.Equal(1, Rifle.ShotsFired);
             var buffer = new char[8];
             Assert.Equal("29", new string(buffer, 0, Rifle.GetSecondaryHUDText(buffer)));
+            Assert.Equal(new string(buffer, 0, KatanaHost.Behaviour.GetHudText(buffer)), Program.HudText());
         }
 
         [Fact]

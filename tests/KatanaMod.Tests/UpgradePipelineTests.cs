@@ -30,8 +30,7 @@ namespace KatanaMod.Tests
             instance.Equip(Program.Katana);
             var equipped = KatanaHost.StatValues();
             instance.Unequip(Program.Katana, KatanaRegistry.Catalog);
-            if (id != 940321)   // Void changes no public stat field
-                Assert.NotEqual(before, equipped);
+            Assert.NotEqual(before, equipped);
             Assert.Equal(before, KatanaHost.StatValues());
         }
 

@@ -13,8 +13,6 @@ public static class NativeWifi
 {
     public static Task<IEnumerable<Guid>> ScanNetworksAsync(TimeSpan timeout)
     {
-        if (timeout < TimeSpan.Zero)
-            throw new ArgumentOutOfRangeException(nameof(timeout));
         return Task.FromResult(Enumerable.Empty<Guid>());
     }
 

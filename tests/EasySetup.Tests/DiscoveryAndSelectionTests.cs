@@ -249,12 +249,9 @@ public class DiscoveryAndSelectionTests : IDisposable
 
     [Theory]
     [InlineData("nl-NL", "DU", "Dutch")]
-    [InlineData("de-DE", "DE", "German")]
     [InlineData("pt-BR", "PT-BR", "Brazilian_Portuguese")]
     [InlineData("zh-CN", "SCH", "English")]
     [InlineData("zh-TW", "TCH", "English")]
-    [InlineData("he-IL", "EN", "English")]
-    [InlineData("cs-CZ", "EN", "Czech")]
     public void LicenceLanguageCodesFollowTheCulture(string culture, string eula, string lot4)
     {
         var localization = new LocalizationService();

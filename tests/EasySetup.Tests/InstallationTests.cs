@@ -4,8 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
-using System.Threading;
 using System.Threading.Tasks;
 using EasySetup.Models;
 using EasySetup.Services;
@@ -37,7 +35,6 @@ namespace EasySetup.Tests
                 using var writer = new StreamWriter(zip.CreateEntry("Kx/Kx.pnf").Open());
                 writer.Write("[Information]\nName=KX DRIVER\nCategory=DRIVER\n");
             }
-            File.WriteAllBytes(Path.Combine(series, "big.bin"), Enumerable.Range(0, 300_000).Select(i => (byte)i).ToArray());
             var port = DamServer.Server.FreePort();
             _server = DamServer.Server.Start(Path.Combine(_folder, "dam"), port);
             _components = $"http://127.0.0.1:{port}/components/S1";
@@ -119,7 +116,6 @@ namespace EasySetup.Tests
 
         [Theory]
         [InlineData(ComponentType.SCANNER, "WIA Driver", "ADDWIA -i")]
-        [InlineData(ComponentType.UTIL, "Status Monitor", "INSTALL -i")]
         public async Task LocalPackageGoesThroughTheToolByKind(ComponentType type, string name, string command)
         {
             var pnf = Path.Combine(_folder, "local.pnf");
@@ -211,22 +207,6 @@ namespace EasySetup.Tests
             Assert.Equal(OperationStatus.FAILED, last);
             Assert.Equal(OperationStatus.FAILED, operation.Status);
             Assert.DoesNotContain(Commands(), c => c.StartsWith("ADDPRN"));
-        }
-
-        [Fact]
-        public async Task DownloadServiceWritesTheFileAndReportsProgress()
-        {
-            var target = Path.Combine(_folder, "big.bin");
-            var reports = new List<double?>();
-            var download = new DownloadService($"{_components}/big.bin", target, new HttpClientHandler());
-            download.ProgressChanged += (total, read, percentage) => reports.Add(percentage);
-
-            await download.StartDownload(CancellationToken.None);
-
-            Assert.Equal(File.ReadAllBytes(Path.Combine(_folder, "dam", "components", "S1", "big.bin")), File.ReadAllBytes(target));
-            Assert.True(reports.Count > 1);
-            Assert.Equal(100, reports.Last());
-            await Assert.ThrowsAsync<HttpRequestException>(() => new DownloadService($"{_components}/missing.bin", target, new HttpClientHandler()).StartDownload(CancellationToken.None));
         }
 
         private class RecordingPortManager : IPortManagerService

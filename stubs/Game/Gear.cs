@@ -226,9 +226,6 @@ public class Gun : NetworkBehaviour, IGear, ISelectable, IDamageSource
 
     public KillCallback OnKillTarget;
 
-    /// <summary>Raised with the text of the secondary HUD line (InvokeOnUpdateSecondaryHUDText).</summary>
-    public event Action<string> OnUpdateSecondaryHUDText;
-
     public GearInfo Info { get; private set; }
     public Player Player { get; private set; }
     public Gun Prefab { get; private set; }
@@ -242,8 +239,6 @@ public class Gun : NetworkBehaviour, IGear, ISelectable, IDamageSource
     public Transform MagModel => magModel;
     public Transform GunCrabParent => gunCrabParent != null ? gunCrabParent : GunModel;
     public int ShotsFired { get; private set; }
-    public int ShotsObserved { get; private set; }
-    public bool Inspecting { get; private set; }
 
     public IDamageSource ParentSource => null;
 
@@ -318,8 +313,7 @@ public class Gun : NetworkBehaviour, IGear, ISelectable, IDamageSource
         return n;
     }
 
-    protected void InvokeOnUpdateSecondaryHUDText(int length, char[] buffer)
-        => OnUpdateSecondaryHUDText?.Invoke(new string(buffer, 0, Math.Max(0, Math.Min(length, buffer.Length))));
+    protected void InvokeOnUpdateSecondaryHUDText(int length, char[] buffer) { }
 
     /// <summary>The owner sends its GunData to the others.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -347,16 +341,16 @@ public class Gun : NetworkBehaviour, IGear, ISelectable, IDamageSource
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected virtual void Event_OnShotFired() => ShotsObserved++;
+    protected virtual void Event_OnShotFired() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected virtual void Event_OnStartFiring() => Inspecting = false;
+    protected virtual void Event_OnStartFiring() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void Event_OnStopFiring() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public virtual void PlayInspectAnimation() => Inspecting = true;
+    public virtual void PlayInspectAnimation() { }
 
     /// <summary>The gun leaves the network: it stops being active.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -373,16 +367,14 @@ public class Throwable : NetworkBehaviour, IGear, IActivatedAbility
     [SerializeField] private GunData gunData;
     [SerializeField] private CooldownData cooldownData = new CooldownData { maxCharges = 1, rechargeDuration = 10f };
     [SerializeField] protected Event fireSound;
-    private float charges = 1f;
 
     public GearInfo Info => info;
     public virtual GearType GearType => GearType.Throwable;
     public ref GunData GunData => ref gunData;
     public CooldownData CooldownData => cooldownData;
     public int MaxCharges => cooldownData.maxCharges;
-    public float Charges => charges;
 
-    public void AddCharge(float amount) => charges = Mathf.Min(MaxCharges, charges + amount);
+    public void AddCharge(float amount) { }
 
     public NetworkBehaviour AsNetworkBehaviour() => this;
 
@@ -409,16 +401,10 @@ public interface IBullet : IDamageSource
 
 public class SpikeProjectile : MonoBehaviour
 {
-    public bool Alive { get; private set; }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Initialize() => Alive = true;
+    public void Initialize() { }
 
-    public void Kill()
-    {
-        Alive = false;
-        Destroy(gameObject);
-    }
+    public void Kill() => Destroy(gameObject);
 }
 
 /// <summary>A gear lying in the world to be picked up.</summary>
@@ -433,11 +419,9 @@ public class EquipGearInteractable : NetworkBehaviour
 /// <summary>The gear selection menu.</summary>
 public class GearSelectionWindow : MonoBehaviour
 {
-    public bool IsOpen { get; private set; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnOpen() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnOpen() => IsOpen = true;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnCloseCallback() => IsOpen = false;
+    public void OnCloseCallback() { }
 }

@@ -20,21 +20,15 @@ public static class TextBlocks
     public class TextBlock
     {
         public string text;
-        public string key;
 
-        public TextBlock(string text, string key)
-        {
-            this.text = text;
-            this.key = key;
-        }
+        public TextBlock(string text, string key) => this.text = text;
     }
 
     public class TextBlockGroup
     {
-        public int index;
         public TextBlock[] blocks = Array.Empty<TextBlock>();
 
-        public TextBlockGroup(int index) => this.index = index;
+        public TextBlockGroup(int index) { }
     }
 
     public static Dictionary<string, TextBlockGroup> strings = new Dictionary<string, TextBlockGroup>();
@@ -71,26 +65,23 @@ public static class TextBlocks
         => key != null && strings.TryGetValue(key, out TextBlockGroup g) && g.blocks.Length > 0 ? g.blocks[0].text : key;
 }
 
-/// <summary>Spawns the shared visual and sound effects; this stand-in counts them.</summary>
+/// <summary>Spawns the shared visual and sound effects; this stand-in shows none.</summary>
 public class GameManager : NetworkBehaviour
 {
     public static GameManager Instance { get; set; }
     public static List<Player> players { get; } = new List<Player>();
-    public static int EffectsPlayed { get; private set; }
 
-    public int EffectsSpawned { get; private set; }
-
-    public void SpawnDashEffect_Rpc(int kind, float duration, uint clientId, EffectType effect, uint extra) => EffectsSpawned++;
+    public void SpawnDashEffect_Rpc(int kind, float duration, uint clientId, EffectType effect, uint extra) { }
 
     public void SpawnExplosionVisual_ServerRpc(Vector3 position, float radius, EffectType effect) => SpawnExplosionVisual_ClientRpc(position, radius, effect);
 
-    public void SpawnExplosionVisual_ClientRpc(Vector3 position, float radius, EffectType effect) => EffectsSpawned++;
+    public void SpawnExplosionVisual_ClientRpc(Vector3 position, float radius, EffectType effect) { }
 
-    public void SpawnLightningEffect_Rpc(Vector3 from, Vector3 to) => EffectsSpawned++;
+    public void SpawnLightningEffect_Rpc(Vector3 from, Vector3 to) { }
 
-    public static void PlayHitParticles(SurfaceMaterial material, Vector3 point, Quaternion rotation, Vector3 direction, Transform parent, bool lethal, float size) => EffectsPlayed++;
+    public static void PlayHitParticles(SurfaceMaterial material, Vector3 point, Quaternion rotation, Vector3 direction, Transform parent, bool lethal, float size) { }
 
-    public static void PlaySurfaceSound(Event sound, SurfaceMaterial material, Vector3 position, bool local) => EffectsPlayed++;
+    public static void PlaySurfaceSound(Event sound, SurfaceMaterial material, Vector3 position, bool local) { }
 }
 
 public class Menu : MonoBehaviour
@@ -101,9 +92,7 @@ public class Menu : MonoBehaviour
 
 public static class Rumble
 {
-    public static float Strength { get; private set; }
-
-    public static void TimedPulse(float low, float high, float duration) => Strength = Mathf.Max(low, high);
+    public static void TimedPulse(float low, float high, float duration) { }
 }
 
 /// <summary>The Ouroboros objective: a run-wide grid stealer widens the grid of the gear that holds it.</summary>
@@ -155,7 +144,7 @@ public class PlayerControls
         public InputAction Aim { get; internal set; }
     }
 
-    public PlayerActions Player { get; } = new PlayerActions { Fire = new InputAction("Fire"), Aim = new InputAction("Aim") };
+    public PlayerActions Player { get; } = new PlayerActions { Fire = new InputAction(), Aim = new InputAction() };
 }
 
 public static class PlayerInput

@@ -2,7 +2,6 @@
 // written from the plug-in's calls. Gear spawning clones the catalogue prefab, spawns it on the network and sets it
 // up for its holder, as the plug-in's spawn patches expect; movement is plain velocity bookkeeping.
 using System;
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Unity.Netcode;
 using UnityEngine;
@@ -34,7 +33,6 @@ namespace Pigeon.Movement
         [SerializeField] private float noDamageTimeBeforeHealthRegenMultiplier = 1f;
         private float health = 100f;
         private Vector3 velocity;
-        private readonly Dictionary<object, string> stackDisplays = new Dictionary<object, string>();
 
         public RefAction<DamageData, IDamageSource> OnBeforeTakeDamage;
         public RefAction<float> OnSetMovementSpeed;
@@ -68,17 +66,6 @@ namespace Pigeon.Movement
         public TargetType Type => TargetType.Player;
         public float NormalizedHealth => maxHealth > 0f ? health / maxHealth : 0f;
 
-        /// <summary>The current move speed, after every OnSetMovementSpeed handler.</summary>
-        public float MoveSpeed
-        {
-            get
-            {
-                float speed = moveSpeed;
-                OnSetMovementSpeed?.Invoke(ref speed);
-                return speed;
-            }
-        }
-
         public Vector3 GetHealthbarPosition() => transform.position + Vector3.up * (halfHeight * 2f);
 
         public bool IsPlayer() => true;
@@ -109,9 +96,9 @@ namespace Pigeon.Movement
 
         public void DisableFallDamage() => FallDamageDisabled = true;
 
-        public void UpdateStackDisplay(object key, string text, Sprite icon, Color color, int stacks) => stackDisplays[key] = text + " x" + stacks;
+        public void UpdateStackDisplay(object key, string text, Sprite icon, Color color, int stacks) { }
 
-        public void RemoveStackDisplay(object key) => stackDisplays.Remove(key);
+        public void RemoveStackDisplay(object key) { }
 
         /// <summary>Server side: spawns the catalogue gear at allGearIndex into a slot and announces it to the clients.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -165,16 +152,13 @@ namespace Pigeon.Movement
 
         public Transform ArmsModelParent { get; set; }
         public Animator HeadAnimation { get; set; }
-        public Vector3 Rotation { get; private set; }
-        public float ExtraFOV { get; private set; }
-        public float Shake { get; private set; }
 
-        public void AddRotation(float x, float y, float z) => Rotation += new Vector3(x, y, z);
+        public void AddRotation(float x, float y, float z) { }
 
-        public void AddFOV(float amount) => ExtraFOV += amount;
+        public void AddFOV(float amount) { }
 
-        public void ShakeRotationMin(float amount) => Shake = Mathf.Max(Shake, amount);
+        public void ShakeRotationMin(float amount) { }
 
-        public void ShakeTranslateMin(float amount) => Shake = Mathf.Max(Shake, amount);
+        public void ShakeTranslateMin(float amount) { }
     }
 }

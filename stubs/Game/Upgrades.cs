@@ -267,14 +267,7 @@ public struct ModifierInfo
 
 public class SkinOverrideMaterial
 {
-    public object source;
-    public Material material;
-
-    public SkinOverrideMaterial(object source, Material material)
-    {
-        this.source = source;
-        this.material = material;
-    }
+    public SkinOverrideMaterial(object source, Material material) { }
 }
 
 /// <summary>Cosmetic property of a skin upgrade, applied to the gear's renderers.</summary>
@@ -442,18 +435,9 @@ public class StatData
     public string value;
     public string min;
     public string max;
-    public OverrideType overrideType;
-    public LabelType labelType;
-    public BoostParams boost;
-    public float multiplier = 1f;
     public int count = 1;
-    public float patternRatio = 1f;
 
-    public StatData(string text)
-    {
-        label = text;
-        labelType = LabelType.Default;
-    }
+    public StatData(string text) => label = text;
 
     public StatData(string label, string value, OverrideType overrideType, LabelType labelType, BoostParams boost)
         : this(label, value, null, null, overrideType, labelType, boost)
@@ -466,23 +450,15 @@ public class StatData
         this.value = value;
         this.min = min;
         this.max = max;
-        this.overrideType = overrideType;
-        this.labelType = labelType;
-        this.boost = boost;
     }
 
     public StatData WithMultiplier(float multiplier, int count)
     {
-        this.multiplier = multiplier;
         this.count = count;
         return this;
     }
 
-    public StatData WithPatternRatio(float ratio, bool invert)
-    {
-        patternRatio = invert && ratio != 0f ? 1f / ratio : ratio;
-        return this;
-    }
+    public StatData WithPatternRatio(float ratio, bool invert) => this;
 
     public string ToString(UpgradeInstance upgrade, bool showRange)
     {

@@ -116,10 +116,9 @@ namespace UnityEngine
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
-        public bool isPlaying { get; private set; }
 
-        public void Play() => isPlaying = clip != null;
-        public void Stop() => isPlaying = false;
+        public void Play() { }
+        public void Stop() { }
     }
 
     public class AudioListener : Behaviour { }
@@ -128,7 +127,6 @@ namespace UnityEngine
     {
         public AudioSpeakerMode speakerMode;
         public int dspBufferSize;
-        public int sampleRate;
     }
 
     public static class AudioSettings
@@ -137,7 +135,7 @@ namespace UnityEngine
         public static int outputSampleRate { get; set; } = 48000;
 
         public static AudioConfiguration GetConfiguration() =>
-            new AudioConfiguration { speakerMode = AudioSpeakerMode.Stereo, dspBufferSize = 1024, sampleRate = outputSampleRate };
+            new AudioConfiguration { speakerMode = AudioSpeakerMode.Stereo, dspBufferSize = 1024 };
     }
 
     public class Event
@@ -155,9 +153,6 @@ namespace UnityEngine
 
     public class GUIContent
     {
-        public GUIContent() { }
-        public GUIContent(string text) { this.text = text; }
-
         public string text { get; set; } = "";
     }
 
@@ -269,12 +264,11 @@ namespace UnityEngine.Animations
         internal class State
         {
             public double time;
-            public bool footIK = true;
         }
 
         public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip) => new AnimationClipPlayable { clip = clip, state = new State() };
 
-        public void SetApplyFootIK(bool value) => state.footIK = value;
+        public void SetApplyFootIK(bool value) { }
     }
 
     public struct AnimationPlayableOutput : IPlayableOutput
@@ -309,7 +303,7 @@ namespace UnityEngine.InputSystem
         public Keyboard()
         {
             foreach (Key k in Enum.GetValues(typeof(Key)))
-                if (k != Key.None) keys[k] = new KeyControl(k);
+                if (k != Key.None) keys[k] = new KeyControl();
         }
 
         public static Keyboard current { get; set; } = new Keyboard();
@@ -322,8 +316,8 @@ namespace UnityEngine.InputSystem
         public KeyControl escapeKey => keys[Key.Escape];
         public KeyControl f8Key => keys[Key.F8];
         public KeyControl f9Key => keys[Key.F9];
-        public KeyControl shiftKey => new KeyControl(Key.None, keys[Key.LeftShift], keys[Key.RightShift]);
-        public KeyControl ctrlKey => new KeyControl(Key.None, keys[Key.LeftCtrl], keys[Key.RightCtrl]);
+        public KeyControl shiftKey => new KeyControl(keys[Key.LeftShift], keys[Key.RightShift]);
+        public KeyControl ctrlKey => new KeyControl(keys[Key.LeftCtrl], keys[Key.RightCtrl]);
 
         public void SetKey(Key key, bool down) => keys[key].Set(down);
     }
@@ -333,9 +327,6 @@ namespace UnityEngine.InputSystem
     {
         private readonly ButtonControl control = new ButtonControl();
 
-        public InputAction(string name = null) { this.name = name; }
-
-        public string name { get; }
         public bool IsPressed() => control.isPressed;
         public bool WasPressedThisFrame() => control.wasPressedThisFrame;
         public void Set(bool down) => control.Set(down);
@@ -344,8 +335,6 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.InputSystem.Controls
 {
-    using UnityEngine.InputSystem;
-
     public class ButtonControl
     {
         private bool pressed;
@@ -366,9 +355,8 @@ namespace UnityEngine.InputSystem.Controls
     {
         private readonly KeyControl[] parts;
 
-        internal KeyControl(Key key, params KeyControl[] parts) { keyCode = key; this.parts = parts; }
+        internal KeyControl(params KeyControl[] parts) => this.parts = parts;
 
-        public Key keyCode { get; }
         public override bool isPressed => parts.Length > 0 ? parts.Any(p => p.isPressed) : base.isPressed;
         public override bool wasPressedThisFrame => parts.Length > 0 ? parts.Any(p => p.wasPressedThisFrame) : base.wasPressedThisFrame;
     }

@@ -1,5 +1,5 @@
 // Plain stand-in for the Unity engine's physics queries, written for the KatanaMod plug-in: overlap, ray and sphere-cast
-// queries computed against the sphere, box and capsule colliders that exist in the stand-in scene. No simulation runs.
+// queries computed against the sphere and box colliders that exist in the stand-in scene. No simulation runs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,21 +12,8 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
-        public float mass { get; set; } = 1f;
-        public Vector3 velocity { get; set; }
 
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            if (isKinematic) return;
-            float dt = Time.deltaTime;
-            switch (mode)
-            {
-                case ForceMode.Force: velocity += force * (dt / mass); break;
-                case ForceMode.Acceleration: velocity += force * dt; break;
-                case ForceMode.Impulse: velocity += force / mass; break;
-                default: velocity += force; break;
-            }
-        }
+        public void AddForce(Vector3 force, ForceMode mode) { }
     }
 
     public abstract class Collider : Component
@@ -86,42 +73,6 @@ namespace UnityEngine
         }
     }
 
-    public class CapsuleCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
-
-        private void Segment(out Vector3 a, out Vector3 b, out float r)
-        {
-            Vector3 axis = direction == 0 ? Vector3.right : direction == 2 ? Vector3.forward : Vector3.up;
-            r = radius * MaxScale;
-            float half = Mathf.Max(0f, height * 0.5f - radius);
-            a = transform.TransformPoint(center + axis * half);
-            b = transform.TransformPoint(center - axis * half);
-        }
-
-        public override Vector3 ClosestPoint(Vector3 p)
-        {
-            Segment(out var a, out var b, out float r);
-            Vector3 s = Physics.ClosestOnSegment(a, b, p), d = p - s;
-            return d.sqrMagnitude <= r * r ? p : s + d.normalized * r;
-        }
-
-        public override Bounds bounds
-        {
-            get
-            {
-                Segment(out var a, out var b, out float r);
-                var bb = new Bounds(a, Vector3.one * 2f * r);
-                bb.Encapsulate(b - Vector3.one * r);
-                bb.Encapsulate(b + Vector3.one * r);
-                return bb;
-            }
-        }
-    }
-
     public struct RaycastHit
     {
         public Collider collider { get; internal set; }
@@ -129,7 +80,6 @@ namespace UnityEngine
         public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
         public Rigidbody rigidbody => collider?.attachedRigidbody;
-        public Transform transform => collider?.transform;
     }
 
     public static class Physics
@@ -181,23 +131,6 @@ namespace UnityEngine
                 Vector3 s = (point0 + point1) * 0.5f;
                 for (int i = 0; i < 8; i++) s = ClosestOnSegment(point0, point1, c.ClosestPoint(s));
                 return (c.ClosestPoint(s) - s).sqrMagnitude <= radius * radius;
-            });
-            return Fill(hits, results);
-        }
-
-        private static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-        {
-            var inv = Quaternion.Inverse(orientation);
-            var hits = Candidates(mask, q).Where(c =>
-            {
-                Vector3 p = center;
-                for (int i = 0; i < 8; i++)
-                {
-                    Vector3 l = inv * (c.ClosestPoint(p) - center);
-                    l = new Vector3(Mathf.Clamp(l.x, -halfExtents.x, halfExtents.x), Mathf.Clamp(l.y, -halfExtents.y, halfExtents.y), Mathf.Clamp(l.z, -halfExtents.z, halfExtents.z));
-                    p = center + orientation * l;
-                }
-                return (c.ClosestPoint(p) - p).sqrMagnitude <= 1e-6f;
             });
             return Fill(hits, results);
         }

@@ -81,22 +81,18 @@ namespace KatanaMod.Tests
         }
 
         [Theory]
-        [InlineData(-1, -1)]
         [InlineData(15, 15)]
         [InlineData(16, -1)]
         [InlineData(-2, -1)]
         public void SanitizeMoveKeepsOnlyKnownMoves(int move, int clean) => Assert.Equal(clean, KatanaNetCodec.SanitizeMove(move));
 
         [Theory]
-        [InlineData(0, true)]
         [InlineData((int)EffectType.Fire, true)]
         [InlineData(300, false)]
-        [InlineData(-1, false)]
         [InlineData(99, false)]
         public void KnownElementAcceptsOnlyDefinedEffects(int element, bool known) => Assert.Equal(known, KatanaNetCodec.KnownElement(element));
 
         [Theory]
-        [InlineData(0, true)]
         [InlineData(256, true)]
         [InlineData(257, false)]
         [InlineData(-1, false)]

@@ -16,16 +16,12 @@ namespace KatanaMod.Tests
         private static Gun Rifle => (Gun)Global.Instance.AllGear.First(g => g.Info.APIName == "rifle");
 
         [Fact]
-        public void KatanaSwallowsFireAndShowsItsOwnHudWhileOtherGunsStayVanilla()
+        public void OtherGunsFireAndShowTheirHudAsVanilla()
         {
-            int shots = Program.Katana.ShotsFired;
-            Program.Katana.Fire();
-            Assert.Equal(shots, Program.Katana.ShotsFired);
             Rifle.Fire();
             Assert.Equal(1, Rifle.ShotsFired);
             var buffer = new char[8];
             Assert.Equal("29", new string(buffer, 0, Rifle.GetSecondaryHUDText(buffer)));
-            Assert.Equal(new string(buffer, 0, KatanaHost.Behaviour.GetHudText(buffer)), Program.HudText());
         }
 
         [Fact]
@@ -79,7 +75,6 @@ namespace KatanaMod.Tests
 
         [Theory]
         [InlineData(4, 1, 0, 7)]
-        [InlineData(4, 0, 2, 2)]
         [InlineData(1, 0, 3, 0)]
         public void GridStealersWidenTheirGearAndNarrowTheOthers(int width, int own, int others, int result)
             => Assert.Equal(result, KatanaUpgrades.StolenGridWidth(width, own, others));

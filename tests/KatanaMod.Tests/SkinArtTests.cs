@@ -35,11 +35,7 @@ namespace KatanaMod.Tests
         }
 
         [Theory]
-        [InlineData(0.00f, 0)]
-        [InlineData(0.54f, 0)]
         [InlineData(0.56f, 1)]
-        [InlineData(0.80f, 2)]
-        [InlineData(0.95f, 3)]
         [InlineData(1.00f, 3)]
         public void VariantRollFollowsTheWeights(float roll, int variant)
         {

@@ -1,8 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using CommonServiceLocator;
 using DriverDistributor.Common.Messages;
 using DriverDistributor.Common.Models;
 using DriverDistributor.Common.ViewModels;
+using DriverDistributor.Creator.Services;
 using DriverDistributor.Creator.ViewModels;
 using GalaSoft.MvvmLight.Messaging;
 using Xunit;
@@ -52,6 +59,34 @@ namespace DriverDistributor.Creator.Tests
             Assert.Equal("M1", driverTask.Printer.Name);
             Assert.Equal("64bit", driverTask.Driver.OS);
             Assert.Equal("pw", driverTask.Settings.LockSettingInfo.LockSettingPassword);
+        }
+
+        [Fact]
+        public async Task TwoTasksOnOneCatalogueDriverKeepTheirOwnPlatformAndFolder()
+        {
+            var locator = new ViewModelLocator();
+            var catalogueDriver = new Driver { Name = "KX DRIVER", Version = "1.0", Location = "https://host/components/S1/kx.zip" };
+            var tasks = new List<DriverTask>();
+            foreach (var os in new[] { "32bit", "64bit" })
+            {
+                // Each wizard run copies the driver into a new folder, sets it and sends it on, as DriverSelectionViewModel does.
+                catalogueDriver.ActualLocation = Path.Combine(_driverFolder, os);
+                Directory.CreateDirectory(Path.Combine(catalogueDriver.ActualLocation, os));
+                File.WriteAllText(Path.Combine(catalogueDriver.ActualLocation, os, "OEMSETUP.INF"), os);
+                Messenger.Default.Send(new ResetViewModelMessage(ViewModelName.DriverConfigurationScreen));
+                Messenger.Default.Send(new SelectedDriverMessage(catalogueDriver));
+                Messenger.Default.Send(new SelectedDeviceMessage(new DeviceViewModel { Name = "M1" }));
+                locator.DriverConfigurationViewModel.SelectedOs = os;
+                tasks.Add(locator.DriverConfigurationViewModel.CreateDriverTask());
+            }
+            Assert.Equal(new[] { "32bit", "64bit" }, tasks.Select(t => t.Driver.OS));
+
+            var output = Path.Combine(_driverFolder, "package.exe");
+            await ServiceLocator.Current.GetInstance<IPackageGeneratorService>().Generate(new DriverTaskHolder { DriverTasks = tasks }, output, false, CancellationToken.None);
+            using (var archive = ZipFile.OpenRead(output))
+            {
+                Assert.Equal(new[] { "Drivers/1/32bit/OEMSETUP.INF", "Drivers/2/64bit/OEMSETUP.INF" }, archive.Entries.Select(e => e.FullName).Where(n => n.StartsWith("Drivers/")));
+            }
         }
 
         [Theory]

@@ -73,9 +73,10 @@ namespace DriverDistributor.Creator.ViewModels
                 // closes that dialog when it finishes, which ends the await on the Show call.
                 var uiTask = Task.Run(async () =>
                 {
-                    // BACKUP_MULTIPLE tasks are skipped here. If the file holds only those, no
-                    // client is requested and the dialog closes after the delay alone.
-                    var printerTask = tasks.FirstOrDefault(driverTask => driverTask.Type != DriverAction.BACKUP_MULTIPLE);
+                    // BACKUP_MULTIPLE tasks and tasks with no printer (Zip) are skipped here. If the
+                    // file holds only those, no client is requested and the dialog closes after the
+                    // delay alone.
+                    var printerTask = tasks.FirstOrDefault(driverTask => driverTask.Type != DriverAction.BACKUP_MULTIPLE && driverTask.Printer != null);
 
                     if (printerTask != null)
                     {
@@ -210,13 +211,13 @@ namespace DriverDistributor.Creator.ViewModels
 
             DriverConfigurationScreen driverConfigurationScreen = new DriverConfigurationScreen();
 
-            // BACKUP_MULTIPLE tasks have no single printer to show, so the dialog title uses the
-            // filter and type text instead.
-            var selectedDriverAction = selected.Type == DriverAction.BACKUP_MULTIPLE ? selected.FilterTypePlusType : selected.Printer.Name;
+            // BACKUP_MULTIPLE tasks have no single printer to show, and Zip tasks none at all, so
+            // the dialog title uses the filter and type text instead.
+            var selectedDriverAction = selected.Type == DriverAction.BACKUP_MULTIPLE || selected.Printer == null ? selected.FilterTypePlusType : selected.Printer.Name;
             var selectedDriverDeviceViewModel = new DeviceViewModel
             {
-                Name = selected.Printer.Name,
-                Image = selected.Printer.Image,
+                Name = selected.Printer?.Name,
+                Image = selected.Printer?.Image,
             };
 
             // Before editing, make sure the saved port is usable on this machine. A KCO port that

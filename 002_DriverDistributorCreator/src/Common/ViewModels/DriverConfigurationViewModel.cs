@@ -205,15 +205,17 @@ namespace DriverDistributor.Common.ViewModels
                 return null;
             }
 
-            if (Driver != null && SelectedOs != null)
+            // Each task holds a copy: another wizard run on the same catalogue driver sets that driver's ActualLocation.
+            var driver = JsonConvert.DeserializeObject<Driver>(JsonConvert.SerializeObject(Driver));
+            if (driver != null && SelectedOs != null)
             {
-                Driver.OS = SelectedOs;
+                driver.OS = SelectedOs;
             }
 
             return new DriverTask
             {
                 Type = Action,
-                Driver = Driver,
+                Driver = driver,
                 Printer = Device == null ? null : new Printer { Name = Device.Name, Image = Device.Image },
                 Settings = Settings,
                 FilterType = FilterType,

@@ -341,7 +341,7 @@ public class DiscoveryAndSelectionTests : IDisposable
         public void Enqueue(object content, object? actionContent, Action? actionHandler) => Shown.Add((content, actionContent));
     }
 
-    private sealed class Navigation : INavigationService
+    internal sealed class Navigation : INavigationService
     {
         public List<(Type, string)> Forward { get; } = new();
         public List<string> Back { get; } = new();

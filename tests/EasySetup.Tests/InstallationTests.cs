@@ -114,17 +114,16 @@ namespace EasySetup.Tests
             Assert.Equal("ADDPRN -p \"M1#\\KX\" -d \"M1 KX\" -port \"127.0.0.1\"", commands[1]);
         }
 
-        [Theory]
-        [InlineData(ComponentType.SCANNER, "WIA Driver", "ADDWIA -i")]
-        public async Task LocalPackageGoesThroughTheToolByKind(ComponentType type, string name, string command)
+        [Fact]
+        public async Task LocalWiaPackageGoesThroughTheTool()
         {
             var pnf = Path.Combine(_folder, "local.pnf");
             File.WriteAllText(pnf, "[Information]");
-            var operation = NewOperation(new Component { Name = name, Type = type, Location = pnf });
+            var operation = NewOperation(new Component { Name = "WIA Driver", Type = ComponentType.SCANNER, Location = pnf });
 
             Assert.Equal(OperationStatus.INSTALLED, await _service.Install(operation));
-            Assert.StartsWith($"{command} \"{pnf}\"", Assert.Single(Commands()));
-            Assert.Equal(name, operation.Component.FullName);
+            Assert.StartsWith($"ADDWIA -i \"{pnf}\"", Assert.Single(Commands()));
+            Assert.Equal("WIA Driver", operation.Component.FullName);
         }
 
         [Fact]

@@ -28,7 +28,7 @@ public class NetworkSetupTests : IDisposable
 {
     private readonly DeviceEndpoint _device = new();
     private readonly WifiSettingService _service = new(new LocalizationService());
-    private readonly Navigation _navigation = new();
+    private readonly DiscoveryAndSelectionTests.Navigation _navigation = new();
     private readonly List<object> _recipients = new();
 
     public NetworkSetupTests()
@@ -178,16 +178,6 @@ public class NetworkSetupTests : IDisposable
     {
         _recipients.Add(recipient);
         return recipient;
-    }
-
-    private sealed class Navigation : INavigationService
-    {
-        public List<(Type, string)> Forward { get; } = new();
-        public List<string> Back { get; } = new();
-
-        public void NavigateTo(Type viewModelType, string step) => Forward.Add((viewModelType, step));
-
-        public void NavigateBack(string step) => Back.Add(step);
     }
 
     /// <summary>

@@ -80,7 +80,15 @@ namespace DriverDistributor.Creator.Services
             {
                 // Each pass searches the whole subtree, so the folders searched earlier are
                 // searched again on every step up.
-                var pnfFiles = Directory.GetFiles(location, fileName, SearchOption.AllDirectories);
+                string[] pnfFiles;
+                try
+                {
+                    pnfFiles = Directory.GetFiles(location, fileName, SearchOption.AllDirectories);
+                }
+                catch (System.UnauthorizedAccessException)
+                {
+                    return null;
+                }
                 if (pnfFiles.FirstOrDefault() != null)
                 {
                     return Path.GetFullPath(location);

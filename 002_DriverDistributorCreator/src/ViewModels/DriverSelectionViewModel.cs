@@ -219,7 +219,20 @@ namespace DriverDistributor.Creator.ViewModels
             Task.Run(async () =>
             {
                 await service.StartDownload(cts.Token);
-            });
+            }).ContinueWith(t =>
+            {
+                if (cts.IsCancellationRequested)
+                {
+                    return;
+                }
+                var error = t.Exception.GetBaseException();
+                Log.Error(error, "Error while downloading package {Package}", SelectedDriver.Location);
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    DialogUtility.Close(error.Message);
+                });
+                MessagingUtility.ShowMessage(error.Message);
+            }, TaskContinuationOptions.OnlyOnFaulted);
 
             // This watcher polls every 500 ms until the token is cancelled. It warns and stops
             // after the first failed network check, but it does not cancel the download itself.
@@ -350,7 +363,20 @@ namespace DriverDistributor.Creator.ViewModels
                 });
 
                 SelectedDriver.ActualLocation = tempLocation;
-            });
+            }).ContinueWith(t =>
+            {
+                if (cts.Token.IsCancellationRequested)
+                {
+                    return;
+                }
+                var error = t.Exception.GetBaseException();
+                Log.Error(error, "Error while preparing driver package {Location}", SelectedDriver.Location);
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    DialogUtility.Close(error.Message);
+                });
+                MessagingUtility.ShowMessage(error.Message);
+            }, TaskContinuationOptions.OnlyOnFaulted);
 
             var res = await DialogUtility.Show(LResource.PREPARING, message, icon: MessageDialogIconEnum.Loading, button: MessageDialogButtonEnum.Cancel);
             // Any result other than "Copied" counts as a cancel and stops the copy at the next

@@ -89,9 +89,15 @@ namespace DriverDistributor.Creator.ViewModels
         private void ShowLogs()
         {
             // Logs are read from a "logs" folder next to the executing assembly, limited to files
-            // whose name contains "creator", newest write time first. EnumerateFiles throws
-            // DirectoryNotFoundException when the folder is absent.
-            var fileNames = Directory.EnumerateFiles(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "logs"), "*creator*.log")
+            // whose name contains "creator", newest write time first. When the folder is absent,
+            // nothing is opened.
+            var logsPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "logs");
+            if (!Directory.Exists(logsPath))
+            {
+                return;
+            }
+
+            var fileNames = Directory.EnumerateFiles(logsPath, "*creator*.log")
                 .OrderByDescending(s => new FileInfo(s).LastWriteTime);
 
             // When no log matches, nothing is opened.

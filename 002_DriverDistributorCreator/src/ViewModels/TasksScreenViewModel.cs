@@ -78,9 +78,16 @@ namespace DriverDistributor.Creator.ViewModels
                     // delay alone.
                     var printerTask = tasks.FirstOrDefault(driverTask => driverTask.Type != DriverAction.BACKUP_MULTIPLE && driverTask.Printer != null);
 
-                    if (printerTask != null)
+                    try
                     {
-                        var httpClient = await NetworkService.GetHttpClient(printerTask.Printer.Image);
+                        if (printerTask != null)
+                        {
+                            var httpClient = await NetworkService.GetHttpClient(printerTask.Printer.Image);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Serilog.Log.Error(ex, "Unable to get the client while loading the file.");
                     }
 
                     // Closing the dialog has to happen on the UI thread, so it goes through the

@@ -79,6 +79,10 @@ public class DiscoveryAndSelectionTests : IDisposable
         Assert.Equal(new[] { "KX DRIVER", "Remote Work Assistant" }, components.Select(c => c.Name));
         Assert.Equal($"http://127.0.0.1:{_port}/components/S1/kx.exe", components[0].PackageUrl);
         await Assert.ThrowsAsync<ModelNotFoundException>(() => _dam.RetrieveComponents("ModelZ"));
+        // Without a Remote Work Assistant package for the series, the other recommended components still come.
+        File.Delete(Path.Combine(_folder, "components", "S1", "rwa.zip"));
+        File.Delete(Path.Combine(_folder, "components", "S1", "rwa.zip.metadata.json"));
+        Assert.Equal(new[] { "KX DRIVER" }, (await _dam.RetrieveRecommendedComponents("ModelA")).Select(c => c.Name));
     }
 
     [Fact]

@@ -49,10 +49,10 @@ namespace EasySetup.Services
             //For models with Remote Work Assistant as supported OPE, install RWA component.
             if (deviceModel.IsRWASupported)
             {
-                // First throws when no component has that exact name. If Remote Work Assistant is
+                // Nothing is added when no component has that exact name. If Remote Work Assistant is
                 // already recommended, it ends up in the list twice.
-                Component rwaComponent = allComponents.Where(c => c.Name.Equals("Remote Work Assistant")).First();
-                recommendedComponents.Add(rwaComponent);
+                Component? rwaComponent = allComponents.Where(c => c.Name.Equals("Remote Work Assistant")).FirstOrDefault();
+                if (rwaComponent != null) recommendedComponents.Add(rwaComponent);
             }
 
             // The null check and the device-type filter apply to the added Remote Work Assistant

@@ -127,10 +127,10 @@ namespace EasySetup.Services
         public static async Task<HttpClient> GetHttpClient(string url)
         {
             var handler = await GetHttpClientHandler(url);
-            // Callers that need the shared handler should not dispose this client.
+            // Callers may dispose this client; the shared handler stays usable.
             if (handler == null) handler = _defaultHttpClientHandler;
-            // The client owns the handler; disposing the client disposes the cached handler too.
-            var client = new HttpClient(handler, true);
+            // The client does not own the handler; disposing the client leaves the cached handler alive.
+            var client = new HttpClient(handler, false);
 
             return client;
         }

@@ -322,7 +322,7 @@ namespace EasySetup.Services
                 // Open printer handle
                 nRet = OpenPrinter(sPrinterName, out hPrinter, ref defaults);
                 // Either a zero return or a null handle means the printer could not be opened.
-                if (nRet == 0 || hPrinter.ToInt32() == 0)
+                if (nRet == 0 || hPrinter == IntPtr.Zero)
                 {
                     // Error 5 is access denied, which needs administrator rights for full printer
                     // access.
@@ -337,15 +337,14 @@ namespace EasySetup.Services
                     return bStatus;
                 }
                 // set china red enabled flag
-                SetPrinterDataEx(hPrinter, "PrinterDriverData", "ChinaRedEnabled", 4, BitConverter.GetBytes(1), 4);
-                if (GetLastError() != 0)
+                if (SetPrinterDataEx(hPrinter, "PrinterDriverData", "ChinaRedEnabled", 4, BitConverter.GetBytes(1), 4) != 0)
                 {
                     errorMessage = "Unable to enable china red in the printer data.";
                 }
                 // The return value reflects only whether the printer opened; a failed write still
                 // returns true, with its message in errorMessage.
                 bStatus = Convert.ToBoolean(nRet);
-                if (hPrinter.ToInt32() != 0)
+                if (hPrinter != IntPtr.Zero)
                 {
                     // Close printer handle
                     ClosePrinter(hPrinter);

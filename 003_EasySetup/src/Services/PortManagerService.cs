@@ -208,7 +208,7 @@ namespace EasySetup.Services
                 try
                 {
                     //Make a call to "AddPort".
-                    if (!XcvDataW(hXcv, "AddPort", pPortData, cbPortData, out _, 0, out _, out uint retVal))
+                    if (!XcvDataW(hXcv, "AddPort", pPortData, cbPortData, out _, 0, out _, out uint retVal) || retVal != 0)
                     {
                         Log.Error("Could not add port (error code " + retVal + ")!");
                         return false;

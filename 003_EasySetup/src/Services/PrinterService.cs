@@ -130,7 +130,7 @@ public class PrinterService : IPrinterService
             int nReturn = 0;
             var handle = IntPtr.Zero;
 
-            defaults.DesiredAccess = PRINTER_ACCESS_USE;
+            defaults.DesiredAccess = PRINTER_ALL_ACCESS;
 
             nReturn = OpenPrinter(sPrinterName, out handle, ref defaults);
 
@@ -148,19 +148,17 @@ public class PrinterService : IPrinterService
                 return bSuccess;
             }
 
-            SetPrinterData(handle, "StatusMonitor", 4, BitConverter.GetBytes(1), 4);
-            SetPrinterData(handle, "PrintNotify", 4, BitConverter.GetBytes(1), 4);
+            var nStatusResult = SetPrinterData(handle, "StatusMonitor", 4, BitConverter.GetBytes(1), 4);
+            var nNotifyResult = SetPrinterData(handle, "PrintNotify", 4, BitConverter.GetBytes(1), 4);
 
-            // The error is read through GetLastError instead of the return values of
-            // SetPrinterData, so the result depends on the last error left by earlier calls.
-            if (GetLastError() != 0)
+            // The error is read from the return values of SetPrinterData.
+            if (nStatusResult != 0 || nNotifyResult != 0)
             {
                 errorMessage = ("Unable to set shared printer settings.");
             }
 
-            // Success here reflects only whether OpenPrinter worked, not whether the data writes
-            // did.
-            bSuccess = Convert.ToBoolean(nReturn);
+            // Success here reflects whether OpenPrinter and both data writes worked.
+            bSuccess = Convert.ToBoolean(nReturn) && nStatusResult == 0 && nNotifyResult == 0;
 
             if (handle != IntPtr.Zero)
             {

@@ -368,7 +368,7 @@ namespace EasySetup.Services
                 OperationStatus status = _installationService.GetInstalledUtilities().Any(c => c.Name.Equals(component.Name)) ? OperationStatus.FAILED : OperationStatus.UNINSTALLED;
 
                 // Leftover Start Menu and install folders are deleted only after the registry no
-                // longer lists the component. The task result is UNINSTALLED either way.
+                // longer lists the component. The task result is that computed status.
                 if (status == OperationStatus.UNINSTALLED)
                 {
                     var startMenuShortcut = Path.Combine(startMenuPath, component.Name);
@@ -386,7 +386,7 @@ namespace EasySetup.Services
 
                 Log.Information("Uninstalling {ComponentName}: Command: {Command} ===== Returns: {Response}", component.Name, command, res);
 
-                tcs.SetResult(OperationStatus.UNINSTALLED);
+                tcs.SetResult(status);
                 return tcs.Task;
             }
             catch (Exception e)

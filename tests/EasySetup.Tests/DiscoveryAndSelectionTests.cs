@@ -109,6 +109,11 @@ public class DiscoveryAndSelectionTests : IDisposable
         Assert.Empty(viewModel.FilteredDeviceList);
         viewModel.CancelDiscoveryCommand.Execute(null);
         Assert.False(viewModel.IsErrorState);
+        // A run that fails, here on a server that serves no models, ends as well and shows the error state.
+        Directory.Delete(Path.Combine(_folder, "images"), true);
+        viewModel.DiscoverDevicesCommand.Execute(null);
+        await Until(() => viewModel.IsErrorState);
+        Assert.False(viewModel.IsLoading);
     }
 
     [Fact]

@@ -178,6 +178,8 @@ namespace EasySetup.ViewModels
             catch(Exception ex)
             {
                 Log.Error("Error occurred while discovering devices: " + ex.Message);
+                IsLoading = false;
+                IsErrorState = FilteredDeviceList.Any() == false && DeviceList.Any() == false && cancellationSource.IsCancellationRequested == false;
             }
             finally
             {

@@ -208,8 +208,8 @@ public partial class LicenseAgreementViewModel : ObservableRecipient
 
     void SetRichTextBoxFlowDirection(string eulaLanguageCode, string selectedLanguageValue)
     {
-        // Only Hebrew and Arabic selections change the direction; for any other choice
-        // RichTextBoxContentFlow keeps its previous value. A right-to-left choice whose EULA came
+        // Only Hebrew and Arabic selections can give right to left; any other choice
+        // sets RichTextBoxContentFlow to left to right. A right-to-left choice whose EULA came
         // back in another language is shown left to right.
         if (selectedLanguageValue.Equals("he") || selectedLanguageValue.Equals("ar"))
         {
@@ -221,6 +221,10 @@ public partial class LicenseAgreementViewModel : ObservableRecipient
             {
                 RichTextBoxContentFlow = "LeftToRight";
             }
+        }
+        else
+        {
+            RichTextBoxContentFlow = "LeftToRight";
         }
     }
 

@@ -90,6 +90,12 @@ namespace EasySetup.ViewModels
                 SelectedHash = snmpSettings.Hash;
                 SelectedEncryption = snmpSettings.Encryption;
                 Timeout = snmpSettings.Timeout;
+
+                if (IsV1V2)
+                {
+                    ClearErrors();
+                    ValidateReadCommunity();
+                }
             }
         }
 
@@ -226,12 +232,14 @@ namespace EasySetup.ViewModels
         private void AuthenticationPasswordChanged(PasswordBox parameter)
         {
             ValidateAuthPassword();
+            EnableSaveButton();
         }
 
         [RelayCommand]
         private void PrivacyPasswordChanged(PasswordBox parameter)
         {
             ValidatePrivPassword();
+            EnableSaveButton();
         }
 
         [RelayCommand]

@@ -30,8 +30,8 @@ namespace EasySetup.Views
         private readonly Stack<Stepper> _steppers = new();
 
         /// <summary>
-        /// Stays false until a SetupCompleteMessage arrives; until then every close attempt is
-        /// cancelled and asks for confirmation.
+        /// Stays false until a SetupCompleteMessage arrives or exit is confirmed; until then every
+        /// close attempt is cancelled and asks for confirmation.
         /// </summary>
         private bool isSetupCompleted = false;
 
@@ -78,6 +78,7 @@ namespace EasySetup.Views
                         var wifiSettingService = Ioc.Default.GetService<IWifiSettingService>()!;
                         await wifiSettingService.RevertAccessPointOfPCAfterExit();
 
+                        isSetupCompleted = true;
                         Close();
                     }
 

@@ -984,6 +984,10 @@ namespace KatanaMod
                     content.SetActive(visible);
                     // A visibility change cancels any running swing and removes the swing tint.
                     swingTimer = 0f;
+                    foreach (Fx f in systems)
+                    {
+                        f.ApplyRate(false, FpMul);
+                    }
                     ThemeTint(false);
                     if (!visible)
                     {

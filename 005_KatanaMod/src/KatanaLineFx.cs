@@ -372,6 +372,7 @@ internal sealed class KatanaLineFx : MonoBehaviour
                 }
 
                 lr.SetPositions(it.pts);
+                lr.widthCurve = AnimationCurve.Constant(0f, 1f, 1f);
                 // The width scales with radius relative to the default 3.5 m and is clamped
                 // between 0.5× and 2×.
                 float w = Mathf.Lerp(0.28f, 0.05f, s) * Mathf.Clamp(it.size / 3.5f, 0.5f, 2f);

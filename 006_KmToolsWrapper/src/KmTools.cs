@@ -28,9 +28,8 @@ namespace KmToolsWrapper
             }
 
             ToolsLocation     = toolsLocation;
-            // The tool starts here, so WorkingDirectory, DomainName, UserName and Password set
-            // after construction do not affect this process.
-            ConnectToAPILib();
+            // The tool starts on first use, so WorkingDirectory, DomainName, UserName and Password
+            // set after construction apply to this process.
         }
 
         public string ToolsLocation
@@ -82,6 +81,10 @@ namespace KmToolsWrapper
 
         public bool IsConnected()
         {
+            if (pipeClient == null)
+            {
+                ConnectToAPILib();
+            }
             return pipeClient.IsConnected;
         }
 
@@ -144,6 +147,10 @@ namespace KmToolsWrapper
 
         private bool SendMessage(string message)
         {
+            if (pipeClient == null)
+            {
+                ConnectToAPILib();
+            }
             if (!pipeClient.IsConnected)
             {
                 throw new FileNotFoundException("Pipe is not connected");

@@ -27,6 +27,14 @@ namespace KmToolsWrapper.Tests
 
             Assert.Equal("PLUGINS 0", kmTools.ProcessSingleCommand($"PLUGINS -ENABLE -p \"Dev\" -dll \"{Stub}\""));
             kmTools.Dispose();
+
+            // A working directory set after construction is the one the tool runs in.
+            var folder = Directory.CreateTempSubdirectory("kmtools-").FullName;
+            File.WriteAllText(Path.Combine(folder, "Plug.dll"), "plugin");
+            kmTools = new KmTools(Stub) { WorkingDirectory = folder };
+            Assert.Equal("PLUGINS 0", kmTools.ProcessSingleCommand("PLUGINS -ENABLE -p \"Dev\" -dll \"Plug.dll\""));
+            kmTools.Dispose();
+            Directory.Delete(folder, true);
         }
 
         [Fact]

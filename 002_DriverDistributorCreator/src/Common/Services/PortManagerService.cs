@@ -167,7 +167,7 @@ namespace DriverDistributor.Common.Services
 
                 try
                 {
-                    if (!XcvDataW(hXcv, "AddPort", pPortData, cbPortData, out _, 0, out _, out uint retVal))
+                    if (!XcvDataW(hXcv, "AddPort", pPortData, cbPortData, out _, 0, out _, out uint retVal) || retVal != 0)
                     {
                         Log.Error("Could not add port (error code " + retVal + ")!");
                         return false;

@@ -60,8 +60,13 @@ public partial class MainViewModel : ObservableRecipient
     private void ShowLogs()
     {
         var logsDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs");
+        if (!Directory.Exists(logsDir))
+        {
+            return;
+        }
+
         // Newest first by last write time, so the log Serilog is still writing to is usually the
-        // one opened. Throws if the logs folder does not exist.
+        // one opened.
         var logs = Directory.EnumerateFiles(logsDir, "*printersetup*.log")
                             .OrderByDescending(f => new FileInfo(f).LastWriteTime);
 

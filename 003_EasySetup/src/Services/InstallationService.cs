@@ -120,7 +120,7 @@ public class InstallationService : IInstallationService
             {
                 installed.AddRange(GetInstalledUtilities());
             }
-            return (IEnumerable<Component>)installed;
+            return installed;
         }, ct);
     }
 

@@ -334,7 +334,7 @@ public class KmInstallIniReaderService : IKmInstallIniReaderService
         byte[] buffer = new byte[2048];
         // The Win32 call returns the section as NUL-separated entries in a fixed 2048-byte buffer,
         // and a longer section is truncated.
-        GetPrivateProfileSection("RWA_SUPPORTED_MODELS", buffer, 2048, path);
+        GetPrivateProfileSection(RWA_SUPPORTED_MODELS, buffer, 2048, path);
         string[] tmp = Encoding.ASCII.GetString(buffer).Trim('\0').Split('\0');
         // The whole entry is compared exactly and case-sensitively, so a "key=value" line only
         // matches if the model name equals the full line.

@@ -55,8 +55,8 @@ namespace EasySetup
         {
             // If no directory is found, the empty fallback makes the log path relative to the
             // working directory, e.g. "logs\printersetup.log".
-            var logFilePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? string.Empty;
-            var logFile = Path.Combine(logFilePath, "logs", "printersetup.log");
+            var appDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? string.Empty;
+            var logFile = Path.Combine(appDirectory, "logs", "printersetup.log");
             // Set up in the static constructor so the logger exists before the handlers and
             // services run. Serilog rolls the file daily and adds the date to its name. It keeps
             // 31 files and caps each at 1,073,741,824 bytes (1 GiB); past that cap, writes to the

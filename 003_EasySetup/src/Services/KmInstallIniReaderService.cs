@@ -322,8 +322,8 @@ public class KmInstallIniReaderService : IKmInstallIniReaderService
     /// </summary>
     public bool CheckRWASupport(string modelName)
     {
-        var argsIni =  System.Reflection.Assembly.GetExecutingAssembly().Location;
-        var path = Path.Combine(Path.GetDirectoryName(argsIni), "Resources", "Configs", "kpst.ini");
+        var assemblyLocation =  System.Reflection.Assembly.GetExecutingAssembly().Location;
+        var path = Path.Combine(Path.GetDirectoryName(assemblyLocation), "Resources", "Configs", "kpst.ini");
 
         if (!File.Exists(path))
         {
@@ -335,10 +335,10 @@ public class KmInstallIniReaderService : IKmInstallIniReaderService
         // The Win32 call returns the section as NUL-separated entries in a fixed 2048-byte buffer,
         // and a longer section is truncated.
         GetPrivateProfileSection(RWA_SUPPORTED_MODELS, buffer, 2048, path);
-        string[] tmp = Encoding.ASCII.GetString(buffer).Trim('\0').Split('\0');
+        string[] sectionEntries = Encoding.ASCII.GetString(buffer).Trim('\0').Split('\0');
         // The whole entry is compared exactly and case-sensitively, so a "key=value" line only
         // matches if the model name equals the full line.
-        bool isRWASupported = tmp.Any(s => s.Equals(modelName));
+        bool isRWASupported = sectionEntries.Any(s => s.Equals(modelName));
 
         Log.Information("{modelName} isRWASupported: {isRWASupported}", modelName, isRWASupported);
         return isRWASupported;

@@ -173,8 +173,8 @@ namespace EasySetup.Services
             {
                 foreach (var plugin in plugins)
                 {
-                    var x = plugin.File.Where(c => c.Contains("arm64")).FirstOrDefault();
-                    if (x != null)
+                    var armFile = plugin.File.Where(c => c.Contains("arm64")).FirstOrDefault();
+                    if (armFile != null)
                     {
                         ARM64plugins.Add(plugin);
                     }

@@ -149,8 +149,8 @@ namespace EasySetup.Services
                 var tcs = new TaskCompletionSource<OperationStatus>();
 
                 // remove printer first
-                var port = driverName.Replace(" ", "#\\");
-                string cmd = "RMVPRN -p \"" + port + "\"";
+                var escapedPrinterName = driverName.Replace(" ", "#\\");
+                string cmd = "RMVPRN -p \"" + escapedPrinterName + "\"";
                 string res = kmTools.ProcessSingleCommand(cmd);
                 // A new KmTools instance is used for each command. The second instance is disposed
                 // in the finally block.

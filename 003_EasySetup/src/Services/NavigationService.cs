@@ -101,8 +101,8 @@ public class NavigationService : INavigationService
         {
             viewTypeName = viewModelType.FullName.Replace("ViewModels", "Views").Replace("ViewModel", "");
         }
-        var viewModelAssembyName = viewModelType.GetTypeInfo().Assembly.FullName;
-        var viewTypeAssemblyQualifyingName = string.Format(CultureInfo.InvariantCulture, "{0}Page, {1}", viewTypeName, viewModelAssembyName);
+        var viewModelAssemblyName = viewModelType.GetTypeInfo().Assembly.FullName;
+        var viewTypeAssemblyQualifyingName = string.Format(CultureInfo.InvariantCulture, "{0}Page, {1}", viewTypeName, viewModelAssemblyName);
         return Type.GetType(viewTypeAssemblyQualifyingName);
     }
 

@@ -21,9 +21,9 @@ namespace EasySetup.Services
         /// fetched for the current discovery run.
         /// </summary>
         private List<Device> _supportedModels = new();
-        public NetworkDiscoveryService(BaseDataService dateService)
+        public NetworkDiscoveryService(BaseDataService dataService)
         {
-            _dataService = dateService;
+            _dataService = dataService;
         }
 
         /// <summary>

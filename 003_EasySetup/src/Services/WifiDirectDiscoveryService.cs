@@ -10,9 +10,9 @@ namespace EasySetup.Services
         private readonly BaseDataService _dataService;
         private List<Device> _supportedModels = new();
 
-        public WifiDirectDiscoveryService(BaseDataService dateService)
+        public WifiDirectDiscoveryService(BaseDataService dataService)
         {
-            _dataService = dateService;
+            _dataService = dataService;
         }
 
         /// <summary>

@@ -539,7 +539,7 @@ namespace EasySetup.Services
                 }
                 var timeout = 250;
                 var attempts = 0;
-                var max_attemps = 720;
+                var max_attempts = 720;
                 do
                 {
                     var getAPFromDeviceSOAPRequest = await PostSOAPRequestAsync(Url_device_setting, GetAllAPsFromDeviceAsync(wifiRequest)).ConfigureAwait(true);
@@ -612,7 +612,7 @@ namespace EasySetup.Services
                     Thread.Sleep(timeout);
                     attempts++;
                 } while (_wifiResponse.result != AuthenticationAuthorizationService.RESULT_CODE_TYPE.ALL_GET_COMPLETE &&
-                            attempts < max_attemps);
+                            attempts < max_attempts);
             });
 
             return _wifiResponse.result;

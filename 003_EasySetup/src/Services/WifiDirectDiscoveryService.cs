@@ -32,8 +32,7 @@ namespace EasySetup.Services
 
                 // The model list is reloaded on every enumeration and replaces the list that
                 // GetJalrovikDevice reads.
-                var availableModels = await _dataService.RetrieveModels();
-                _supportedModels = availableModels;
+                _supportedModels = await _dataService.RetrieveModels();
 
                 try
                 {

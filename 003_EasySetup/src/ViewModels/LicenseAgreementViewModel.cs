@@ -235,8 +235,7 @@ public partial class LicenseAgreementViewModel : ObservableRecipient
     {
         // Returns the raw file contents, RTF control words included. It throws if the file is
         // missing.
-        string data = File.ReadAllText(rtfPathName);
-        return data;
+        return File.ReadAllText(rtfPathName);
     }
 
     /// <summary>

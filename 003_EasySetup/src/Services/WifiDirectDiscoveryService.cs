@@ -10,9 +10,9 @@ namespace EasySetup.Services
         private readonly BaseDataService _dataService;
         private List<Device> _supportedModels = new();
 
-        public WifiDirectDiscoveryService(BaseDataService dateService)
+        public WifiDirectDiscoveryService(BaseDataService dataService)
         {
-            _dataService = dateService;
+            _dataService = dataService;
         }
 
         /// <summary>
@@ -32,8 +32,7 @@ namespace EasySetup.Services
 
                 // The model list is reloaded on every enumeration and replaces the list that
                 // GetJalrovikDevice reads.
-                var availableModels = await _dataService.RetrieveModels();
-                _supportedModels = availableModels;
+                _supportedModels = await _dataService.RetrieveModels();
 
                 try
                 {

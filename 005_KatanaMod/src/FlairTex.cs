@@ -517,8 +517,8 @@ namespace KatanaMod
                 var rnd = new System.Random(s * 7919 + 13);
                 var list = new System.Collections.Generic.List<float>();
                 // Each pattern has 3 or 4 walks.
-                int reels = 3 + rnd.Next(2);
-                for (int r = 0; r < reels; r++)
+                int walks = 3 + rnd.Next(2);
+                for (int r = 0; r < walks; r++)
                 {
                     float a0 = (float)(rnd.NextDouble() * Math.PI * 2);
                     float len = 0.55f + (float)rnd.NextDouble() * 0.35f;

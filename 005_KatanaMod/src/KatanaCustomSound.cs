@@ -459,8 +459,8 @@ namespace KatanaMod
                 double ring = Modes(Math.Max(0, t - 0.030), ShingRing, 0.025)
                     * (0.55 + 0.45 * (1 - Math.Exp(-t / 0.040)))
                     * 0.32 * (t > 0.030 ? 1 : t / 0.030) * (1 + 0.25 * n * atk);
-                double ditchSwee = hp.Run(n) * atk * 0.12;             // light sweetening
-                y[i] = (band * 1.25) + ring + ditchSwee;
+                double sweetening = hp.Run(n) * atk * 0.12;            // light sweetening
+                y[i] = (band * 1.25) + ring + sweetening;
             }
             return Finish(y, 0.8);
         }

@@ -301,7 +301,7 @@ namespace KatanaMod
                 var d = ReadCpu(baked, false);
                 // The transform uses the renderer's position and rotation with unit scale, because
                 // useScale already baked the scale into the vertices.
-                var m = modelParent.worldToLocalMatrix * UnityEngine.Matrix4x4.TRS(((UnityEngine.Component)smr).transform.position, ((UnityEngine.Component)smr).transform.rotation, UnityEngine.Vector3.one);
+                var m = modelParent.worldToLocalMatrix * UnityEngine.Matrix4x4.TRS(smr.transform.position, smr.transform.rotation, UnityEngine.Vector3.one);
                 meshToModel = KatanaCharacterDump.M(m);
                 return d;
             }

@@ -861,10 +861,9 @@ namespace KatanaMod
                 }
                 if (trail != null)
                 {
-                    bool oe = swinging;
-                    if (trail.emitting != oe)
+                    if (trail.emitting != swinging)
                     {
-                        trail.emitting = oe;
+                        trail.emitting = swinging;
                     }
                 }
 

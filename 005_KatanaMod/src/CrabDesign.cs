@@ -25,7 +25,7 @@ namespace KatanaMod
         /// <summary>
         /// Indexed by (int)Slot; entries left unset have used false and get no material.
         /// </summary>
-        public readonly SlotDef[] palette = new SlotDef[13];
+        public readonly SlotDef[] palette = new SlotDef[Geo.SlotCount];
 
         /// <summary>
         /// The alternatives of a part, keyed by the part's name.  Entry 0 is always the main part

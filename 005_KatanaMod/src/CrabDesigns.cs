@@ -777,7 +777,7 @@ internal static class CrabDesigns
         for (int i = 0; i < underSwap.N.Count; i++)
             underSwap.N[i] = -underSwap.N[i];
         // 13 is the number of slot triangle lists, the same bound Merge uses.
-        for (int t = 0; t < 13; t++)
+        for (int t = 0; t < Geo.SlotCount; t++)
             if (underSwap.T[t] != null)
                 for (int j = 0; j + 2 < underSwap.T[t].Count; j += 3)
                     (underSwap.T[t][j + 1], underSwap.T[t][j + 2]) = (underSwap.T[t][j + 2], underSwap.T[t][j + 1]);
@@ -848,7 +848,7 @@ internal static class CrabDesigns
         into.V.AddRange(from.V);
         into.N.AddRange(from.N);
         into.UV.AddRange(from.UV);
-        for (int m = 0; m < 13; m++)
+        for (int m = 0; m < Geo.SlotCount; m++)
             if (from.T[m] != null)
             {
                 var lst = into.T[m] ??= new();

@@ -265,7 +265,7 @@ namespace KatanaMod
             var slotList = new List<int>();
             // 13 slots; a slot becomes a submesh only when it has triangles, so submesh index and
             // slot number differ in general.
-            for (int s = 0; s < 13; s++)
+            for (int s = 0; s < Geo.SlotCount; s++)
                 if (g.T[s] != null && g.T[s].Count > 0)
                     slotList.Add(s);
             slots = slotList.ToArray();
@@ -393,8 +393,8 @@ namespace KatanaMod
 
         private static Material[] MakePalette(CrabDesign d, Material source, CrabKind kind)
         {
-            var mats = new Material[13];
-            for (int i = 0; i < 13; i++)
+            var mats = new Material[Geo.SlotCount];
+            for (int i = 0; i < Geo.SlotCount; i++)
             {
                 var sd = d.palette[i];
                 // Unused slots stay null in the palette.

@@ -508,10 +508,10 @@ namespace KatanaMod
         // Eight crack patterns built once from seeded random walks out of the
         // center, with an occasional fork at the third joint; each frame of the
         // crackle row draws one of them.
-        static readonly float[][] crackle = new float[8][];
+        static readonly float[][] crackle = new float[FlipGrid][];
         static void PrepareCrackle()
         {
-            for (int s = 0; s < 8; s++)
+            for (int s = 0; s < FlipGrid; s++)
             {
                 // A fixed seed per pattern keeps the cracks identical on every run.
                 var rnd = new System.Random(s * 7919 + 13);

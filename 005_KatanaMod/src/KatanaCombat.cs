@@ -8,7 +8,7 @@ namespace KatanaMod
 {
     internal static class KatanaCombat
     {
-        private static readonly Collider[] colliderBuffer = new Collider[256];
+        private static readonly Collider[] colliderBuffer = new Collider[BufferSize];
         private const int BufferSize = 256;
         private const float CloseRange = 0.9f;
         private const float LosTolerance = 0.25f;

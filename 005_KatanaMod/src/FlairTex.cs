@@ -508,17 +508,17 @@ namespace KatanaMod
         // Eight crack patterns built once from seeded random walks out of the
         // center, with an occasional fork at the third joint; each frame of the
         // crackle row draws one of them.
-        static readonly float[][] crackle = new float[8][];
+        static readonly float[][] crackle = new float[FlipGrid][];
         static void PrepareCrackle()
         {
-            for (int s = 0; s < 8; s++)
+            for (int s = 0; s < FlipGrid; s++)
             {
                 // A fixed seed per pattern keeps the cracks identical on every run.
                 var rnd = new System.Random(s * 7919 + 13);
                 var list = new System.Collections.Generic.List<float>();
                 // Each pattern has 3 or 4 walks.
-                int reels = 3 + rnd.Next(2);
-                for (int r = 0; r < reels; r++)
+                int walks = 3 + rnd.Next(2);
+                for (int r = 0; r < walks; r++)
                 {
                     float a0 = (float)(rnd.NextDouble() * Math.PI * 2);
                     float len = 0.55f + (float)rnd.NextDouble() * 0.35f;

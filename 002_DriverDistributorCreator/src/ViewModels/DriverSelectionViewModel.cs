@@ -159,7 +159,7 @@ namespace DriverDistributor.Creator.ViewModels
             // not on the UI thread. Only the final Close is marshalled through the dispatcher.
             service.ProgressChanged += (long? totalFileSize, long totalBytesDownloaded, double? progressPercentage) =>
             {
-                message = string.Format(LResource.DOWNLOADING_PACKAGE, (double?)progressPercentage);
+                message = string.Format(LResource.DOWNLOADING_PACKAGE, progressPercentage);
                 DialogUtility.Update(LResource.DOWNLOADING, message);
                 // Nothing in this block runs unless the download reports exactly 100; a report
                 // that never reaches 100 leaves the dialog open until the user dismisses it.

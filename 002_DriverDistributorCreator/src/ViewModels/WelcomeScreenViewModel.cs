@@ -78,10 +78,10 @@ namespace DriverDistributor.Creator.ViewModels
             {
                 return _newCommand
                     ?? (_newCommand = new RelayCommand(
-                    (System.Action)(() =>
+                    () =>
                     {
                         Messenger.Default.Send(new ChangePageMessage(Page.TASKSSCREEN));
-                    })));
+                    }));
             }
         }
 
@@ -93,7 +93,7 @@ namespace DriverDistributor.Creator.ViewModels
             {
                 return _loadCommand
                     ?? (_loadCommand = new RelayCommand(
-                    (System.Action) (async () =>
+                    async () =>
                     {
                         OpenFileDialog dialog = new OpenFileDialog
                         {
@@ -121,7 +121,7 @@ namespace DriverDistributor.Creator.ViewModels
                                 );
                             }
                         }
-                    })));
+                    }));
             }
         }
 
@@ -133,7 +133,7 @@ namespace DriverDistributor.Creator.ViewModels
             {
                 return _loadRecentCommand
                     ?? (_loadRecentCommand = new RelayCommand<string>(
-                    (System.Action<string>)(async (s) =>
+                    async (s) =>
                     {
                         // Only a missing file offers removal; a file that exists but fails to
                         // parse stays in the history.
@@ -170,7 +170,7 @@ namespace DriverDistributor.Creator.ViewModels
                                 Initialize();                    
                             }
                         }
-                    })));
+                    }));
             }
         }
 
@@ -182,10 +182,10 @@ namespace DriverDistributor.Creator.ViewModels
             {
                 return _loadFileCommand
                     ?? (_loadFileCommand = new RelayCommand(
-                    (System.Action)(() =>
+                    () =>
                     {
                         Messenger.Default.Send(new ChangePageMessage(Page.TASKSSCREEN));
-                    })));
+                    }));
             }
         }
 

@@ -82,7 +82,7 @@ namespace DriverDistributor.Creator.ViewModels.DriverSelection
             {
                 return _selectINFFileCommand
                     ?? (_selectINFFileCommand = new RelayCommand(
-                    (System.Action)(async () =>
+                    async () =>
                     {
                         // A fresh dialog each time, so FileName is empty when the user cancels;
                         // the check below relies on that instead of the ShowDialog result.
@@ -98,7 +98,7 @@ namespace DriverDistributor.Creator.ViewModels.DriverSelection
                             INFLocation = dialog.FileName;
                             await GetSelectedDriver();
                         }
-                    })));
+                    }));
             }
         }
 

@@ -148,12 +148,12 @@ namespace DriverDistributor.Creator.ViewModels
             var location = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             var driverLocation = Path.Combine(location, "PackageData", "Drivers", SelectedDriver.Name);
             var tempFileLocation = Path.Combine(driverLocation, System.Guid.NewGuid().ToString());
-            var tempFileLocation1 = Path.Combine(driverLocation, Path.GetFileName(SelectedDriver.Location));
+            var packageFileLocation = Path.Combine(driverLocation, Path.GetFileName(SelectedDriver.Location));
 
             Directory.CreateDirectory(driverLocation);
             CancellationTokenSource cts = new CancellationTokenSource();
 
-            DownloadService service = new DownloadService(SelectedDriver.Location, tempFileLocation1);
+            DownloadService service = new DownloadService(SelectedDriver.Location, packageFileLocation);
             // This handler does the extraction, the copy and the INF read itself once progress
             // reaches exactly 100, so that work runs on whatever thread raises the progress event,
             // not on the UI thread. Only the final Close is marshalled through the dispatcher.
@@ -167,8 +167,8 @@ namespace DriverDistributor.Creator.ViewModels
                 {
                     message = LResource.PREPARING_PACKAGE;
                     DialogUtility.Update(LResource.DOWNLOADING, message);
-                    ExtractPackage(tempFileLocation1, tempFileLocation);
-                    CommonUtility.DeleteFile(tempFileLocation1);
+                    ExtractPackage(packageFileLocation, tempFileLocation);
+                    CommonUtility.DeleteFile(packageFileLocation);
 
                     if (SelectedDriver.IsWebPackage)
                     {
@@ -315,14 +315,14 @@ namespace DriverDistributor.Creator.ViewModels
                 subLocation = SelectedDriver.Location.IndexOf("PrnDrv");
                 if (subLocation != -1)
                 {
-                    var newPath1 = SelectedDriver.Location.Substring(subLocation);
-                    actualDriverLocation = Path.Combine(actualDriverLocation, newPath1);
+                    var driverSubPath = SelectedDriver.Location.Substring(subLocation);
+                    actualDriverLocation = Path.Combine(actualDriverLocation, driverSubPath);
                 }
             }
             else
             {
-                var newPath1 = SelectedDriver.Location.Substring(subLocation);
-                actualDriverLocation = Path.Combine(actualDriverLocation, newPath1);
+                var driverSubPath = SelectedDriver.Location.Substring(subLocation);
+                actualDriverLocation = Path.Combine(actualDriverLocation, driverSubPath);
             }
             CancellationTokenSource cts = new CancellationTokenSource();
 
@@ -403,10 +403,10 @@ namespace DriverDistributor.Creator.ViewModels
                 }
 
                 var prereqLoc = Path.Combine(sourceDir, "Prereq");
-                var prescriptLoc1 = Path.Combine(targetDir, "Prereq");
+                var prescriptPrereqLoc = Path.Combine(targetDir, "Prereq");
                 if (Directory.Exists(prereqLoc))
                 {
-                    CopyFolder(prereqLoc, prescriptLoc1, true, false, cancellationToken);
+                    CopyFolder(prereqLoc, prescriptPrereqLoc, true, false, cancellationToken);
                 }
 
                 var webViewLoc = Path.Combine(sourceDir, "Utility", "WebView");

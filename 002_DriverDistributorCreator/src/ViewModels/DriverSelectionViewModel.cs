@@ -541,10 +541,10 @@ namespace DriverDistributor.Creator.ViewModels
                     MessagingUtility.ShowMessage(LResource.CANNOT_CONNECT_INTERNET);
                     return;
                 }
-                var actualLocation = await ShowWebDownloadDialog();
+                var result = await ShowWebDownloadDialog();
                 // Only the "Copied" result, ignoring case, advances the wizard. Any other dialog
                 // result leaves the user on this page.
-                if (actualLocation.Equals("Copied", StringComparison.CurrentCultureIgnoreCase))
+                if (result.Equals("Copied", StringComparison.CurrentCultureIgnoreCase))
                 {
                     LoadDriverInformation(SelectedDriver);
                     Messenger.Default.Send(new ChangeAddDriverTaskWizardPageMessage(AddDriverTaskWizardPage.Categorize));
@@ -553,8 +553,8 @@ namespace DriverDistributor.Creator.ViewModels
             }
             else
             {
-                var actualLocation = await ShowCreatingPackageDialog();
-                if (actualLocation.Equals("Copied", StringComparison.CurrentCultureIgnoreCase))
+                var result = await ShowCreatingPackageDialog();
+                if (result.Equals("Copied", StringComparison.CurrentCultureIgnoreCase))
                 {
                     LoadDriverInformation(SelectedDriver);
                     Messenger.Default.Send(new ChangeAddDriverTaskWizardPageMessage(AddDriverTaskWizardPage.Categorize));
@@ -567,11 +567,11 @@ namespace DriverDistributor.Creator.ViewModels
 
         private async void Cancel()
         {
-            string r = await DialogUtility.Show(LResource.CLOSE, LResource.CLOSE_DIALOG_MESSAGE, MessageDialogIconEnum.Warning, MessageDialogButtonEnum.YesNo);
+            string result = await DialogUtility.Show(LResource.CLOSE, LResource.CLOSE_DIALOG_MESSAGE, MessageDialogIconEnum.Warning, MessageDialogButtonEnum.YesNo);
 
             // The answer is compared against the localized YES text, so it must match the resource
             // string returned by the dialog.
-            if (r == LResource.YES)
+            if (result == LResource.YES)
             {
                 DialogHost.Close("MainDialog");
                 Messenger.Default.Send(new ResetViewModelMessage(ViewModelName.ServerConfiguration));

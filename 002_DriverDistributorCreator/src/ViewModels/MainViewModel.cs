@@ -177,15 +177,15 @@ namespace DriverDistributor.Creator.ViewModels
 
         private void UpdatePasswordTooltip(AdornedElementPlaceholder placeholder)
         {
-            var textBox = placeholder.AdornedElement as PasswordBox;
+            var passwordBox = placeholder.AdornedElement as PasswordBox;
 
             // Empty is checked before length. For example, "abc" gets the minimum-length message,
             // while four or more characters leave the tooltip unchanged.
-            if (string.IsNullOrEmpty(textBox.Password))
+            if (string.IsNullOrEmpty(passwordBox.Password))
             {
                 ValidationTooltip = Resource.FIELD_REQUIRED;
             }
-            else if (textBox.Password.Length < 4)
+            else if (passwordBox.Password.Length < 4)
             {
                 ValidationTooltip = Resource.PASSWORD_MIN_CHAR_TOOLTIP;
             }
@@ -195,10 +195,10 @@ namespace DriverDistributor.Creator.ViewModels
 
         private void UpdateConfirmPasswordTooltip(AdornedElementPlaceholder placeholder)
         {
-            var textBox = placeholder.AdornedElement as PasswordBox;
+            var passwordBox = placeholder.AdornedElement as PasswordBox;
 
             // Any non-empty confirm value in error is reported as a mismatch.
-            if (string.IsNullOrEmpty(textBox.Password))
+            if (string.IsNullOrEmpty(passwordBox.Password))
             {
                 ValidationTooltip = Resource.FIELD_REQUIRED;
             }

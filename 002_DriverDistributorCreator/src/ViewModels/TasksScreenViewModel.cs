@@ -220,7 +220,7 @@ namespace DriverDistributor.Creator.ViewModels
 
             // BACKUP_MULTIPLE tasks have no single printer to show, and Zip tasks none at all, so
             // the dialog title uses the filter and type text instead.
-            var selectedDriverAction = selected.Type == DriverAction.BACKUP_MULTIPLE || selected.Printer == null ? selected.FilterTypePlusType : selected.Printer.Name;
+            var dialogTitle = selected.Type == DriverAction.BACKUP_MULTIPLE || selected.Printer == null ? selected.FilterTypePlusType : selected.Printer.Name;
             var selectedDriverDeviceViewModel = new DeviceViewModel
             {
                 Name = selected.Printer?.Name,
@@ -262,7 +262,7 @@ namespace DriverDistributor.Creator.ViewModels
             ResetFields();
 
             // Send messages to ctor of DriverConfigurationScreenViewModel
-            Messenger.Default.Send(new UpdateDriverConfigDialogMessage(selectedDriverAction, true));
+            Messenger.Default.Send(new UpdateDriverConfigDialogMessage(dialogTitle, true));
             Messenger.Default.Send(new SelectedDriverActionMessage(selected.Type));
             Messenger.Default.Send(new SelectedDriverMessage(selected.Driver));
             Messenger.Default.Send(new SelectedDeviceMessage(selectedDriverDeviceViewModel));
@@ -300,19 +300,19 @@ namespace DriverDistributor.Creator.ViewModels
             var selectedIndex = DriverTasks.IndexOf(selected);
             var selectedDriverTask = DriverTasks[selectedIndex];
 
-            DeleteDriverScreen driverConfigurationScreen = new DeleteDriverScreen();
+            DeleteDriverScreen deleteDriverScreen = new DeleteDriverScreen();
 
             // Reset the delete screen first so the filter message below is not overwritten.
             ResetDeleteFields();
 
-            var selectedDriverAction = selected.FilterTypePlusType;
+            var dialogTitle = selected.FilterTypePlusType;
 
             // Send messages to ctor of DeleteDriverScreenViewModel
-            Messenger.Default.Send(new UpdateDeleteDriverDialogMessage(selectedDriverAction, true));
+            Messenger.Default.Send(new UpdateDeleteDriverDialogMessage(dialogTitle, true));
             Messenger.Default.Send(new SelectedDriverActionMessage(selected.Type));
             Messenger.Default.Send(new SelectedDeleteDriverMessage(selected.FilterType, selected.FilterValue));
 
-            DriverTask selectedTask = (DriverTask)await DialogHost.Show(driverConfigurationScreen, MainDialogIdentifier);
+            DriverTask selectedTask = (DriverTask)await DialogHost.Show(deleteDriverScreen, MainDialogIdentifier);
 
             if (selectedTask != null)
             {

@@ -133,15 +133,15 @@ namespace DriverDistributor.Creator.ViewModels
             {
                 return _loadRecentCommand
                     ?? (_loadRecentCommand = new RelayCommand<string>(
-                    async (s) =>
+                    async (fileLocation) =>
                     {
                         // Only a missing file offers removal; a file that exists but fails to
                         // parse stays in the history.
-                        if (File.Exists(s))
+                        if (File.Exists(fileLocation))
                         {
-                            if (_tasksService.ParseJSON(s) != null)
+                            if (_tasksService.ParseJSON(fileLocation) != null)
                             {
-                                LoadRecent(s);
+                                LoadRecent(fileLocation);
                                 Messenger.Default.Send(new ChangePageMessage(Page.TASKSSCREEN));
                             }
                             else
@@ -165,7 +165,7 @@ namespace DriverDistributor.Creator.ViewModels
                             // compared with Resource.YES.
                             if (result == Resource.YES)
                             {
-                                _historyService.Delete(s);
+                                _historyService.Delete(fileLocation);
                                 // Reload so the removed entry disappears from the list.
                                 Initialize();                    
                             }
@@ -192,9 +192,9 @@ namespace DriverDistributor.Creator.ViewModels
         /// <summary>
         /// Announces the chosen path to whichever receivers handle LoadRecentFileMessage.
         /// </summary>
-        static void LoadRecent(string firstName)
+        static void LoadRecent(string fileLocation)
         {
-            Messenger.Default.Send(new LoadRecentFileMessage(firstName));
+            Messenger.Default.Send(new LoadRecentFileMessage(fileLocation));
         }
 
     }

@@ -22,9 +22,9 @@ namespace DriverDistributor.Common.Views
         /// </summary>
         private void TextBox_LostFocus(object sender, RoutedEventArgs e)
         {
-            BindingExpression validateRule = ((Control)sender).GetBindingExpression(TextBox.TextProperty);
-            ((NotEmptyOrWhitespaceValidationRule)validateRule.ParentBinding.ValidationRules[0]).IsDirty = true;
-            validateRule.UpdateSource();
+            BindingExpression bindingExpression = ((Control)sender).GetBindingExpression(TextBox.TextProperty);
+            ((NotEmptyOrWhitespaceValidationRule)bindingExpression.ParentBinding.ValidationRules[0]).IsDirty = true;
+            bindingExpression.UpdateSource();
         }
 
         /// <summary>

@@ -24,10 +24,10 @@ namespace DriverDistributor.Creator.Views.Generator
         private void TextBox_LostFocus(object sender, RoutedEventArgs e)
         {
             Control control = (Control)sender;
-            BindingExpression validateRule = control.GetBindingExpression(TextBox.TextProperty);
-            NotEmptyOrWhitespaceValidationRule rule = (NotEmptyOrWhitespaceValidationRule)validateRule.ParentBinding.ValidationRules[0];
+            BindingExpression bindingExpression = control.GetBindingExpression(TextBox.TextProperty);
+            NotEmptyOrWhitespaceValidationRule rule = (NotEmptyOrWhitespaceValidationRule)bindingExpression.ParentBinding.ValidationRules[0];
             rule.IsDirty = true;
-            validateRule.UpdateSource();
+            bindingExpression.UpdateSource();
         }
 
         private void PasswordBoxMVVM_PasswordChanged(object sender, RoutedEventArgs e)

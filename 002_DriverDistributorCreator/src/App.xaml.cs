@@ -49,9 +49,7 @@ namespace DriverDistributor.Creator
                 .WriteTo.File(logDirFile, Serilog.Events.LogEventLevel.Verbose, "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", rollingInterval: RollingInterval.Day)
                 .CreateLogger();
 
-            bool alreadyExists = IsProcessLaunched();
-
-            if (alreadyExists)
+            if (IsProcessLaunched())
             {
                 Log.Information("There's already a running Driver Distributor");
                 Environment.Exit(0);

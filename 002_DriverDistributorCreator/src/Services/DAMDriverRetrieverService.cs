@@ -171,7 +171,7 @@ namespace DriverDistributor.Creator.Services
             assetInfo.Value.TryGetValue("version", out string version);
             assetInfo.Value.TryGetValue("os", out string os);
             string location = $"{DAM_HOST_URL}/{series}/{assetInfo.Key}";
-            var driver = new Driver
+            return new Driver
             {
                 Name = name,
                 Version = version,
@@ -179,8 +179,6 @@ namespace DriverDistributor.Creator.Services
                 Location = location,
                 OS = os
             };
-
-            return driver;
 
         }
 

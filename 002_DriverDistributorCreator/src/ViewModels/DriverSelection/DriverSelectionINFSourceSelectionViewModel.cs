@@ -125,8 +125,7 @@ namespace DriverDistributor.Creator.ViewModels.DriverSelection
 
         private void SendSelectedDriverUpdate(Driver selectedDriver)
         {
-            var selectedDriverUpdateMessage = new Common.Messages.InternalSelectedDriverMessage(selectedDriver);
-            Messenger.Default.Send(selectedDriverUpdateMessage);
+            Messenger.Default.Send(new Common.Messages.InternalSelectedDriverMessage(selectedDriver));
         }
     }
 }

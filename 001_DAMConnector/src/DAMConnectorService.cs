@@ -282,11 +282,11 @@ namespace DAMConnector
                         {
                             if (!(p.Name != null && (p.Name.StartsWith("jcr:") || p.Name.StartsWith("cq:"))))
                             {
-                                var _asset = this.ParseAsset(p);
-                                if (_asset != null)
+                                var childAsset = this.ParseAsset(p);
+                                if (childAsset != null)
                                 {
-                                    _asset.Parent = asset.Name;
-                                    asset.Children.Add(_asset);
+                                    childAsset.Parent = asset.Name;
+                                    asset.Children.Add(childAsset);
                                 }
                             }
                         }

@@ -95,11 +95,10 @@ namespace DAMConnector
 
                 using (var request = new HttpRequestMessage(new HttpMethod("POST"), reqUrl))
                 {
-                    var content = new MultipartFormDataContent()
+                    request.Content = new MultipartFormDataContent()
                     {
                         { new ByteArrayContent(System.IO.File.ReadAllBytes(file)), "file", Path.GetFileName(file) }
                     };
-                    request.Content = content;
                     var response = await _client.SendAsync(request);
                     response.EnsureSuccessStatusCode();
                 }

@@ -95,11 +95,10 @@ namespace DAMConnector
 
                 using (var request = new HttpRequestMessage(new HttpMethod("POST"), reqUrl))
                 {
-                    var content = new MultipartFormDataContent()
+                    request.Content = new MultipartFormDataContent()
                     {
                         { new ByteArrayContent(System.IO.File.ReadAllBytes(file)), "file", Path.GetFileName(file) }
                     };
-                    request.Content = content;
                     var response = await _client.SendAsync(request);
                     response.EnsureSuccessStatusCode();
                 }
@@ -282,11 +281,11 @@ namespace DAMConnector
                         {
                             if (!(p.Name != null && (p.Name.StartsWith("jcr:") || p.Name.StartsWith("cq:"))))
                             {
-                                var _asset = this.ParseAsset(p);
-                                if (_asset != null)
+                                var childAsset = this.ParseAsset(p);
+                                if (childAsset != null)
                                 {
-                                    _asset.Parent = asset.Name;
-                                    asset.Children.Add(_asset);
+                                    childAsset.Parent = asset.Name;
+                                    asset.Children.Add(childAsset);
                                 }
                             }
                         }

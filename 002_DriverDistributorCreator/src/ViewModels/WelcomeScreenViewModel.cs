@@ -78,10 +78,10 @@ namespace DriverDistributor.Creator.ViewModels
             {
                 return _newCommand
                     ?? (_newCommand = new RelayCommand(
-                    (System.Action)(() =>
+                    () =>
                     {
                         Messenger.Default.Send(new ChangePageMessage(Page.TASKSSCREEN));
-                    })));
+                    }));
             }
         }
 
@@ -93,7 +93,7 @@ namespace DriverDistributor.Creator.ViewModels
             {
                 return _loadCommand
                     ?? (_loadCommand = new RelayCommand(
-                    (System.Action) (async () =>
+                    async () =>
                     {
                         OpenFileDialog dialog = new OpenFileDialog
                         {
@@ -121,7 +121,7 @@ namespace DriverDistributor.Creator.ViewModels
                                 );
                             }
                         }
-                    })));
+                    }));
             }
         }
 
@@ -133,15 +133,15 @@ namespace DriverDistributor.Creator.ViewModels
             {
                 return _loadRecentCommand
                     ?? (_loadRecentCommand = new RelayCommand<string>(
-                    (System.Action<string>)(async (s) =>
+                    async (fileLocation) =>
                     {
                         // Only a missing file offers removal; a file that exists but fails to
                         // parse stays in the history.
-                        if (File.Exists(s))
+                        if (File.Exists(fileLocation))
                         {
-                            if (_tasksService.ParseJSON(s) != null)
+                            if (_tasksService.ParseJSON(fileLocation) != null)
                             {
-                                LoadRecent(s);
+                                LoadRecent(fileLocation);
                                 Messenger.Default.Send(new ChangePageMessage(Page.TASKSSCREEN));
                             }
                             else
@@ -165,12 +165,12 @@ namespace DriverDistributor.Creator.ViewModels
                             // compared with Resource.YES.
                             if (result == Resource.YES)
                             {
-                                _historyService.Delete(s);
+                                _historyService.Delete(fileLocation);
                                 // Reload so the removed entry disappears from the list.
                                 Initialize();                    
                             }
                         }
-                    })));
+                    }));
             }
         }
 
@@ -182,19 +182,19 @@ namespace DriverDistributor.Creator.ViewModels
             {
                 return _loadFileCommand
                     ?? (_loadFileCommand = new RelayCommand(
-                    (System.Action)(() =>
+                    () =>
                     {
                         Messenger.Default.Send(new ChangePageMessage(Page.TASKSSCREEN));
-                    })));
+                    }));
             }
         }
 
         /// <summary>
         /// Announces the chosen path to whichever receivers handle LoadRecentFileMessage.
         /// </summary>
-        static void LoadRecent(string firstName)
+        static void LoadRecent(string fileLocation)
         {
-            Messenger.Default.Send(new LoadRecentFileMessage(firstName));
+            Messenger.Default.Send(new LoadRecentFileMessage(fileLocation));
         }
 
     }

@@ -219,20 +219,7 @@ namespace DriverDistributor.Creator.ViewModels
             Task.Run(async () =>
             {
                 await service.StartDownload(cts.Token);
-            }).ContinueWith(t =>
-            {
-                if (cts.IsCancellationRequested)
-                {
-                    return;
-                }
-                var error = t.Exception.GetBaseException();
-                Log.Error(error, "Error while downloading package {Package}", SelectedDriver.Location);
-                Application.Current.Dispatcher.Invoke(() =>
-                {
-                    DialogUtility.Close(error.Message);
-                });
-                MessagingUtility.ShowMessage(error.Message);
-            }, TaskContinuationOptions.OnlyOnFaulted);
+            }).ContinueWith(t => CloseDialogOnFailure(t, cts.Token, "Error while downloading package {Package}"), TaskContinuationOptions.OnlyOnFaulted);
 
             // This watcher polls every 500 ms until the token is cancelled. It warns and stops
             // after the first failed network check, but it does not cancel the download itself.
@@ -282,6 +269,25 @@ namespace DriverDistributor.Creator.ViewModels
                 Log.Error(e, "Error while extracting package {Package}", packageLoc);
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Logs the error of a failed background step, closes the open dialog with its message and
+        /// shows it, unless the user has cancelled the step.
+        /// </summary>
+        void CloseDialogOnFailure(Task failed, CancellationToken cancellationToken, string logTemplate)
+        {
+            if (cancellationToken.IsCancellationRequested)
+            {
+                return;
+            }
+            var error = failed.Exception.GetBaseException();
+            Log.Error(error, logTemplate, SelectedDriver.Location);
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                DialogUtility.Close(error.Message);
+            });
+            MessagingUtility.ShowMessage(error.Message);
         }
 
         Process CreateEmptyExtractingProcess(string processLocation, string arguments = "")
@@ -363,20 +369,7 @@ namespace DriverDistributor.Creator.ViewModels
                 });
 
                 SelectedDriver.ActualLocation = tempLocation;
-            }).ContinueWith(t =>
-            {
-                if (cts.Token.IsCancellationRequested)
-                {
-                    return;
-                }
-                var error = t.Exception.GetBaseException();
-                Log.Error(error, "Error while preparing driver package {Location}", SelectedDriver.Location);
-                Application.Current.Dispatcher.Invoke(() =>
-                {
-                    DialogUtility.Close(error.Message);
-                });
-                MessagingUtility.ShowMessage(error.Message);
-            }, TaskContinuationOptions.OnlyOnFaulted);
+            }).ContinueWith(t => CloseDialogOnFailure(t, cts.Token, "Error while preparing driver package {Location}"), TaskContinuationOptions.OnlyOnFaulted);
 
             var res = await DialogUtility.Show(LResource.PREPARING, message, icon: MessageDialogIconEnum.Loading, button: MessageDialogButtonEnum.Cancel);
             // Any result other than "Copied" counts as a cancel and stops the copy at the next

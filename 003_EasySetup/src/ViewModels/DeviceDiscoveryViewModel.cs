@@ -167,22 +167,21 @@ namespace EasySetup.ViewModels
                 // keeps the enumeration off the UI thread.
                 await Task.Run(() => WiFiDirectDiscovery());
                 await Task.Run(() => NetworkDiscovery());
-                IsLoading = false;
-                // The error state is shown only when nothing was found and the run was not
-                // cancelled. A cancelled run leaves it false.
-                if (FilteredDeviceList.Any() == false && DeviceList.Any() == false && cancellationSource.IsCancellationRequested == false)
-                {
-                    IsErrorState = true;
-                }
             }
             catch(Exception ex)
             {
                 Log.Error("Error occurred while discovering devices: " + ex.Message);
-                IsLoading = false;
-                IsErrorState = FilteredDeviceList.Any() == false && DeviceList.Any() == false && cancellationSource.IsCancellationRequested == false;
             }
             finally
             {
+                // A run ends its loading state whether it finished or failed. The error state is
+                // shown only when nothing was found and the run was not cancelled. A cancelled run
+                // leaves it false.
+                IsLoading = false;
+                if (FilteredDeviceList.Any() == false && DeviceList.Any() == false && cancellationSource.IsCancellationRequested == false)
+                {
+                    IsErrorState = true;
+                }
                 _discoveryLock.Release();
             }
         }

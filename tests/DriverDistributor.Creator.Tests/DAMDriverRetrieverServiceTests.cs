@@ -1,8 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using DriverDistributor.Creator.Properties;
 using DriverDistributor.Creator.Services;
@@ -64,9 +62,7 @@ namespace DriverDistributor.Creator.Tests
                     Assert.Equal(new[] { "ModelA" }, drivers.Single(d => d.Version == "1.10").Models);
                     Assert.Equal(new[] { "ModelB(J)" }, drivers.Single(d => d.IsJapanese).Models);
 
-                    // The pictures are indexed in the background.
-                    var watch = Stopwatch.StartNew();
-                    while (service.ImageUrlDict.Count < 2 && watch.Elapsed < TimeSpan.FromSeconds(10)) Thread.Sleep(20);
+                    // The pictures are indexed before the drivers are returned.
                     Assert.Equal($"http://127.0.0.1:{port}/content/dam/gdam_api/web_installer/images/S1/ModelA.png", service.GetActualImageURL("ModelA"));
                     Assert.Equal($"http://127.0.0.1:{port}/content/dam/gdam_api/web_installer/uncategorized_images/ModelC.png", service.GetActualImageURL("ModelC"));
                 }

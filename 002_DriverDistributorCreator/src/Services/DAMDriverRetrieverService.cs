@@ -64,9 +64,8 @@ namespace DriverDistributor.Creator.Services
 
             await LoadClient();
             var seriesList = await _client.List(DAM_HOST_URL);
-            // This call is not awaited, so ImageUrlDict may still be filling when drivers are
-            // returned.
-            GetImages();
+            // Awaited, so ImageUrlDict is complete when drivers are returned.
+            await GetImages();
             foreach (string series in seriesList)
             {
                 //get series supported
@@ -186,7 +185,7 @@ namespace DriverDistributor.Creator.Services
         /// Maps each image file name, without its first extension, to its URL. When names repeat
         /// across series folders, the first one found wins.
         /// </summary>
-        public async void GetImages()
+        public async Task GetImages()
         {
             await LoadClient();
             var list = await _client.ListRecursive(DAM_HOST_URL_IMAGE);

@@ -14,6 +14,6 @@ namespace DriverDistributor.Creator.Services
 
         Task<IList<Driver>> GetDrivers(string infLocation);
         string GetActualImageURL(string model);
-        void GetImages();
+        Task GetImages();
     }
 }

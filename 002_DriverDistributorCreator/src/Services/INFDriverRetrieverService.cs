@@ -106,7 +106,7 @@ namespace DriverDistributor.Creator.Services
             return null;
         }
 
-        public void GetImages()
+        public Task GetImages()
         {
             throw new System.NotImplementedException();
         }

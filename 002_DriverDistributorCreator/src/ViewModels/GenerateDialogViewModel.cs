@@ -231,8 +231,8 @@ namespace DriverDistributor.Creator.ViewModels
         public RelayCommand<object> GenerateCommand => _generateCommand ?? (_generateCommand = new RelayCommand<object>(Generate, CanGenerate));
 
         /// <summary>
-        /// This is async void, so only cancellation, out-of-memory and IO exceptions are handled
-        /// here. Any other exception leaves the method without a catch.
+        /// This is async void, so every exception is handled here: cancellation, out-of-memory and
+        /// IO ones with their own messages, any other one as a plain error.
         /// </summary>
         private async void Generate(object parameter)
         {
@@ -321,6 +321,12 @@ namespace DriverDistributor.Creator.ViewModels
                 HasError = true;
                 IsPackagingCompleted = true;
                 CompleteMessage = Resource.ERROR_OCCURED + " " + Resource.NOT_ENOUGH_SPACE;
+            }
+            catch (Exception exception) //Any other failure, e.g. access denied
+            {
+                HasError = true;
+                IsPackagingCompleted = true;
+                CompleteMessage = Resource.ERROR_OCCURED + " " + exception.Message;
             }
         }
 

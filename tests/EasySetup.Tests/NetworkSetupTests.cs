@@ -64,6 +64,12 @@ public class NetworkSetupTests : IDisposable
         Assert.All(_device.Requests.Skip(1), r => Assert.Contains("<kmauth:token>token-Admin</kmauth:token>", r.Body));
         Assert.Equal(new[] { ">login_system<", ">get_network_setting<", ">set_network_setting<", ">restart_network<", ">create_wifi_access_point_enumeration<" },
             _device.Requests.Select(r => Operation(r.Body)));
+
+        // A device that no longer answers leaves the status as it was, and switching on sends nothing more.
+        _service.Url = _service.Url_device_setting = "http://127.0.0.1:1/";
+        Assert.Equal(AuthenticationAuthorizationService.ON_OFF_TYPE.OFF, await _service.GetWifiStatus());
+        await _service.TurnONWiFi();
+        Assert.Equal(5, _device.Requests.Count);
     }
 
     [Theory]

@@ -288,47 +288,49 @@ public class LocalizationService : ILocalizationService
             "Puerto Rico", "Virgin Islands"
         };
         // Offsets are compared as TimeSpan.ToString text, for example +1h gives "01:00:00" and -5h
-        // gives "-05:00:00". Offsets such as 05:30 never match.
+        // gives "-05:00:00". Offsets such as 05:30 never match. The offset is the current one, so
+        // the lists also hold the summer-time offsets (+3 in eastern Europe, +11 and +13 in
+        // Australia and New Zealand).
         string[] euTimeZoneArray = new[] {
-            "00:00:00", "01:00:00", "02:00:00"
+            "00:00:00", "01:00:00", "02:00:00", "03:00:00"
         };
         string[] americaArray = new[] {
             "-05:00:00", "-06:00:00", "-07:00:00", "-08:00:00", "-09:00:00", "-10:00:00"
         };
         string[] australaArray = new[] {
-            "08:00:00", "09:00:00", "10:00:00"
+            "08:00:00", "09:00:00", "10:00:00", "11:00:00"
         };
         string[] cstTimeZoneArray = new[] {
             "-03:00:00", "-04:00:00", "-05:00:00", "-06:00:00", "-07:00:00", "-08:00:00"
         };
 
         // EU
-        if (euArray.Contains(geoRegion.EnglishName) && euTimeZoneArray.Contains(timeZone.GetUtcOffset(now).ToString()))
+        if (euArray.Contains(geoRegion?.EnglishName) && euTimeZoneArray.Contains(timeZone.GetUtcOffset(now).ToString()))
         {
             return true;
         }
         // North America
-        else if (geoRegion.EnglishName == "United States" && americaArray.Contains(timeZone.GetUtcOffset(now).ToString()))
+        else if (geoRegion?.EnglishName == "United States" && americaArray.Contains(timeZone.GetUtcOffset(now).ToString()))
         {
             return true;
         }
         // Pacific Islands
-        else if (guamArray.Contains(geoRegion.EnglishName) && (timeZone.GetUtcOffset(now).ToString().Equals("10:00:00")))
+        else if (guamArray.Contains(geoRegion?.EnglishName) && (timeZone.GetUtcOffset(now).ToString().Equals("10:00:00")))
         {
             return true;
         }
         // LAC
-        else if (portoRicoArray.Contains(geoRegion.EnglishName) && (timeZone.GetUtcOffset(now).ToString().Equals("-04:00:00")))
+        else if (portoRicoArray.Contains(geoRegion?.EnglishName) && (timeZone.GetUtcOffset(now).ToString().Equals("-04:00:00")))
         {
             return true;
         }
         // Australa
-        else if (geoRegion.EnglishName == "Australia" && australaArray.Contains(timeZone.GetUtcOffset(now).ToString()))
+        else if (geoRegion?.EnglishName == "Australia" && australaArray.Contains(timeZone.GetUtcOffset(now).ToString()))
         {
             return true;
         }
         // NZ
-        else if (geoRegion.EnglishName == "New Zealand" && timeZone.GetUtcOffset(now).ToString().Equals("12:00:00"))
+        else if (geoRegion?.EnglishName == "New Zealand" && (timeZone.GetUtcOffset(now).ToString() is "12:00:00" or "13:00:00"))
         {
             return true;
         }

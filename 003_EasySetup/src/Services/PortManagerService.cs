@@ -307,10 +307,10 @@ namespace EasySetup.Services
                 }
                 else 
                 {
-                    // For hostnames, just check if the hostname exists anywhere in the port name
-                    // This will catch cases where hostname might be part of the port name
+                    // A hostname, like an address, matches only a port named exactly IP_<hostname>
+                    // or exactly <hostname>, the names UpdatePortConfiguration tries
                     return ports.Any(p => p.Name != null && 
-                    (p.Name.Equals(addressOrHostname, StringComparison.OrdinalIgnoreCase) || p.Name.Contains(addressOrHostname, StringComparison.OrdinalIgnoreCase)));
+                    (p.Name.Equals(addressOrHostname, StringComparison.OrdinalIgnoreCase) || p.Name.Equals($"IP_{addressOrHostname}", StringComparison.OrdinalIgnoreCase)));
                 }
             }
             catch (Exception ex)

@@ -223,6 +223,10 @@ namespace EasySetup.Services
         {
 
             var getWifiStatusSOAPResponse = await PostSOAPRequestAsync(Url, InitGetWifiStatusProcess());
+            if (string.IsNullOrEmpty(getWifiStatusSOAPResponse))
+            {
+                return _wifiCurrentStatus;
+            }
 
             var regex = "";
 
@@ -402,15 +406,14 @@ namespace EasySetup.Services
 
                         }
                     }
-
-                    await Task.Delay(timeout);
-                    attempts++;
                 }
                 catch (Exception ex)
                 {
                     success = false;
                     Log.Debug("ConnectWiFiAccessPoint() check_wifi_access_point_link_status() [Attempt: " + attempts + "]", ex);
                 }
+                await Task.Delay(timeout);
+                attempts++;
 
             } while (_checkWifiAPLinkStatusResponse != null &&
                         _checkWifiAPLinkStatusResponse.result != AuthenticationAuthorizationService.RESULT_CODE_TYPE.SUCCESS &&
@@ -974,7 +977,8 @@ namespace EasySetup.Services
             {
                 Log.Error(ex.Message, ex);
             }
-            return null;
+            // An empty list, so callers find no node in a response that is missing or not XML.
+            return new XmlDocument().ChildNodes;
         }
 
         //--> Send SOAP request
@@ -1758,7 +1762,7 @@ namespace EasySetup.Services
         }
         private string GetStringForSSID(Dot11Ssid ssid)
         {
-            return Encoding.ASCII.GetString(ssid.SSID, 0, (int)ssid.SSIDLength);
+            return Encoding.UTF8.GetString(ssid.SSID, 0, (int)ssid.SSIDLength);
         }
         private LINK_STATUS_TYPE ConvertStringToLinkStatusEnum(string stringToBeConverted)
         {

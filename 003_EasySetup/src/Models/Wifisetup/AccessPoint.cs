@@ -36,7 +36,7 @@ namespace EasySetup.Models.Wifisetup {
         /// </summary>
         /// <param name="bssid">IEEE 802.11 BSSID。</param>
         /// <param name="network">Wlan.WlanAvailableNetworkﾃﾞｰﾀ構造体</param>
-        public AccessPoint(string bssid, Wlan.WlanAvailableNetwork network) : this(bssid, ASCIIEncoding.ASCII.GetString(network.Dot11Ssid.SSID, 0, (int)network.Dot11Ssid.SSIDLength), network, string.Empty, string.Empty, DEFAULT_RSSI) {
+        public AccessPoint(string bssid, Wlan.WlanAvailableNetwork network) : this(bssid, Encoding.UTF8.GetString(network.Dot11Ssid.SSID, 0, (int)network.Dot11Ssid.SSIDLength), network, string.Empty, string.Empty, DEFAULT_RSSI) {
         }
 
         /// <summary>
